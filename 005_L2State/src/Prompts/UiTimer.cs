@@ -1,0 +1,3 @@
+namespace L2.State.Prompts
+{
+}

@@ -14,7 +14,7 @@ namespace L2.State.Attribute
         /// <summary>-1 表示未知。</summary>
         public int Element = -1, LastAdded = -1;
 
-        public readonly List<(int Element, long Exp)> Removable = new List<(int, long)>();
+        public readonly List<(int ObjectId, long Fee)> Removable = new List<(int, long)>();
 
         public bool EnchantOpen;
         public int StoneItemId, MaxLevel;

@@ -3,12 +3,6 @@ using System.Collections.Generic;
 
 namespace L2.State.Chat
 {
-    /// <summary>
-    /// Values are wire type codes and are not in ascending order. An unlisted code still casts and
-    /// is read as one int.
-    /// </summary>
-    public enum SmParamType { Text = 0, Number = 1, Long = 2, SkillName = 3, ZoneName = 14, CastleName = 8, InstanceName = 26, PlayerName = 39 }
-
     public sealed class SmParam
     {
         public SmParamType Type;

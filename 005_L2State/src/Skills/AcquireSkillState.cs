@@ -36,5 +36,5 @@ public sealed class AcquireSkillState
     public int InfoId;
     public int InfoLevel;
     public int InfoSp;
-    public readonly List<(int itemId, long count)> InfoReq = new();
+    public readonly List<(int ItemId, long Count)> InfoReq = new();
 }

@@ -119,7 +119,7 @@ namespace L2.State.Trade
         public int  To;               // target account id, 0 before a pick
         public long Adena;
         public int  Serial;
-        public readonly List<(int id, string account)> Targets = new List<(int, string)>();
+        public readonly List<(int ObjId, string Name)> Targets = new List<(int, string)>();
         public readonly List<InventoryItem> Sendable = new List<InventoryItem>();
         public event Action Changed;
         public event Action Opened;

@@ -1,6 +1,7 @@
 namespace L2.State.Trade;
 
 using L2.Net.Wire;
+using L2.State.Items;
 
 internal static class TradePackets
 {

@@ -16,8 +16,6 @@ namespace L2.Boot
     // World UI, bag list, offline popup and shortcut-bar callbacks.
     public sealed partial class GameScreen : MonoBehaviour
     {
-        private static int _edLauncher = -1;
-
         private static readonly RaycastHit[] _standHits = new RaycastHit[16];
 
         private static readonly string[] _cnNum = { "零", "一", "二", "三", "四", "五", "六", "七", "八", "九", "十" };
@@ -456,7 +454,7 @@ namespace L2.Boot
         /// Item shortcuts are looked up by object id, and the count is 0 once that object has left
         /// the inventory.
         /// </summary>
-        private long ShortcutItemCount(Shortcut sc) => sc.Type == ShortcutType.Object && _s.Inventory.Items.TryGetValue(sc.Id, out InventoryItem it) ? it.Count : 0;
+        private long ShortcutItemCount(Shortcut sc) => sc.Type == ShortcutType.Item && _s.Inventory.Items.TryGetValue(sc.Id, out InventoryItem it) ? it.Count : 0;
         private float ShortcutCooldownLeft(Shortcut sc) => sc.Type == ShortcutType.Skill ? (float)_s.Skills.CooldownLeft(sc.Id) : 0;
         /// <summary>
         /// Skills with no recorded total report 0.
@@ -473,7 +471,7 @@ namespace L2.Boot
             if (d == null) return;
             // Placing a skill or an item also clears any pending shortcut.
             if (d.Kind == 2) { ShortcutRequests.Register(_s, ShortcutType.Skill, slot, d.Id, d.Level); _bar.Pending = null; }          // 拖技能
-            else if (d.Kind == 51) { ShortcutRequests.Register(_s, ShortcutType.Object, slot, d.Id, 0); _bar.Pending = null; }   // 拖物品：按 objectId 绑
+            else if (d.Kind == 51) { ShortcutRequests.Register(_s, ShortcutType.Item, slot, d.Id, 0); _bar.Pending = null; }   // 拖物品：按 objectId 绑
             else if (d.Kind == 50 && d.FromSlot != slot)                                                                             // 拖快捷键
             {
                 // 交换两条快捷键：先记下目标格里原来的，再搬过来，再搬回去

@@ -5,20 +5,15 @@ using System.Collections.Generic;
 using UnityEngine;
 using L2.Net;
 using L2.Data;
-using L2.Data.Map;
 using L2.State;
 using L2.State.Lobby;
 using L2.State.Objects;
 using L2.State.Chat;
-using L2.Actor.Items;
 using L2.Actor.Presence;
 using L2.World.Coords;
 using L2.World.Map;
 using L2.World.Render;
 using L2.UI.Hud;
-using L2.UI.Socia;
-using L2.UI.Rank;
-using L2.Net.Packets;
 
 namespace L2.Boot
 {
@@ -29,16 +24,16 @@ namespace L2.Boot
             switch (p.Type)
             {
                 // NPC ids in the parameter are offset by 1000000 from the name table.
-                case SmParamType.NPC:
+                case SmParamType.NpcName:
                     { string nm = L2text.Names.Npc((int)p.Number - 1000000);
                       // An empty name falls back to the raw parameter text. The same rule applies
                       // to items and skills.
                       return nm != "" ? nm : p.ToString(); }
-                case SmParamType.ITEM:
-                case SmParamType.ITEM_LOCALIZATION:
+                case SmParamType.ItemName:
+                case SmParamType.ItemName2:
                     { string nm = L2text.Names.Item((int)p.Number);
                       return nm != "" ? nm : p.ToString(); }
-                case SmParamType.SKILL:
+                case SmParamType.SkillName:
                     { string nm = p.Numbers != null && p.Numbers.Length > 0 ? L2text.Names.Skill(p.Numbers[0]) : "";
                       return nm != "" ? nm : p.ToString(); }
                 default:

@@ -1,5 +1,4 @@
 using System;
-using L2.Actor.Input;
 using L2.Net;
 using L2.State;
 using L2.UI.Common;

@@ -5,24 +5,16 @@ using L2.Data;
 using L2.Data.L2text;
 using L2.Net;
 using L2.State;
-using L2.State.Disconnect;
-using L2.State.Inventory;
 using L2.State.Objects;
 using L2.State.Target;
 using L2.State.Trade;
 using L2.UI.Common;
 using L2.UI.Hud;
 using L2.State.Chat;
-using L2.State.Comm;
 using L2.UI.Windows;
-using L2.State.Merchant;
 using L2.State.Npc;
 using L2.State.Party;
-using L2.State.Petition;
-using L2.State.Pet;
 using L2.World;
-using L2.UI.Chat;
-using L2.UI.World;
 using L2.State.PartyMatch;
 using L2.State.Items;
 using L2.State.Macros;
@@ -30,24 +22,11 @@ using L2.State.Quests;
 using L2.State.Skills;
 using L2.State.Shortcuts;
 using L2.State.Social;
-using L2.State.Clans;
 using L2.State.Mail;
 using L2.State.Friends;
-using L2.State.VipClient;
-using L2.State.Auction;
 using L2.State.Manor;
-using L2.State.NpcColor;
-using L2.State.SkillList;
-using L2.State.SkillData;
-using L2.State.Rank;
-using L2.State.RiftClient;
 using L2.State.Bookmarks;
-using L2.State.Teleport;
-using L2.State.HennaClient;
-using L2.State.Style;
-using L2.State.CombatResult;
 using L2.State.Combat;
-using L2.State.Fishing;
 using UnityEngine;
 
 namespace L2.Boot
@@ -75,217 +54,126 @@ namespace L2.Boot
             // Shows 0 once the item is no longer in the inventory.
             _bar.Count=sc=> sc.Type==ShortcutType.Item && _s.Inventory.Items.TryGetValue(sc.Id,out var it)?it.Count:0;
             _bar.CooldownLeft=sc=> sc.Type==ShortcutType.Skill?(float)_s.Skills.CooldownLeft(sc.Id):0f;
-            _bar.CooldownTotal=sc=> sc.Type==ShortcutType.Skill?(float)_s.Skills.CooldownTotal(sc.Id):0f;
+            _bar.CooldownTotal=ShortcutCooldownTotal;
             _bar.OnUse=UseShortcut;
             _bar.OnNote=AddChat;
             _bar.ForceOn=false;  // 强制攻击默认关
             _bar.OnForceAttack=delegate{ DoAction(2); };
-            _bar.OnPlace=slot=>
-            {
-                // The dragged item is cleared before any check, so a rejected drop (a null item or
-                // a recipe) is still used up and not left hanging on the cursor.
-                var d=L2Gui.Taken; L2Gui.Taken=null;
-                if(d==null) return;
-                if(d.Type==ShortcutType.Recipe)
-                {
-                    _bar.Note("配方不能摆进快捷栏（"+L2text.Names.Item(d.Id)+"）");
-                    return;
-                }
-                // The shortcut is placed on the bar's current page with level 0.
-                var sc=new Shortcut{Page=_s.Shortcuts.Page,Slot=slot,Type=d.Type,Id=d.Id,Lv=0};
-                ShortcutRequests.Bind(_s,sc);
-            };
-            // OnPlace reads only from L2Gui.Taken, so a direct drop goes through it by stashing
-            // the item there first.
-            _bar.OnDrop=(slot,d)=>{ L2Gui.Taken=d; _bar.OnPlace(slot); };
+            _bar.OnPlace=RegisterPending;
+            _bar.OnDrop=DropOnShortcut;
             // 从快捷栏往外拖：清掉对应的格子
-            L2Gui.OnDiscard=d=>
-            {
-                // Clears only the first slot with the same type, id and source page, then returns;
-                // a second copy on that page stays. A cleared slot is sent as type None with all
-                // values zero.
-                foreach(var kv in _s.Shortcuts.Slots)
-                    if(kv.Value.Type==d.Type && kv.Value.Id==d.Id && kv.Value.Page==d.SrcPage)
-                    { ExShortcut.Bind(_s,kv.Value.Page,kv.Key,(int)ShortcutType.None,0,0,0); return; }
-            };
-            _bar.TipText=sc =>
-            {
-                var name=ShortcutName(sc);
-                if(name==null) return null;
-                if(sc.Type==ShortcutType.Skill)
-                {
-                    var s=_s.Skills.Find(sc.Id);
-                    // The tooltip shows the learned level when it is higher than the level stored
-                    // in the shortcut. A new Shortcut is built so the bar's own entry is not
-                    // changed.
-                    if(s!=null && s.Level>sc.Lv) sc=new Shortcut{Type=sc.Type,Id=sc.Id,Lv=(byte)s.Level};
-                }
-                var lines=new List<string>{"<color=#ffd479>"+name+"</color>"};
-                // Cooldowns of 0.2 s or less are hidden. The rest round up, so 0.3 s left reads as
-                // 1 second.
-                if(sc.Type==ShortcutType.Skill && _s.Skills.CooldownLeft(sc.Id)>0.2)
-                    lines.Add("冷却中 "+Mathf.CeilToInt((float)_s.Skills.CooldownLeft(sc.Id))+" 秒");
-                var info=TipInfo(sc);
-                if(info!=null) lines.AddRange(info);
-                return lines.ToArray();
-            };
-            // The shortcut id is the inventory key, while auto-shots are tracked by ItemId. That
-            // is why the item is looked up first.
-            _bar.IsAuto=sc=> sc.Type==ShortcutType.Item && _s.Inventory.Items.TryGetValue(sc.Id,out var it) && _s.Inventory.AutoShots.Contains(it.ItemId);
-            _bar.OnMall=()=> new MallShopWnd{ OnClose=()=>{} };
-            _chatWnd.OnSend=(o,t,r)=> ChatRequests.Send(_s,o,t,r);
-            _chatWnd.OnCommand=DoCommand;
+            L2Gui.OnDiscard=OnItemDrop;
+            _bar.TipText=TipFor;
+            _bar.IsAuto=AutoOn;
+            _bar.OnMall=OnMallIcon;
+            _chatWnd.OnSend=DoChatS;
+            _chatWnd.OnCommand=Cmd;
             _skWnd.Name=Names.Skill;
             _skWnd.Icon=Names.SkillIcon;
             _skWnd.Magic=Names.SkillMagic;
             _skWnd.Oper=Names.SkillOper;
             _skWnd.CooldownLeft=i=>(float)_s.Skills.CooldownLeft(i);
-            _skWnd.CooldownTotal=i=>(float)_s.Skills.CooldownTotal(i);
+            _skWnd.CooldownTotal=CdTotal;
             _skWnd.TipInfo=Names.SkillTipLines;
-            _skWnd.OnUse=e=>SkillRequests.Use(_s,e.Id,false,false);
-            _skWnd.OnPick=e=> { if(RecipeSkill(e.Id)) return; L2Gui.Taken=new L2Gui.DragItem{Type=ShortcutType.Skill,Id=e.Id,Level=e.Level}; ChatBuf.Add(L2text.Names.Skill(e.Id)+" 拖到快捷栏上","#ffd479"); };
-            _skWnd.OnEnchant=e=> ExEnchant.OpenRequest(_s,e.Id);
+            _skWnd.OnUse=UseSkillFromIcon;
+            _skWnd.OnPick=OnHoldSkill;
+            _skWnd.OnEnchant=OpenEnchantFor;
             _enWnd.Name=Names.Skill;
             _enWnd.Icon=Names.SkillIcon;
             _enWnd.ItemName=Names.Item;
-            _enWnd.Desc=(id,lv)=>EnchantText.Desc(id,lv);
-            _enWnd.LevelExists=(id,lv)=>EnchantText.Exists(id,lv);
             _enWnd.ItemIcon=id=>UiTex.ItemIcon(id);
-            _enWnd.Have=id=>_s.Inventory.Count(id);
-            _enWnd.Sp=()=>_s.Me!=null?_s.Me.Sp:0;
+            _enWnd.Have=CountItem;
+            _enWnd.Sp=Sp;
             _enWnd.Adena=()=>_s.Inventory.Adena;
-            _enWnd.MyLevel=()=>_s.Me!=null?_s.Me.Level:1;
-            _enWnd.OnDetail=(o,lv,pl)=> ExEnchant.Detail(_s,o,lv,pl);
-            _enWnd.OnEnchant=(o,lv,pl)=> ExEnchant.Request(_s,o,lv,pl);
-            _actWnd.OnUse=a=> ActionRequests.Use(_s,a.Action,false,false);
-            _actWnd.OnPick=a=> L2Gui.Taken=new L2Gui.DragItem{Type=ShortcutType.Action,Id=a.Action};
-            _invWnd.OnSelect=it=>{ _s.Inventory.Selected=it; SetBreak(false); };  // 选新道具会取消破损面板
+            _enWnd.MyLevel=Lv;
+            _enWnd.OnDetail=EnchantInfo;
+            _enWnd.OnEnchant=EnchantGo;
+            _actWnd.OnUse=RunAction;
+            _actWnd.OnPick=HoldAction;
+            _invWnd.OnSelect=PickInv;
             _itemOps.ItemName=Names.Item;
-            _itemOps.CanCrystallize=()=> _s.Me!=null && _s.Me.Level>=L2Const.MinCrystallizeLevel;
-            _itemOps.OnDo=(k,c,pl)=>
-            {
-                if(k==0) ExItemOps.Drop(_s,c,pl);
-                else if(k==1) ExItemOps.Destroy(_s,c);
-                else if(k==2) ExItemOps.Crystallize(_s,c);
-            };
+            _itemOps.CanCrystallize=CanTrade;
+            _itemOps.OnDo=DoItemOp;
             _etcIcons.SkillIcon=Names.SkillIcon;
-            _partyWnd.Penalties=()=> _s.Me!=null?_s.Me.Penalties:new System.Collections.Generic.List<(int,int)>();
-            _sysWnd.Extra=key=>
-            {
-                if(key=="Comm") return _s.Social.AutoAnswer?"自动喊话开":null;
-                if(key=="PCooperationPanelWnd")
-                {
-                    var coop=_s.CoopState;
-                    if(coop==null || !_s.Me?.IsMage==true) return null;
-                    return new[]{ InzoneControllerInfo.Name(coop.SelectedInzone), coop.Registered?"等待":"匹配中" }.Aggregate((a,b)=>a+" · "+b);
-                }
-                return null;
-            };
+            _partyWnd.Penalties=BuffRows;
+            _sysWnd.Extra=MenuExtra;
             _sysWnd.OnPick=SystemPick;
-            // A negative id drags the pet, a positive id selects that object unless it is me, and
-            // zero does nothing.
-            _partyWnd.OnSelect=id=>{ if(id<0) L2Gui.Taken=new L2Gui.DragItem{Type=ShortcutType.Pet,Id=_s.Pet.PetObjectId}; else if(id>0 && _s.World.All.TryGetValue(id,out var o) && o!=_s.World.Me) ObjectActions.Choose(_s,o); };
-            _partyWnd.OnPetClick=()=> PetWnd.Open(_petWnd,_s.Pet,_petInv,_itemOps);  // 点宠物头像开窗
+            _partyWnd.OnSelect=SelectNpc;
+            _partyWnd.OnPetClick=TogglePetWnd;  // 点宠物头像开窗
             _partyWnd.SkillName=Names.Skill;
             _partyWnd.SkillIcon=Names.SkillIcon;
             _petWnd.OnAction=DoAction;
             _petInv.ItemName=Names.Item;
-            _petInv.OnUse=oid=> ExPetInvRequests.Use(_s,oid);
-            _petInv.OnTake=(oid,c)=> ExPetInvRequests.Transfer(_s,oid,c,true);
-            _petInv.OnGive=(oid,c)=> ExPetInvRequests.Transfer(_s,oid,c,false);
-            _petWnd.DrawInventory=rr=>_petInv.Draw(rr,_s.Pet.PetInv);
-            _s.RideFish.RideChanged+=(rideType,_,__)=>
-            {
-                if(_s.RideFish.CanDismount && rideType!=0)
-                    _mapWnd.Notify((_s.Fisher.Behaviors.TryGetValue(_s.RideFish.BoatObjectId,out var b)?b.Pp:0)+(b?.PAF ?? 0)>0? "有他人前来下船。":"对方的命令停止了。");
-            };
-            _fishWnd.OnSkill=id=> { FishWnd.Target=id; FishingRequests.Action(_s,(int)L2.State.Fishing.FishingRequests.EActionKind.Use,0); };
+            _petInv.OnUse=PetInvUse;
+            _petInv.OnTake=PetInvTake;
+            _petInv.OnGive=PetInvGive;
+            _petWnd.DrawInventory=PetInvDraw;
+            _s.RideFish.RideChanged+=Ride;
+            _fishWnd.OnSkill=ReservedUse;
             _olyWnd.ClassName=Names.Class;
             _olyWnd.SkillIcon=Names.SkillIcon;
             _olyWnd.MyId=()=>_s.World.Me!=null?_s.World.Me.ObjectId:0;
             _olyWnd.OnMatchList=()=>L2.State.Olympiad.OlympiadRequests.MatchList(_s);
-            _olyWnd.OnEndObserve=()=>L2.State.Olympiad.OlympiadRequests.LeaveMatch(_s);
-            _olyWnd.OnWatch=id=>L2.State.Olympiad.OlympiadRequests.Go(_s,id);
-            _s.Olympiad.Opened+=()=> { _olyWnd.Open=true; _olyWnd.Obs=false; _olyWnd.Page=0; };
-            _siegeWnd.OnJoin=(castle,attacker,cancel)=> SiegeRequests.JoinClan(_s,castle,attacker,cancel);
-            _siegeWnd.OnApprove=(castle,clan,player)=> SiegeRequests.ApproveClan(_s,castle,clan,player);
-            _siegeWnd.OnSetTime=(castle,kind)=> SiegeRequests.SetTimeRequest(_s,castle,kind);
-            _siegeWnd.OnFortMap=id=> FortManage.ShowMapRequest(_s,id);
-            _siegeWnd.OnJoinDominion=(dom,attacker,cancel)=> SiegeRequests.JoinDominion(_s,dom,attacker,cancel);
-            _s.Siege.Opened+=()=> _siegeWnd.Open=true;
+            _olyWnd.OnEndObserve=OlyLeave;
+            _olyWnd.OnWatch=OlyWatch;
+            _s.Olympiad.Opened+=OlyGuard;
+            _siegeWnd.OnJoin=SiegeJoin;
+            _siegeWnd.OnApprove=SiegeApprove;
+            _siegeWnd.OnSetTime=SiegeSetTime;
+            _siegeWnd.OnFortMap=SiegeFortMap;
+            _siegeWnd.OnJoinDominion=DominionJoin;
+            _s.Siege.Opened+=SiegeGuard;
             _s.ItemName=Names.Item;
             _freightWnd.ItemName=_previewWnd.ItemName=_auctionWnd.ItemName=_manorWnd.ItemName=Names.Item;
-            _freightWnd.OnPick=id=>_s.Freight.Take(_s,id);
-            _freightWnd.OnSend=(id,oids,cs)=>_s.Freight.Send(_s,id,oids,cs);
-            _previewWnd.OnTry=ids=>
-            { for(int i=0;i<Preview.Slots.Length;i++) Preview.Slots[i]=ids!=null && i<ids.Count?ids[i]:(int?)null; Preview.Refresh(_s); };
-            _previewWnd.OnClose=Preview.Restore;
-            _auctionWnd.OnBid=price=>_s.Auction.Bid(_s,price);
-            _auctionWnd.OnRefresh=()=>_s.Auction.Latest(_s);
-            _auctionWnd.OnClose=()=>_s.Auction.Close();
-            _manorWnd.OnBuySeeds=(id,c)=> ManorRequests.RequestBuySeed(_s,id,c);
-            _manorWnd.OnSellCrops=(l,c)=> ManorRequests.RequestBuyHarvest(_s,l,c);
-            _manorWnd.OnClose=()=>_s.Manor.Close();
-            _s.Freight.Opened+=()=>_freightWnd.Open=true;
-            _s.Preview.Opened+=()=>{Preview.Refresh(_s);_previewWnd.Open=true;};
-            _s.Auction.Opened+=()=>_auctionWnd.Open=true;
-            _s.Manor.Opened+=()=>_manorWnd.Open=true;
+            _freightWnd.OnPick=FreightPickUp;
+            _freightWnd.OnSend=FreightSend;
+            _previewWnd.OnTry=PreviewTry;
+            _previewWnd.OnClose=PreviewClose;
+            _auctionWnd.OnBid=AuctionBid;
+            _auctionWnd.OnRefresh=AuctionRefresh;
+            _auctionWnd.OnClose=AuctionClose;
+            _manorWnd.OnBuySeeds=ManorBuy;
+            _manorWnd.OnSellCrops=ManorSell;
+            _manorWnd.OnClose=ManorClose;
+            _s.Freight.Opened+=FreightOpened;
+            _s.Preview.Opened+=PreviewOpened;
+            _s.Auction.Opened+=AuctionOpened;
+            _s.Manor.Opened+=ManorOpened;
             _manorSetWnd.ItemName=Names.Item;
-            _manorSetWnd.ManorName=Names.Manor;
-            _manorSetWnd.OnSend=(p,b,r)=> ManorRequests.RequestSetCrop(_s,p,b,r);
-            _manorSetWnd.OnClose=()=>_s.ManorSetting.Close();
-            _s.ManorSetting.Opened+=()=>_manorSetWnd.Open=true;
-            _evHud.ToWorld=(x,y,z)=>NpcColoring.ToWorld(x,y,z);
-            _evHud.PosOf=id=> _s.World.All.TryGetValue(id,out var o)?NpcColoring.ToWorld(o.X,o.Y,1.7f):(Vector3?)null;
-            _evHud.MyPos=()=> _s.World.Me!=null?NpcColoring.ToWorld(_s.World.Me.X,_s.World.Me.Y,1.7f):(Vector3?)null;
-            _s.Events.Dice+=(_,item,n)=> _mapWnd.Notify(string.Format("丢出{0}的数字 {1}。",_s.World.All.TryGetValue(item,out var o)?o.Name:"我",n));
+            _manorSetWnd.ManorName=ManorText;
+            _manorSetWnd.OnSend=ManorSet;
+            _manorSetWnd.OnClose=ManorSetClose;
+            _s.ManorSetting.Opened+=ManorSetOpened;
+            _evHud.PosOf=ActorPos;
+            _evHud.MyPos=MePos;
+            _s.Events.Dice+=RollDice;
             _learnWnd.SkillName=Names.Skill;
             _learnWnd.SkillIcon=Names.SkillIcon;
             _learnWnd.ItemName=Names.Item;
-            _learnWnd.OnInfo=(t,lv)=>_s.Learn.Info(_s,t,lv);
-            _learnWnd.OnLearn=(t,lv)=>_s.Learn.Learn(_s,t,lv);
-            _learnWnd.OnClose=()=>_s.Learn.Close();
-            _s.Learn.Opened+=()=>_learnWnd.Open=true;
-            _invite.OnAnswer=accept=>
-            {
-                PartyRequests.Answer(_s,accept);
-                if(accept) { _partyWnd.Open=true; MinimizeKeeper.Open(MinimizeKeeper.MinimizeId.Party); }
-            };
-            _s.Pet.ShowWindow+=()=>PetWnd.Open(_petWnd,_s.Pet,_petInv,_itemOps);
-            _actWnd.OnUse=a=>ActionRequests.Use(_s,a.Action,false,false);
+            _learnWnd.OnInfo=AcqInfo;
+            _learnWnd.OnLearn=AcqLearn;
+            _learnWnd.OnClose=AcqClose;
+            _s.Learn.Opened+=AcqOpened;
+            _invite.OnAnswer=AnswerParty;
+            _s.Pet.ShowWindow+=OpenPetWnd;
+            _actWnd.OnUse=RunAction;
             _questWnd.Name=Names.Quest;
             _questWnd.Tab=Names.QuestTab;
-            _questWnd.OnAbort=id=>QuestRequests.Abort(_s,id);
+            _questWnd.OnAbort=AbortQuest;
             _clanWnd.ClassName=Names.Class;
-            _clanWnd.OnLeave=()=> ClanRequests.Leave(_s);
-            _clanWnd.OnInvite=()=> ClanRequests.Invite(_s);
-            _clanWnd.OnOther=key=> ClanRequests.Other(_s,key);
-            _clanWnd.MyName=()=> _s.Me!=null?_s.Me.Name:"";
-            _clanWnd.OnCmd=(cmd,data)=>
-            {
-                if(cmd=="AskJoinAlly") ClanRequests.Other(_s,cmd,_s.Alliance.SelectedId);
-                else if(cmd=="JoinAllyOk") ClanRequests.AllyReply(_s,true);
-                else if(cmd=="JoinAllyNo") ClanRequests.AllyReply(_s,false);
-                else if(cmd=="ClanJoinOk") ClanRequests.JoinReply(_s,true);
-                else if(cmd=="ClanJoinNo") ClanRequests.JoinReply(_s,false);
-                else if(cmd=="AcceptCastleSiege") SiegeRequests.ClanReply(_s,int.TryParse(data,out var i)?i:0,true);
-                else if(cmd=="RefuseCastleSiege") SiegeRequests.ClanReply(_s,int.TryParse(data,out var j)?j:0,false);
-            };
-            _clanWnd.OnAnswer=accept=>
-            {
-                if(_s.Clans.PendingType==ClanInviteBox.ClanAskInvite)
-                    ClanRequests.Answer(_s,accept);   // 血盟加入
-                else
-                    ClanRequests.AllyReply(_s,accept); // 同盟推荐
-            };
-            _mapWnd.Me=()=>_s.World.Me!=null?new MapWnd.Pt{X=_s.World.Me.X,Y=_s.World.Me.Y,Fx=1e9f*_s.World.Me.Heading}:(MapWnd.Pt?)null;
+            _clanWnd.OnLeave=LeaveClan;
+            _clanWnd.OnInvite=InviteClan;
+            _clanWnd.OnOther=ClanGo;
+            _clanWnd.MyName=MyName;
+            _clanWnd.OnCmd=ClanCmd;
+            _clanWnd.OnAnswer=AnswerClan;
+            _mapWnd.Me=MyMapPos;
             _mapWnd.Npcs=MapNpcs;
             _mapWnd.Party=MapParty;
-            // The game time wraps to a minute of the day, for example 1500 becomes 60.
-            _mapWnd.GameMinute=()=>_s.GameTime%1440;
-            _mapWnd.SevenSigns=()=>_s.SevenSigns.PeriodCode;
+            _mapWnd.GameMinute=MapGameMinute;
+            _mapWnd.SevenSigns=My7SS;
             _mapWnd.GuideRows=GuideRows;
-            _mapWnd.OnOther=key=>SystemPick(key);
+            _mapWnd.OnOther=NavTodo;
         }
 
         /// <summary>

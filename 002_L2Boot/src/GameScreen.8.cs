@@ -1,17 +1,7 @@
 using L2.Actor;
-using L2.Actor.Interact;
 using L2.Actor.Model;
-using L2.Actor.Motion;
-using L2.Data.Avatar;
-using L2.Data.Assets;
 using L2.Actor.Presence;
-using L2.Data.ClientIni;
-using L2.Data.Game;
-using L2.Data.Pak;
-using L2.Data.Spawn;
-using L2.Data.Static;
 using L2.Net.Login;
-using L2.Net.Proto;
 using L2.State;
 using System.Linq;
 using System.Collections.Generic;
@@ -22,9 +12,7 @@ using L2.UI.NpcDialog;
 using L2.UI.Windows;
 using L2.UI.Common;
 using L2.World;
-using L2.World.Fly;
 using L2.World.Render;
-using L2.World.Traffic;
 using UnityEngine;
 using UnityEngine.Networking;
 

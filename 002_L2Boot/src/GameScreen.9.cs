@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using L2.Actor.Model;
-using L2.Core;
 using L2.Data;
 using L2.State;
 using L2.State.Lobby;

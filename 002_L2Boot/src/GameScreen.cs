@@ -24,12 +24,10 @@ namespace L2.Boot
     /// </summary>
     public sealed partial class GameScreen : MonoBehaviour
     {
-        private enum Step { Download, Login, Selecting, Creating, InGame }
-
         private Step _step = Step.Login;
         private string _host = "127.0.0.1", _account = "TestHero1204", _password = "";
         private string _status = "";
-        private string _offline = "";
+        private string _offline;
         private int _port;
         private int _serverPick;                        // 选服下标（配置 server 键）
         private List<ServerEntry> _servers;

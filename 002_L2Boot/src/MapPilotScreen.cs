@@ -167,7 +167,7 @@ namespace L2.Boot
             sun.intensity = 1.0f;
             sun.color = new Color(1.0f, 0.96f, 0.88f);
             sun.shadowStrength = 0.45f;
-            GameObject bg = SkyDome.Apply(TestSettings.ClientData, sun, _cam);
+            Material bg = SkyDome.Apply(TestSettings.ClientData, sun, _cam);
             if (bg == null)
             {
                 // 天空图没载到的退路：背景用雾色

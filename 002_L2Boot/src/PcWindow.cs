@@ -88,6 +88,8 @@ namespace L2.Boot
         static nint Hwnd()
         {
             if (_h != IntPtr.Zero) return _h;
+            // 只有 Windows 有 user32：Mac/Linux 启动器当作找不到窗口，各调用什么都不做
+            if (Application.platform != RuntimePlatform.WindowsPlayer && Application.platform != RuntimePlatform.WindowsEditor) return IntPtr.Zero;
             uint me = (uint)Process.GetCurrentProcess().Id;
             var sb = new StringBuilder(64);
             // The callback keeps enumerating by returning true until it meets a window owned by

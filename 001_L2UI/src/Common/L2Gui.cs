@@ -323,7 +323,7 @@ namespace L2.UI.Common
             return cached;
         }
         static readonly Dictionary<long, Texture2D> _boxCache = new Dictionary<long, Texture2D>();
-        public static void Nine(Rect r, string name, float b) { Nine(r, name, b, b, b, b); }
+        public static void Nine(Rect r, string name, float b = 3f) { Nine(r, name, b, b, b, b); }
         public static void Nine(Rect r, string name, float l, float t, float rr, float bb)
         {
             var tex = UiTex.Get(name);
@@ -442,7 +442,7 @@ namespace L2.UI.Common
             return r;
         }
         static readonly Dictionary<string, Vector2> _gripOff = new Dictionary<string, Vector2>();
-        static string _gripDrag; static Vector2 _gripLast;
+        internal static string _gripDrag; static Vector2 _gripLast;
         static readonly Dictionary<string, float> _stretch = new Dictionary<string, float>();
         static string _stretchDrag; static float _stretchLast;
         public static Rect Stretch(string id, Rect r)
@@ -778,6 +778,8 @@ namespace L2.UI.Common
             Bevel(r);
         }
         public const float GripW = 12;
+        /// <summary>One text row of the chat and its side panes.</summary>
+        public const float V = 14;
         /// <summary>Extends a window rect left by the grip strip width.</summary>
         public static Rect WithGrip(Rect r) { return new Rect(r.x - GripW, r.y, r.width + GripW, r.height); }
         public static Rect Window(Rect r, string title, out bool close)
@@ -834,7 +836,7 @@ namespace L2.UI.Common
             Fill(r, new Color(0.06f, 0.06f, 0.05f, 0.55f));
             Fill(new Rect(r.x, r.y, r.width, 1), new Color(0f, 0f, 0f, 0.6f));
         }
-        public static void Gauge(Rect r, string kind, float v, float max, string text)
+        public static void Gauge(Rect r, string kind, float v, float max = 1f, string text = null)
         {
             // Stretched three-part background bar (Gauge_DF_<Color>_bg_*), fill bar clipped to the level.
             Bar3(r, "Gauges.Gauge_DF_" + kind + "_bg_Left", "Gauges.Gauge_DF_" + kind + "_bg_Center", "Gauges.Gauge_DF_" + kind + "_bg_Right");
@@ -939,7 +941,7 @@ namespace L2.UI.Common
             _btn.normal.textColor = origCol;
             return Hit(Scr(r));
         }
-        public static void ItemCell(Rect r, Texture2D icon, long count, int enchant, bool equipped, bool selected)
+        public static void ItemCell(Rect r, Texture2D icon, long count = 0, int enchant = 0, bool equipped = false, bool selected = false)
         {
             if (icon != null) GUI.DrawTexture(Scr(new Rect(r.x + 1, r.y + 1, r.width - 2, r.height - 2)), icon);
             else Fill(new Rect(r.x + 3, r.y + 3, r.width - 6, r.height - 6), new Color(.30f, .28f, .22f, 0.8f));

@@ -155,7 +155,7 @@ namespace L2.UI.Hud
             var lines2 = sel.Text.Split('\n');
             float wSel = LineW(lines2[lines2.Length - 1]) * sel.DrawScale;   // 只按最后一行的宽
             float lineH = sel.LineH * sel.DrawScale;                          // 行高用缩放后的
-            var right = sel.DrawRot * Vector3.right, up2 = sel.DrawRot * Vector3.up;
+            Vector3 right = sel.DrawRot * Vector3.right, up2 = sel.DrawRot * Vector3.up;
             float csz = lineH * 0.85f;                                        // 光球边长 = 行高 × 0.85
             // 左右各一颗光球夹住名字
             var mid = sel.DrawPos + up2 * (lineH * 0.5f);

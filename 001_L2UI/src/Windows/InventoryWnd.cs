@@ -158,7 +158,7 @@ namespace L2.UI.Windows
                     var icon = new Rect(cell.x + 1, cell.y + 1, 34, 34);  // 客户端：SlotIcon 34×34，原点 (left+1, top+1)
                     L2Gui.ItemCell(icon, UiTex.ItemIcon(it.ItemId), it.Count, it.Enchant, false, _sel == it.ObjectId);
                     L2Gui.DragSource(icon, new L2Gui.DragItem
-                    { Kind = L2Gui.DragKind.Item, Id = it.ObjectId, Icon = UiTex.ItemIcon(it.ItemId) });
+                    { Kind = L2Gui.DragItem.FromBag, Id = it.ObjectId, Icon = UiTex.ItemIcon(it.ItemId) });
                     Tip(icon, it);
                     if (Hit(L2Gui.Scr(icon))) Tap(it);
                 }

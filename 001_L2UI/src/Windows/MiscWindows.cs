@@ -177,7 +177,7 @@ namespace L2.UI.Windows
             L2Gui.Label(new Rect(inner.x, y, inner.width, 14), "目前最高价：" + a.Bid.ToString("N0") + " 金币", L2Gui.TextWhite);
             y += 20;
             L2Gui.Label(new Rect(inner.x, y + 2, 50, 14), "出价", L2Gui.TextGray);
-            _bid = TextBox.Draw(new Rect(inner.x + 40, y, 140, 18), "拍卖.出价", _bid, 15, digit: true);
+            _bid = TextBox.Draw(new Rect(inner.x + 40, y, 140, 18), "拍卖.出价", _bid, 15, numeric: true);
             // The bid text is left in place after a bid is sent.
             if (L2Gui.Button(new Rect(inner.x + 186, y - 2, 70, 22), "出价") && long.TryParse(_bid, out var bid) && bid > 0) OnBid?.Invoke(bid);
             y += 30;
@@ -244,7 +244,7 @@ namespace L2.UI.Windows
                         y += 18;
                     }
                     L2Gui.Label(new Rect(inner.x, inner.yMax - 26, 40, 14), "数量", L2Gui.TextGray);
-                    _qty = TextBox.Draw(new Rect(inner.x + 36, inner.yMax - 28, 80, 18), "庄园.数量", _qty, 9, digit: true);
+                    _qty = TextBox.Draw(new Rect(inner.x + 36, inner.yMax - 28, 80, 18), "庄园.数量", _qty, 9, numeric: true);
                     L2Gui.Label(new Rect(inner.x + 124, inner.yMax - 26, 160, 14), "金币 " + m.Money.ToString("N0"), L2Gui.TextWhite);
                     // The bounds on _sel are checked again here because SeedShop may have shrunk
                     // since the row was picked. The quantity must parse as a positive long.

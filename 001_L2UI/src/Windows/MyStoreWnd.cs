@@ -119,7 +119,7 @@ namespace L2.UI.Windows
                         long max = m.Selling ? Math.Max(1, l.Item.Count) : 999_999_999;
                         _qty.AskWithPrice(Title(l), max, l.Count, l.Price, l.RefPrice,
                             (n, pr) => { src.Count = n; src.Price = pr; },
-                            removeIfZero: () => { _list.Remove(src); _sel = null; });
+                            remove: () => { _list.Remove(src); _sel = null; });
                     }
                 });
 

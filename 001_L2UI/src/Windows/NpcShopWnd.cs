@@ -18,7 +18,7 @@ namespace L2.UI.Windows
         public int Tab;                         // 0 购买 1 出售 2 回购
 
         public Action<List<(int itemId, long count)>> OnBuy;
-        public Action<List<(int objectId, int itemId, long count)>> OnSell;
+        public Action<List<(int itemId, int objectId, long count)>> OnSell;
         public Action<List<int>> OnRefund;
         public Func<int, string> ItemName = _ => "";
         public Func<int, bool> Stackable = _ => false;
@@ -178,7 +178,7 @@ namespace L2.UI.Windows
                 }
                 else
                 {
-                    var list = new List<(int, int, long)>(); foreach (ShopLine l in bot) list.Add((l.Item.ObjectId, l.Item.ItemId, InCart(l)));
+                    var list = new List<(int, int, long)>(); foreach (ShopLine l in bot) list.Add((l.Item.ItemId, l.Item.ObjectId, InCart(l)));
                     OnSell?.Invoke(list); _cart.Clear(); _sel = null; _note = "";
                 }
             }

@@ -403,7 +403,7 @@ namespace L2.UI.Windows
                 {
                     // Only unlocked, filled cells can be dragged out; dropping one on another cell
                     // swaps them.
-                    if (s != null && !Locked) L2Gui.DragSource(cell, new L2Gui.DragItem { Kind = L2Gui.DragKind.ShortcutSlot, FromSlot = slot, ScType = (int)s.Type, Id = s.Id, Level = s.Level, Icon = Icon(s) });  // 拖格子上的快捷 → 放到别的格子 = 换位
+                    if (s != null && !Locked) L2Gui.DragSource(cell, new L2Gui.DragItem { Kind = L2Gui.DragItem.FromBar, FromSlot = slot, ScType = (int)s.Type, Id = s.Id, Level = s.Level, Icon = Icon(s) });  // 拖格子上的快捷 → 放到别的格子 = 换位
                     // tip2 has the same length as tip. Lines tip[1..] shift down by one and the
                     // freed last entry takes the hotkey line. {"Title","a","b"} becomes
                     // {"a","b","<…>"}; a one-line tip leaves only the hotkey line.

@@ -500,7 +500,7 @@ namespace L2.Actor.Effects
             object szo; var si = e.TryGetValue("size", out szo) ? szo as List<object> : null;
             if (mesh)
             {
-                var ss = V3(si, 0, Vector3.one), ss2 = V3(si, 1, Vector3.one);
+                var ss = V3(si, 0, Vector3.one); var ss2 = V3(si, 1, Vector3.one);
                 if (B(e, "uniform", false)) { ss = new Vector3(ss.z, ss.z, ss.z); ss2 = new Vector3(ss2.z, ss2.z, ss2.z); }   // 等比例缩：三个轴都取 z
                 main.startSize3D = true;
                 main.startSizeX = new ParticleSystem.MinMaxCurve(ss.x, ss2.x);
@@ -509,7 +509,7 @@ namespace L2.Actor.Effects
             }
             else
             {
-                var ss = V2(si, 0, new Vector2(100f, 100f)) * 2f, ss2 = V2(si, 1, new Vector2(100f, 100f)) * 2f;   // 定义里的大小是半边长，×2 得整个面片
+                var ss = V2(si, 0, new Vector2(100f, 100f)) * 2f; var ss2 = V2(si, 1, new Vector2(100f, 100f)) * 2f;   // 定义里的大小是半边长，×2 得整个面片
                 int dir = MiniJson.I(e, "dir", 0);
                 if (B(e, "uniform", false) || dir == 1)  // 等比例缩：统一大小
                 {
@@ -540,7 +540,7 @@ namespace L2.Actor.Effects
             {
                 var dir = V3(beam, Vector3.down * 100f);
                 float len = dir.magnitude;
-                var cross = V2(si, 0, new Vector2(5f, 5f)) * 2f, cross2 = V2(si, 1, new Vector2(5f, 5f)) * 2f;   // 横切面的粗细
+                var cross = V2(si, 0, new Vector2(5f, 5f)) * 2f; var cross2 = V2(si, 1, new Vector2(5f, 5f)) * 2f;   // 横切面的粗细
                 // A beam counts as vertical when its y part is at least 80% of its length. For
                 // example, (0, -200, 0) has length 200 and stands upright with a Y size of 200. A
                 // beam list shorter than 3 falls back to (0, -100, 0).

@@ -130,11 +130,11 @@ namespace L2.Actor.Model
         }
 
         /// <param name="shareClips">传入共享的动作库时直接用它；不传则按文件自建一份。</param>
-        public static CharacterRig Build(byte[] glbBytes, string name, Material baseMaterial,
+        public static CharacterRig Build(byte[] glbBytes, string name, Material baseMaterial = null,
             ClipLibrary shareClips = null)
             => Build(new GlbFile(glbBytes), name, baseMaterial, shareClips);
 
-        public static CharacterRig Build(GlbFile glb, string name, Material baseMaterial,
+        public static CharacterRig Build(GlbFile glb, string name, Material baseMaterial = null,
             ClipLibrary shareClips = null)
         {
             var root = new GameObject(name);

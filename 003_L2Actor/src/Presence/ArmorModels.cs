@@ -570,7 +570,7 @@ namespace L2.Actor.Presence
             // An unchanged look is a no-op. The Disposed subscription is added only when the Look
             // is first created.
             if (_looks.TryGetValue(rig, out var have) && have.Race == race && have.Style == style && have.Color == color && have.Face == face) return;
-            if (have == null) { have = new Look(); _looks[rig] = have; rig.Disposed += ForgetLook; }
+            if (have == null) { have = new Look(); _looks[rig] = have; rig.Disposed += ResetLook; }
             // New values are stored before the visibility check, so a deferred apply uses the
             // latest style, colour and face.
             have.Race = race; have.Style = style; have.Color = color; have.Face = face;
@@ -594,7 +594,7 @@ namespace L2.Actor.Presence
             ApplyLook(rig, race);
         }
 
-        private static void ForgetLook(CharacterRig rig)
+        public static void ResetLook(CharacterRig rig)
         {
             if (rig == null || !_looks.TryGetValue(rig, out var look)) return;
             // Puts the original face material back before this look's copies are destroyed.

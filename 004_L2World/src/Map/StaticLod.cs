@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using L2.World.Render;
-using L2.World.Scene;
 using UnityEngine;
 using UnityEngine.Rendering;
 

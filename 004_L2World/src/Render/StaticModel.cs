@@ -18,7 +18,7 @@ namespace L2.World.Render
         {
             GlbFile file = new GlbFile(glbBytes);
             GameObject root = new GameObject(name);
-            Material[] mats = ModelMaterials.Build(file, twoSided: false);
+            Material[] mats = ModelMaterials.Build(file, share: false);
             Shader fallback = Shader.Find("L2/CharacterLit") ?? Shader.Find("Standard");
             // Created on every call, even when every primitive has its own material.
             Material spare = new Material(fallback);

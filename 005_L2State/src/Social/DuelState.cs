@@ -22,6 +22,7 @@ public sealed class DuelState
 {
     /// <summary>0 — вне дуэли; 1 — готовность (отсчёт начат); 2 — бьёмся; 3 — итог.</summary>
     public int Phase;
+    public const int None = 0, Prepare = 1, Start = 2, Outcome = 3;
     public bool PartyDuel;
     public readonly Dictionary<int, DuelFighter> Enemies = new();
     /// <summary>UTC момента смены <see cref="Phase"/>.</summary>

@@ -1,0 +1,88 @@
+// Stand-in for the Unity engine: the running player. persistentDataPath is the folder the player
+// was given; this is a Linux desktop player, not the editor.
+using System;
+using System.IO;
+
+namespace UnityEngine
+{
+    public enum RuntimePlatform
+    {
+        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
+        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17
+    }
+
+    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+
+    public static class Application
+    {
+        static string s_PersistentDataPath;
+
+        // the folder given to the player (set by UnityEngine.StandIn.PlayerLoop.Init)
+        public static string persistentDataPath
+        {
+            get => s_PersistentDataPath ?? Path.GetFullPath(Directory.GetCurrentDirectory());
+            internal set => s_PersistentDataPath = value;
+        }
+
+        // the player's data folder, inside the folder the player was given (so dataPath/.. is that folder)
+        public static string dataPath => Path.Combine(persistentDataPath, "L2_Data");
+        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
+        public static string temporaryCachePath => Path.Combine(persistentDataPath, "Temp");
+
+        public static bool isEditor => false;
+        public static bool isMobilePlatform => false;
+        public static bool isPlaying => true;
+        public static bool isFocused => true;
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        public static string version => "1.0";
+        public static string productName => "L2";
+        public static string companyName => "L2";
+        public static string unityVersion => "stand-in";
+        public static bool runInBackground { get; set; } = true;
+        public static int targetFrameRate { get; set; } = -1;
+
+        public static void Quit() => StandIn.PlayerLoop.RequestQuit();
+        public static void Quit(int exitCode) => StandIn.PlayerLoop.RequestQuit();
+
+        public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
+    }
+
+    public struct Resolution
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+        public int refreshRate { get; set; }
+        public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
+    }
+
+    public static class Screen
+    {
+        static int s_Width = 1280;
+        static int s_Height = 720;
+
+        public static int width => s_Width;
+        public static int height => s_Height;
+        public static float dpi => 96f;
+        public static bool fullScreen { get; set; }
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
+        public static Rect safeArea => new Rect(0f, 0f, s_Width, s_Height);
+
+        // the window size stays fixed: there is no window to resize
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { fullScreenMode = fullscreenMode; }
+        public static void SetResolution(int width, int height, bool fullscreen) { fullScreen = fullscreen; }
+    }
+
+    public enum RuntimeInitializeLoadType
+    {
+        AfterSceneLoad = 0, BeforeSceneLoad = 1, AfterAssembliesLoaded = 2, BeforeSplashScreen = 3, SubsystemRegistration = 4
+    }
+
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
+    public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
+    {
+        public RuntimeInitializeLoadType loadType { get; }
+        public RuntimeInitializeOnLoadMethodAttribute() { loadType = RuntimeInitializeLoadType.AfterSceneLoad; }
+        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
+    }
+}

@@ -1,0 +1,42 @@
+// Stand-in for the Unity engine: frame timing, advanced by UnityEngine.StandIn.PlayerLoop.
+using System.Diagnostics;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        static readonly Stopwatch s_Clock = Stopwatch.StartNew();
+
+        internal static float s_Time;
+        internal static float s_UnscaledTime;
+        internal static float s_DeltaTime;
+        internal static float s_UnscaledDeltaTime;
+        internal static int s_FrameCount;
+        static float s_TimeScale = 1f;
+
+        public static float time => s_Time;
+        public static float unscaledTime => s_UnscaledTime;
+        public static float deltaTime => s_DeltaTime;
+        public static float unscaledDeltaTime => s_UnscaledDeltaTime;
+        public static float smoothDeltaTime => s_DeltaTime;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        public static int frameCount => s_FrameCount;
+        public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
+        public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
+        public static float timeScale { get => s_TimeScale; set => s_TimeScale = value < 0f ? 0f : value; }
+        public static float timeSinceLevelLoad => s_Time;
+
+        // called once at the start of each frame with the real time that passed since the last one
+        internal static void Advance(float realDelta)
+        {
+            if (realDelta < 0f) realDelta = 0f;
+            float d = realDelta > maximumDeltaTime ? maximumDeltaTime : realDelta;
+            s_FrameCount++;
+            s_UnscaledDeltaTime = d;
+            s_UnscaledTime += d;
+            s_DeltaTime = d * s_TimeScale;
+            s_Time += s_DeltaTime;
+        }
+    }
+}

@@ -40,8 +40,6 @@ namespace UnityEngine
 
         public int length => m_Keys.Count;
         public Keyframe this[int index] => m_Keys[index];
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
 
         public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
 
@@ -55,7 +53,6 @@ namespace UnityEngine
             return i;
         }
 
-        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
 
         // tangents of the key made equal, the slope between its neighbours
         public void SmoothTangents(int index, float weight)
@@ -75,38 +72,6 @@ namespace UnityEngine
             k.outTangent = slope;
             m_Keys[index] = k;
         }
-
-        // cubic Hermite between keys; clamped outside
-        public float Evaluate(float time)
-        {
-            if (m_Keys.Count == 0) return 0f;
-            if (time <= m_Keys[0].time) return m_Keys[0].value;
-            var last = m_Keys[m_Keys.Count - 1];
-            if (time >= last.time) return last.value;
-            int i = 1;
-            while (m_Keys[i].time < time) i++;
-            var k0 = m_Keys[i - 1];
-            var k1 = m_Keys[i];
-            float dt = k1.time - k0.time;
-            if (dt <= 0f) return k1.value;
-            if (float.IsInfinity(k0.outTangent) || float.IsInfinity(k1.inTangent)) return k0.value;
-            float t = (time - k0.time) / dt;
-            float t2 = t * t, t3 = t2 * t;
-            float h00 = 2 * t3 - 3 * t2 + 1, h10 = t3 - 2 * t2 + t, h01 = -2 * t3 + 3 * t2, h11 = t3 - t2;
-            return h00 * k0.value + h10 * dt * k0.outTangent + h01 * k1.value + h11 * dt * k1.inTangent;
-        }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float s = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
-            new AnimationCurve(new Keyframe(timeStart, value, 0f, 0f), new Keyframe(timeEnd, value, 0f, 0f));
     }
 
     public sealed class AnimationClip : Object
@@ -118,10 +83,7 @@ namespace UnityEngine
 
         public bool legacy { get; set; }
         public WrapMode wrapMode { get; set; }
-        public float frameRate { get; set; } = 60f;
         public float length => m_Length;
-        public bool empty => m_Curves.Count == 0;
-        public Bounds localBounds { get; set; }
 
         public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
         {
@@ -133,12 +95,11 @@ namespace UnityEngine
                 if (c.length > 0) m_Length = Mathf.Max(m_Length, c[c.length - 1].time);
         }
 
-        public void ClearCurves() { m_Curves.Clear(); m_Length = 0f; }
         public void EnsureQuaternionContinuity() { }
 
         internal override Object CloneAsset()
         {
-            var c = new AnimationClip { legacy = legacy, wrapMode = wrapMode, frameRate = frameRate };
+            var c = new AnimationClip { legacy = legacy, wrapMode = wrapMode };
             foreach (var kv in m_Curves) c.m_Curves[kv.Key] = new AnimationCurve(kv.Value.keys);
             c.m_Length = m_Length;
             return c;
@@ -167,10 +128,7 @@ namespace UnityEngine
         public string name { get; set; }
         public float length => clip != null ? clip.length : 0f;
         public float time { get => m_Time; set => m_Time = value; }
-        public float normalizedTime { get => length > 0f ? m_Time / length : 0f; set => m_Time = value * length; }
         public float speed { get; set; } = 1f;
-        public float normalizedSpeed { get => length > 0f ? speed / length : 0f; set => speed = value * length; }
-        public float weight { get => m_Weight; set => m_Weight = value; }
         public bool enabled { get => m_Enabled; set { m_Enabled = value; if (value && m_Weight <= 0f) m_Weight = 1f; } }
         public int layer { get; set; }
 
@@ -225,10 +183,7 @@ namespace UnityEngine
         public Animation() { lock (s_All) s_All.Add(new WeakReference<Animation>(this)); }
 
         public AnimationClip clip { get; set; }
-        public bool playAutomatically { get; set; } = true;
         public WrapMode wrapMode { get; set; }
-        public bool animatePhysics { get; set; }
-        public Bounds localBounds { get; set; }
 
         public AnimationState this[string name]
         {
@@ -239,7 +194,6 @@ namespace UnityEngine
             }
         }
 
-        public int GetClipCount() => m_States.Count;
 
         public void AddClip(AnimationClip clip, string newName)
         {
@@ -248,12 +202,6 @@ namespace UnityEngine
             if (old != null) m_States.Remove(old);
             m_States.Add(new AnimationState(this, clip, newName));
             if (this.clip == null) this.clip = clip;
-        }
-
-        public void RemoveClip(string clipName)
-        {
-            var s = this[clipName];
-            if (s != null) m_States.Remove(s);
         }
 
         public AnimationClip GetClip(string name) => this[name]?.clip;
@@ -301,26 +249,8 @@ namespace UnityEngine
             s.m_FadeSpeed = speed;
         }
 
-        public void Blend(string animation, float targetWeight = 1f, float fadeLength = 0.3f)
-        {
-            var s = this[animation];
-            if (s == null) return;
-            if (!s.m_Enabled) { s.m_Enabled = true; s.m_Weight = 0f; }
-            s.m_FadeTarget = targetWeight;
-            s.m_FadeSpeed = fadeLength > 0f ? 1f / fadeLength : float.PositiveInfinity;
-        }
-
         public void Stop() { foreach (var s in m_States) s.Stop(); }
         public void Stop(string name) => this[name]?.Stop();
-        public void Rewind() { foreach (var s in m_States) s.m_Time = 0f; }
-        public void Rewind(string name) { var s = this[name]; if (s != null) s.m_Time = 0f; }
-        public void Sample() { }
-
-        AnimationState FindByClip(AnimationClip c)
-        {
-            foreach (var s in m_States) if (s.clip == c) return s;
-            return null;
-        }
 
         public IEnumerator GetEnumerator() => m_States.ToArray().GetEnumerator();
 

@@ -31,9 +31,6 @@ namespace UnityEngine
         }
 
         public float length => m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f;
-        public int samples => m_Samples;
-        public int channels => m_Channels;
-        public int frequency => m_Frequency;
 
         // offsetSamples counts sample frames; the data is interleaved by channel
         public bool SetData(float[] data, int offsetSamples)
@@ -45,25 +42,14 @@ namespace UnityEngine
             Array.Copy(data, 0, m_Data, start, n);
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new ArgumentNullException(nameof(data));
-            if (offsetSamples < 0 || offsetSamples >= m_Samples) return false;
-            long start = (long)offsetSamples * m_Channels;
-            long n = Math.Min(data.Length, m_Data.Length - start);
-            Array.Copy(m_Data, start, data, 0, n);
-            return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour
     {
         AudioClip m_Clip;
         bool m_Playing;
-        bool m_Paused;
         double m_StartedAt;     // real time at which position 0 would have been
-        float m_PausedPos;
+        float m_PausedPos;      // the position while not playing (set through time)
         double m_OneShotEnd;
 
         static double Now => Time.realtimeSinceStartupAsDouble;
@@ -71,7 +57,7 @@ namespace UnityEngine
         public AudioClip clip
         {
             get => m_Clip;
-            set { if (value != m_Clip) { m_Clip = value; m_Playing = false; m_Paused = false; m_PausedPos = 0f; } }
+            set { if (value != m_Clip) { m_Clip = value; m_Playing = false; m_PausedPos = 0f; } }
         }
 
         public float volume { get; set; } = 1f;
@@ -83,12 +69,7 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
-        public int priority { get; set; } = 128;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
-        public bool ignoreListenerVolume { get; set; }
-        public bool ignoreListenerPause { get; set; }
-        public bool bypassEffects { get; set; }
 
         float Rate => Mathf.Abs(pitch) < 1e-6f ? 0f : Mathf.Abs(pitch);
 
@@ -97,7 +78,7 @@ namespace UnityEngine
             get
             {
                 if (m_Clip == null) return 0f;
-                if (!m_Playing || m_Paused) return m_PausedPos;
+                if (!m_Playing) return m_PausedPos;
                 float p = (float)((Now - m_StartedAt) * Rate);
                 float len = m_Clip.length;
                 if (len <= 0f) return 0f;
@@ -111,7 +92,7 @@ namespace UnityEngine
             get
             {
                 if (Now < m_OneShotEnd) return true;
-                if (!m_Playing || m_Paused || m_Clip == null) return false;
+                if (!m_Playing || m_Clip == null) return false;
                 if (loop) return true;
                 return (Now - m_StartedAt) * Rate < m_Clip.length;
             }
@@ -124,49 +105,26 @@ namespace UnityEngine
             {
                 float len = m_Clip != null ? m_Clip.length : 0f;
                 float p = Mathf.Clamp(value, 0f, len);
-                if (m_Playing && !m_Paused) m_StartedAt = Now - (Rate > 0f ? p / Rate : 0f);
+                if (m_Playing) m_StartedAt = Now - (Rate > 0f ? p / Rate : 0f);
                 else m_PausedPos = p;
             }
-        }
-
-        public int timeSamples
-        {
-            get => m_Clip != null ? (int)(Position * m_Clip.frequency) : 0;
-            set { if (m_Clip != null) time = (float)value / m_Clip.frequency; }
         }
 
         public void Play()
         {
             if (m_Clip == null) return;
-            float from = m_Paused ? m_PausedPos : 0f;
+            // from the position set while stopped; a playing source starts over
+            float from = m_Playing ? 0f : m_PausedPos;
             m_Playing = true;
-            m_Paused = false;
             m_StartedAt = Now - (Rate > 0f ? from / Rate : 0f);
         }
 
-        public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) => Play();
 
         public void Stop()
         {
             m_Playing = false;
-            m_Paused = false;
             m_PausedPos = 0f;
             m_OneShotEnd = 0;
-        }
-
-        public void Pause()
-        {
-            if (!m_Playing || m_Paused) return;
-            m_PausedPos = Position;
-            m_Paused = true;
-        }
-
-        public void UnPause()
-        {
-            if (!m_Paused) return;
-            m_Paused = false;
-            m_StartedAt = Now - (Rate > 0f ? m_PausedPos / Rate : 0f);
         }
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
@@ -178,7 +136,5 @@ namespace UnityEngine
             if (end > m_OneShotEnd) m_OneShotEnd = end;
         }
 
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
     }
 }

@@ -26,23 +26,14 @@ namespace UnityEngine
 
         // the player's data folder, inside the folder the player was given (so dataPath/.. is that folder)
         public static string dataPath => Path.Combine(persistentDataPath, "L2_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => Path.Combine(persistentDataPath, "Temp");
 
         public static bool isEditor => false;
         public static bool isMobilePlatform => false;
-        public static bool isPlaying => true;
-        public static bool isFocused => true;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static string version => "1.0";
-        public static string productName => "L2";
-        public static string companyName => "L2";
-        public static string unityVersion => "stand-in";
         public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
 
         public static void Quit() => StandIn.PlayerLoop.RequestQuit();
-        public static void Quit(int exitCode) => StandIn.PlayerLoop.RequestQuit();
 
         public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
     }
@@ -51,8 +42,6 @@ namespace UnityEngine
     {
         public int width { get; set; }
         public int height { get; set; }
-        public int refreshRate { get; set; }
-        public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
     }
 
     public static class Screen
@@ -62,15 +51,10 @@ namespace UnityEngine
 
         public static int width => s_Width;
         public static int height => s_Height;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
-        public static Rect safeArea => new Rect(0f, 0f, s_Width, s_Height);
+        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080 };
 
         // the window size stays fixed: there is no window to resize
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { fullScreenMode = fullscreenMode; }
-        public static void SetResolution(int width, int height, bool fullscreen) { fullScreen = fullscreen; }
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { }
     }
 
     public enum RuntimeInitializeLoadType

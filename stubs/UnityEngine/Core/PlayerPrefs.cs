@@ -65,7 +65,6 @@ namespace UnityEngine
         }
 
         public static void SetInt(string key, int value) { lock (s_Lock) { s_Dirty = true; Values[key] = value; } }
-        public static void SetFloat(string key, float value) { lock (s_Lock) { s_Dirty = true; Values[key] = value; } }
         public static void SetString(string key, string value) { lock (s_Lock) { s_Dirty = true; Values[key] = value ?? ""; } }
 
         public static int GetInt(string key) => GetInt(key, 0);
@@ -74,7 +73,6 @@ namespace UnityEngine
             lock (s_Lock) return Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
         }
 
-        public static float GetFloat(string key) => GetFloat(key, 0f);
         public static float GetFloat(string key, float defaultValue)
         {
             lock (s_Lock) return Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
@@ -86,9 +84,6 @@ namespace UnityEngine
             lock (s_Lock) return Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
         }
 
-        public static bool HasKey(string key) { lock (s_Lock) return Values.ContainsKey(key); }
-        public static void DeleteKey(string key) { lock (s_Lock) { s_Dirty = true; Values.Remove(key); } }
-        public static void DeleteAll() { lock (s_Lock) { s_Dirty = true; Values.Clear(); } }
 
         // the player saves on exit what was changed since the last save
         internal static void SaveIfChanged()

@@ -18,14 +18,11 @@ namespace UnityEngine
         public static float unscaledTime => s_UnscaledTime;
         public static float deltaTime => s_DeltaTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float smoothDeltaTime => s_DeltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        internal const float maximumDeltaTime = 0.3333333f;
         public static int frameCount => s_FrameCount;
         public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
+        internal static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
         public static float timeScale { get => s_TimeScale; set => s_TimeScale = value < 0f ? 0f : value; }
-        public static float timeSinceLevelLoad => s_Time;
 
         // called once at the start of each frame with the real time that passed since the last one
         internal static void Advance(float realDelta)

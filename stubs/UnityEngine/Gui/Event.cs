@@ -36,12 +36,6 @@ namespace UnityEngine
         internal Vector2 screenMouse;
 
         public Event() { }
-        public Event(Event other)
-        {
-            _type = other._type; _rawType = other._rawType; screenMouse = other.screenMouse;
-            delta = other.delta; button = other.button; clickCount = other.clickCount;
-            keyCode = other.keyCode; character = other.character; modifiers = other.modifiers;
-        }
 
         public static Event current { get; set; }
 

@@ -10,7 +10,7 @@ namespace UnityEngine.StandIn
 {
     public static class GuiHost
     {
-        enum Act { Down, Up, Drag, Wheel, KeyDown, KeyUp, Char }
+        enum Act { Move, Down, Up, Drag, Wheel, KeyDown, KeyUp, Char }
 
         sealed class Action
         {
@@ -37,6 +37,12 @@ namespace UnityEngine.StandIn
             Input.NewFrame();
             if (s_queue.Count == 0) return null;
             var a = s_queue.Dequeue();
+            if (a.Kind == Act.Move)
+            {
+                // The pointer moves first; the player's OnGUI gets no event for a plain move.
+                Input.MoveTo(a.At);
+                return null;
+            }
             var e = new Event();
             switch (a.Kind)
             {
@@ -119,6 +125,8 @@ namespace UnityEngine.StandIn
         /// Queues a typed input command; false if the line is not one. Coordinates are GUI
         /// coordinates (top-left origin). click X Y | click "text" | dclick X Y | rclick X Y |
         /// drag X1 Y1 X2 Y2 | wheel N | type TEXT | key NAME | keydown NAME | keyup NAME.
+        /// Each action takes one frame: a click moves the pointer, presses in the next frame and
+        /// releases in the one after.
         /// </summary>
         public static bool Command(string line)
         {
@@ -143,6 +151,7 @@ namespace UnityEngine.StandIn
                         else if (!Floats(rest, 2, out var xy)) return false;
                         else p = new Vector2(xy[0], xy[1]);
                         int b = verb == "rclick" ? 1 : 0;
+                        Enqueue(new Action { Kind = Act.Move, At = p });
                         Enqueue(new Action { Kind = Act.Down, At = p, Button = b, Clicks = 1 });
                         Enqueue(new Action { Kind = Act.Up, At = p, Button = b, Clicks = 1 });
                         if (verb == "dclick")
@@ -156,6 +165,7 @@ namespace UnityEngine.StandIn
                     {
                         if (!Floats(rest, 4, out var v)) return false;
                         Vector2 a = new Vector2(v[0], v[1]), z = new Vector2(v[2], v[3]);
+                        Enqueue(new Action { Kind = Act.Move, At = a });
                         Enqueue(new Action { Kind = Act.Down, At = a, Clicks = 1 });
                         for (int i = 1; i <= DragSteps; i++)
                             Enqueue(new Action { Kind = Act.Drag, At = Vector2.Lerp(a, z, i / (float)DragSteps) });

@@ -14,16 +14,9 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public Color(float r, float g, float b) { this.r = r; this.g = g; this.b = b; a = 1f; }
 
-        public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color green => new Color(0f, 1f, 0f, 1f);
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-        public static Color cyan => new Color(0f, 1f, 1f, 1f);
-        public static Color magenta => new Color(1f, 0f, 1f, 1f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public float this[int index]
@@ -90,13 +83,7 @@ namespace UnityEngine
             return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}", c.r, c.g, c.b);
         }
 
-        public static string ToHtmlStringRGBA(Color color)
-        {
-            Color32 c = color;
-            return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}{3:X2}", c.r, c.g, c.b, c.a);
-        }
-
-        // "#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA" or a colour name
+        // "#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA" or one of the engine's colour names
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {
             color = new Color(0f, 0f, 0f, 1f);
@@ -106,19 +93,19 @@ namespace UnityEngine
             {
                 switch (s.ToLowerInvariant())
                 {
-                    case "red": color = Color.red; return true;
-                    case "cyan": color = Color.cyan; return true;
-                    case "blue": color = Color.blue; return true;
+                    case "red": color = new Color32(255, 0, 0, 255); return true;
+                    case "cyan": case "aqua": color = new Color32(0, 255, 255, 255); return true;
+                    case "blue": color = new Color32(0, 0, 255, 255); return true;
                     case "darkblue": color = new Color32(0, 0, 160, 255); return true;
                     case "lightblue": color = new Color32(173, 216, 230, 255); return true;
                     case "purple": color = new Color32(128, 0, 128, 255); return true;
                     case "yellow": color = new Color32(255, 255, 0, 255); return true;
                     case "lime": color = new Color32(0, 255, 0, 255); return true;
-                    case "fuchsia": case "magenta": color = Color.magenta; return true;
-                    case "white": color = Color.white; return true;
+                    case "fuchsia": case "magenta": color = new Color32(255, 0, 255, 255); return true;
+                    case "white": color = new Color32(255, 255, 255, 255); return true;
                     case "silver": color = new Color32(192, 192, 192, 255); return true;
                     case "grey": case "gray": color = new Color32(128, 128, 128, 255); return true;
-                    case "black": color = Color.black; return true;
+                    case "black": color = new Color32(0, 0, 0, 255); return true;
                     case "orange": color = new Color32(255, 165, 0, 255); return true;
                     case "brown": color = new Color32(165, 42, 42, 255); return true;
                     case "maroon": color = new Color32(128, 0, 0, 255); return true;
@@ -126,7 +113,6 @@ namespace UnityEngine
                     case "olive": color = new Color32(128, 128, 0, 255); return true;
                     case "navy": color = new Color32(0, 0, 128, 255); return true;
                     case "teal": color = new Color32(0, 128, 128, 255); return true;
-                    case "aqua": color = new Color32(0, 255, 255, 255); return true;
                     default: return false;
                 }
             }

@@ -11,7 +11,7 @@ namespace UnityEngine
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
 
-        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
+        internal Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
         {
             m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
             m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
@@ -19,13 +19,13 @@ namespace UnityEngine
             m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
         }
 
-        public float this[int row, int column]
+        internal float this[int row, int column]
         {
             get { return this[row + column * 4]; }
             set { this[row + column * 4] = value; }
         }
 
-        public float this[int index]
+        internal float this[int index]
         {
             get
             {
@@ -54,9 +54,6 @@ namespace UnityEngine
         public static Matrix4x4 zero => new Matrix4x4();
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
-        public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
-        public Vector4 GetRow(int i) => new Vector4(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
-        public void SetColumn(int i, Vector4 c) { this[0, i] = c.x; this[1, i] = c.y; this[2, i] = c.z; this[3, i] = c.w; }
 
         public static Matrix4x4 Translate(Vector3 v)
         {
@@ -72,14 +69,14 @@ namespace UnityEngine
             return m;
         }
 
-        public static Matrix4x4 Rotate(Quaternion q)
+        internal static Matrix4x4 Rotate(Quaternion q)
         {
             Vector3 c0 = q * Vector3.right, c1 = q * Vector3.up, c2 = q * Vector3.forward;
             return new Matrix4x4(new Vector4(c0.x, c0.y, c0.z, 0f), new Vector4(c1.x, c1.y, c1.z, 0f),
                 new Vector4(c2.x, c2.y, c2.z, 0f), new Vector4(0f, 0f, 0f, 1f));
         }
 
-        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        internal static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
             Vector3 c0 = q * Vector3.right * s.x, c1 = q * Vector3.up * s.y, c2 = q * Vector3.forward * s.z;
             return new Matrix4x4(new Vector4(c0.x, c0.y, c0.z, 0f), new Vector4(c1.x, c1.y, c1.z, 0f),
@@ -87,7 +84,7 @@ namespace UnityEngine
         }
 
         // fov in degrees, vertical; maps view space (camera looks down -z) to clip space with z in [-w, w]
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
+        internal static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
         {
             float f = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
             var m = new Matrix4x4();
@@ -99,7 +96,7 @@ namespace UnityEngine
             return m;
         }
 
-        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
+        internal static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
         {
             var m = identity;
             m.m00 = 2f / (right - left);
@@ -111,7 +108,7 @@ namespace UnityEngine
             return m;
         }
 
-        public Matrix4x4 transpose
+        internal Matrix4x4 transpose
         {
             get
             {
@@ -121,9 +118,9 @@ namespace UnityEngine
             }
         }
 
-        public Matrix4x4 inverse => Inverse(this);
+        internal Matrix4x4 inverse => Inverse(this);
 
-        public static Matrix4x4 Inverse(Matrix4x4 m)
+        internal static Matrix4x4 Inverse(Matrix4x4 m)
         {
             // Gauss-Jordan on a 4x8 table [m | I]
             var t = new double[4, 8];
@@ -153,7 +150,7 @@ namespace UnityEngine
             return res;
         }
 
-        public Vector3 MultiplyPoint(Vector3 p)
+        internal Vector3 MultiplyPoint(Vector3 p)
         {
             float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
             float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
@@ -168,7 +165,7 @@ namespace UnityEngine
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+        internal Vector3 MultiplyVector(Vector3 v) => new Vector3(
             m00 * v.x + m01 * v.y + m02 * v.z,
             m10 * v.x + m11 * v.y + m12 * v.z,
             m20 * v.x + m21 * v.y + m22 * v.z);

@@ -14,7 +14,7 @@ namespace UnityEngine.Networking
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-        public UnityWebRequest webRequest { get; }
+        internal UnityWebRequest webRequest { get; }
         public override bool isDone => webRequest.isDone;
         public override float progress => webRequest.isDone ? 1f : webRequest.downloadProgress;
     }

@@ -18,22 +18,10 @@ namespace UnityEngine
         public Transform transform { get { ThrowIfDestroyed(); return m_GameObject.m_Transform; } }
 
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string tag) => gameObject.CompareTag(tag);
-
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
+        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
 
         internal override void DestroyNow() => Scene.DestroyComponent(this);
 
@@ -56,7 +44,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => !m_Destroyed && m_Enabled && m_GameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -72,7 +59,6 @@ namespace UnityEngine
 
         public MonoBehaviour() { m_Cb = Callbacks.For(GetType()); }
 
-        public bool useGUILayout { get; set; } = true;
 
         internal override void Reconcile()
         {
@@ -134,6 +120,5 @@ namespace UnityEngine
             m_Coroutines.Clear();
         }
 
-        public static void print(object message) => Debug.Log(message);
     }
 }

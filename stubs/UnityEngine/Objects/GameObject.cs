@@ -13,20 +13,12 @@ namespace UnityEngine
         internal Transform m_Transform;
         internal bool m_ActiveSelf = true;
         int m_Layer;
-        string m_Tag = "Untagged";
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
             base.name = name;
             m_Transform = (Transform)Scene.CreateComponent(typeof(Transform), this);
             Scene.Register(this);
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
         }
 
         public Transform transform { get { ThrowIfDestroyed(); return m_Transform; } }
@@ -42,8 +34,8 @@ namespace UnityEngine
             }
         }
 
-        public string tag { get => m_Tag; set => m_Tag = value ?? "Untagged"; }
-        public bool CompareTag(string tag) => m_Tag == tag;
+        // only the stand-in's first scene tags an object ("MainCamera")
+        internal string m_Tag = "Untagged";
 
         public bool activeSelf => m_ActiveSelf;
 
@@ -93,16 +85,10 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
+        internal Component GetComponent(Type type)
         {
             foreach (var c in m_Components) if (type.IsInstanceOfType(c) && !c.m_Destroyed) return c;
             return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
         }
 
         public T[] GetComponents<T>()
@@ -112,82 +98,45 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            foreach (var c in m_Components) if (c is T t && !c.m_Destroyed) results.Add(t);
-        }
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            Collect(this, includeInactive, list, true);
-            return list.Count > 0 ? list[0] : default;
-        }
-
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
-            Collect(this, includeInactive, list, false);
+            Collect(this, includeInactive, list);
             return list.ToArray();
         }
 
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
-            Collect(this, includeInactive, results, false);
+            Collect(this, includeInactive, results);
         }
 
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
 
-        static bool Collect<T>(GameObject go, bool includeInactive, List<T> list, bool firstOnly)
+        // depth first, the object before its children
+        static void Collect<T>(GameObject go, bool includeInactive, List<T> list)
         {
-            if (go.m_Destroyed) return false;
-            if (!includeInactive && !go.activeInHierarchy) return false;
+            if (go.m_Destroyed) return;
+            if (!includeInactive && !go.activeInHierarchy) return;
             foreach (var c in go.m_Components)
-            {
-                if (c is T t && !c.m_Destroyed)
-                {
-                    list.Add(t);
-                    if (firstOnly) return true;
-                }
-            }
+                if (c is T t && !c.m_Destroyed) list.Add(t);
             foreach (var ch in go.m_Transform.m_Children.ToArray())
-                if (Collect(ch.m_GameObject, includeInactive, list, firstOnly) && firstOnly) return true;
-            return false;
+                Collect(ch.m_GameObject, includeInactive, list);
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-
-        public T GetComponentInParent<T>(bool includeInactive)
+        // itself, then up the parents; objects of an inactive hierarchy are skipped
+        internal T GetComponentInParent<T>()
         {
             for (var t = m_Transform; t != null; t = t.m_Parent)
             {
                 var go = t.m_GameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
+                if (!go.activeInHierarchy) continue;
                 var c = go.GetComponent<T>();
                 if (c != null) return c;
             }
             return default;
         }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-            {
-                var go = t.m_GameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                foreach (var c in go.m_Components) if (c is T x && !c.m_Destroyed) list.Add(x);
-            }
-            return list.ToArray();
-        }
-
-        public static GameObject Find(string name) => Scene.FindGameObject(name);
 
         public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
 

@@ -59,7 +59,7 @@ namespace UnityEngine
                     break;
                 case PrimitiveType.Cube:
                     {
-                        Vector3[] dirs = { Vector3.forward, Vector3.back, Vector3.up, Vector3.down, Vector3.right, Vector3.left };
+                        Vector3[] dirs = { Vector3.forward, Vector3.back, Vector3.up, Vector3.down, Vector3.right, -Vector3.right };
                         foreach (var f in dirs)
                         {
                             Vector3 u = Mathf.Abs(f.y) > 0.5f ? Vector3.right : Vector3.up;

@@ -46,14 +46,7 @@ namespace UnityEngine
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
         public CustomDataModule customData => new CustomDataModule(this);
 
-        public bool isPlaying => m_Playing;
-        public bool isEmitting => m_Emitting;
-        public bool isStopped => !m_Playing;
-        public bool isPaused => false;
-        public int particleCount => 0;
         public float time { get; set; }
-        public bool useAutoRandomSeed { get; set; } = true;
-        public uint randomSeed { get; set; }
 
         public void Play() => Play(true);
 
@@ -75,16 +68,8 @@ namespace UnityEngine
             if (withChildren) foreach (var ps in Children()) { ps.m_Playing = false; ps.m_Emitting = false; ps.time = 0f; }
         }
 
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren) { }
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { }
-        public void Emit(int count) { }
-        public void Simulate(float t) => Simulate(t, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true);
-        public void Simulate(float t, bool withChildren, bool restart) { time = restart ? t : time + t; }
-        public bool IsAlive() => m_Playing;
-        public bool IsAlive(bool withChildren) => m_Playing;
 
         IEnumerable<ParticleSystem> Children()
         {
@@ -129,23 +114,7 @@ namespace UnityEngine
             public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
             public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
             public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float curveMultiplier { get => m_CurveMultiplier; set => m_CurveMultiplier = value; }
             public AnimationCurve curve { get => m_CurveMax; set => m_CurveMax = value; }
-            public AnimationCurve curveMin { get => m_CurveMin; set => m_CurveMin = value; }
-            public AnimationCurve curveMax { get => m_CurveMax; set => m_CurveMax = value; }
-
-            public float Evaluate(float time) => Evaluate(time, 1f);
-
-            public float Evaluate(float time, float lerpFactor)
-            {
-                switch (m_Mode)
-                {
-                    case ParticleSystemCurveMode.Constant: return m_ConstantMax;
-                    case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(m_ConstantMin, m_ConstantMax, lerpFactor);
-                    case ParticleSystemCurveMode.Curve: return (m_CurveMax?.Evaluate(time) ?? 0f) * m_CurveMultiplier;
-                    default: return Mathf.Lerp(m_CurveMin?.Evaluate(time) ?? 0f, m_CurveMax?.Evaluate(time) ?? 0f, lerpFactor) * m_CurveMultiplier;
-                }
-            }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
@@ -165,11 +134,7 @@ namespace UnityEngine
 
             public ParticleSystemGradientMode mode { get => m_Mode; set => m_Mode = value; }
             public Color color { get => m_ColorMax; set => m_ColorMax = value; }
-            public Color colorMin { get => m_ColorMin; set => m_ColorMin = value; }
-            public Color colorMax { get => m_ColorMax; set => m_ColorMax = value; }
             public Gradient gradient { get => m_GradientMax; set => m_GradientMax = value; }
-            public Gradient gradientMin { get => m_GradientMin; set => m_GradientMin = value; }
-            public Gradient gradientMax { get => m_GradientMax; set => m_GradientMax = value; }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
@@ -177,17 +142,12 @@ namespace UnityEngine
 
         public struct Burst
         {
-            public Burst(float time, short count) { this.time = time; this.count = new MinMaxCurve(count); cycleCount = 1; repeatInterval = 0.01f; probability = 1f; }
-            public Burst(float time, short minCount, short maxCount) { this.time = time; count = new MinMaxCurve(minCount, maxCount); cycleCount = 1; repeatInterval = 0.01f; probability = 1f; }
-            public Burst(float time, MinMaxCurve count) { this.time = time; this.count = count; cycleCount = 1; repeatInterval = 0.01f; probability = 1f; }
+            public Burst(float time, short count) { this.time = time; this.count = new MinMaxCurve(count); }
+            public Burst(float time, short minCount, short maxCount) { this.time = time; count = new MinMaxCurve(minCount, maxCount); }
+            public Burst(float time, MinMaxCurve count) { this.time = time; this.count = count; }
 
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
-            public int cycleCount { get; set; }
-            public float repeatInterval { get; set; }
-            public float probability { get; set; }
-            public short minCount { get => (short)count.constantMin; }
-            public short maxCount { get => (short)count.constantMax; }
         }
 
         public struct MainModule
@@ -229,8 +189,6 @@ namespace UnityEngine
             public MinMaxCurve rateOverDistance { get => m_PS.Get("emission.rateOverDistance", new MinMaxCurve(0f)); set => m_PS.Set("emission.rateOverDistance", value); }
             public void SetBursts(Burst[] bursts) => m_PS.Set("emission.bursts", bursts == null ? new Burst[0] : (Burst[])bursts.Clone());
             public void SetBursts(Burst[] bursts, int size) { var a = new Burst[System.Math.Min(size, bursts?.Length ?? 0)]; if (bursts != null) System.Array.Copy(bursts, a, a.Length); m_PS.Set("emission.bursts", a); }
-            public int burstCount => m_PS.Get("emission.bursts", new Burst[0]).Length;
-            public Burst GetBurst(int index) => m_PS.Get("emission.bursts", new Burst[0])[index];
         }
 
         public struct ShapeModule
@@ -322,9 +280,7 @@ namespace UnityEngine
             internal CustomDataModule(ParticleSystem ps) { m_PS = ps; }
             public bool enabled { get => m_PS.Get("customData.enabled", false); set => m_PS.Set("customData.enabled", value); }
             public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) => m_PS.Set("customData.mode." + stream, mode);
-            public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) => m_PS.Get("customData.mode." + stream, ParticleSystemCustomDataMode.Disabled);
             public void SetVectorComponentCount(ParticleSystemCustomData stream, int count) => m_PS.Set("customData.count." + stream, count);
-            public int GetVectorComponentCount(ParticleSystemCustomData stream) => m_PS.Get("customData.count." + stream, 4);
             public void SetVector(ParticleSystemCustomData stream, int component, MinMaxCurve curve) => m_PS.Set("customData.vector." + stream + "." + component, curve);
             public MinMaxCurve GetVector(ParticleSystemCustomData stream, int component) => m_PS.Get("customData.vector." + stream + "." + component, new MinMaxCurve(0f));
         }
@@ -340,12 +296,6 @@ namespace UnityEngine
         public ParticleSystemSortMode sortMode { get; set; }
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
-        public float cameraVelocityScale { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public float sortingFudge { get; set; }
-        public Vector3 pivot { get; set; }
-        public Material trailMaterial { get; set; }
 
         public Mesh mesh
         {
@@ -362,10 +312,7 @@ namespace UnityEngine
             return n;
         }
 
-        public void SetMeshes(Mesh[] meshes) => m_Meshes = meshes == null ? new Mesh[0] : (Mesh[])meshes.Clone();
-        public void SetMeshes(Mesh[] meshes, int size) { m_Meshes = new Mesh[System.Math.Min(size, meshes?.Length ?? 0)]; if (meshes != null) System.Array.Copy(meshes, m_Meshes, m_Meshes.Length); }
 
         public void SetActiveVertexStreams(List<ParticleSystemVertexStream> streams) => m_Streams = new List<ParticleSystemVertexStream>(streams);
-        public void GetActiveVertexStreams(List<ParticleSystemVertexStream> streams) { streams.Clear(); streams.AddRange(m_Streams); }
     }
 }

@@ -55,14 +55,12 @@ namespace UnityEngine
         float TargetWidth => targetTexture != null ? targetTexture.width : Screen.width;
         float TargetHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
-        public Rect pixelRect
+        internal Rect pixelRect
         {
             get => new Rect(m_Rect.x * TargetWidth, m_Rect.y * TargetHeight, m_Rect.width * TargetWidth, m_Rect.height * TargetHeight);
             set => rect = new Rect(value.x / TargetWidth, value.y / TargetHeight, value.width / TargetWidth, value.height / TargetHeight);
         }
 
-        public int pixelWidth => Mathf.RoundToInt(pixelRect.width);
-        public int pixelHeight => Mathf.RoundToInt(pixelRect.height);
 
         public float aspect
         {
@@ -75,7 +73,6 @@ namespace UnityEngine
             set => m_Aspect = value;
         }
 
-        public void ResetAspect() => m_Aspect = -1f;
 
         public Matrix4x4 projectionMatrix
         {
@@ -92,7 +89,6 @@ namespace UnityEngine
             set => m_Projection = value;
         }
 
-        public void ResetProjectionMatrix() => m_Projection = null;
 
         public Matrix4x4 worldToCameraMatrix
         {
@@ -105,15 +101,13 @@ namespace UnityEngine
             set => m_WorldToCamera = value;
         }
 
-        public void ResetWorldToCameraMatrix() => m_WorldToCamera = null;
 
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
+        internal Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
-        public Vector3 velocity => Vector3.zero;
 
         // ---- projections ----
 
-        public Vector3 WorldToViewportPoint(Vector3 position)
+        internal Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 v = worldToCameraMatrix.MultiplyPoint3x4(position);
             Vector4 clip = projectionMatrix * new Vector4(v.x, v.y, v.z, 1f);
@@ -138,22 +132,16 @@ namespace UnityEngine
             return cameraToWorldMatrix.MultiplyPoint3x4(view);
         }
 
-        public Vector3 ScreenToViewportPoint(Vector3 position)
+        Vector3 ScreenToViewportPoint(Vector3 position)
         {
             Rect r = pixelRect;
             return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z);
         }
 
-        public Vector3 ViewportToScreenPoint(Vector3 position)
-        {
-            Rect r = pixelRect;
-            return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z);
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
+        Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
 
         // from the near plane through the given point
-        public Ray ViewportPointToRay(Vector3 position)
+        Ray ViewportPointToRay(Vector3 position)
         {
             Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
             Vector3 far = ViewportToWorldPoint(new Vector3(position.x, position.y, farClipPlane));
@@ -163,7 +151,6 @@ namespace UnityEngine
         public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
 
         public void Render() { }
-        public void RenderWithShader(Shader shader, string replacementTag) { }
 
         // the first enabled camera tagged "MainCamera"
         public static Camera main
@@ -171,22 +158,12 @@ namespace UnityEngine
             get
             {
                 foreach (var c in Live())
-                    if (c.m_GameObject.CompareTag("MainCamera")) return c;
+                    if (c.m_GameObject.m_Tag == "MainCamera") return c;
                 return null;
             }
         }
 
-        public static Camera current => null;
 
-        public static Camera[] allCameras
-        {
-            get
-            {
-                return Live().ToArray();
-            }
-        }
-
-        public static int allCamerasCount => allCameras.Length;
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
@@ -197,20 +174,12 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; } = LightShadows.None;
         public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
-        public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1f;
     }
 
     public sealed class AudioListener : Behaviour
     {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 
     public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
@@ -218,59 +187,33 @@ namespace UnityEngine
     public sealed class RenderSettings : Object
     {
         public static Color ambientLight { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
-        public static Color ambientSkyColor { get => ambientLight; set => ambientLight = value; }
-        public static Color ambientEquatorColor { get; set; } = new Color(0.114f, 0.125f, 0.133f, 1f);
-        public static Color ambientGroundColor { get; set; } = new Color(0.047f, 0.043f, 0.035f, 1f);
-        public static float ambientIntensity { get; set; } = 1f;
         public static Rendering.AmbientMode ambientMode { get; set; } = Rendering.AmbientMode.Skybox;
         public static bool fog { get; set; }
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static float fogDensity { get; set; } = 0.01f;
         public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; } = 300f;
         public static Material skybox { get; set; }
-        public static Light sun { get; set; }
-        public static float reflectionIntensity { get; set; } = 1f;
     }
 
     public sealed class GL
     {
         public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
-        public static bool sRGBWrite { get; set; }
-        public static void PushMatrix() { }
-        public static void PopMatrix() { }
-        public static void LoadOrtho() { }
-        public static void LoadPixelMatrix() { }
-        public static void Flush() { }
     }
 
     public class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
-        public static void Blit(Texture source, Material mat) { }
-        public static void DrawTexture(Rect screenRect, Texture texture) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties) { }
         public static void ExecuteCommandBuffer(Rendering.CommandBuffer buffer) { }
     }
 
     public sealed class QualitySettings
     {
-        public static int vSyncCount { get; set; }
+        // RenderQuality.Apply (004) sets these
         public static int antiAliasing { get; set; }
         public static float shadowDistance { get; set; } = 150f;
-        public static float lodBias { get; set; } = 1f;
-        public static int pixelLightCount { get; set; } = 4;
-        public static int masterTextureLimit { get; set; }
-        public static int GetQualityLevel() => 0;
-        public static void SetQualityLevel(int index) { }
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges) { }
     }
 }
 
@@ -297,15 +240,11 @@ namespace UnityEngine.Rendering
     public class CommandBuffer : System.IDisposable
     {
         public string name { get; set; } = "";
-        public int sizeInBytes => 0;
         public void Clear() { }
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex) { }
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) { }
         public void SetRenderTarget(RenderTargetIdentifier rt) { }
         public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) { }
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) { }
         public void Release() { }
         public void Dispose() { }
     }
@@ -316,11 +255,7 @@ namespace UnityEngine.Profiling
     public sealed class Profiler
     {
         public static long GetMonoUsedSizeLong() => System.GC.GetTotalMemory(false);
-        public static long GetMonoHeapSizeLong() => System.GC.GetGCMemoryInfo().HeapSizeBytes;
         public static long GetTotalAllocatedMemoryLong() => System.GC.GetTotalAllocatedBytes(false);
-        public static long GetTotalReservedMemoryLong() => System.Environment.WorkingSet;
-        public static void BeginSample(string name) { }
-        public static void EndSample() { }
     }
 }
 

@@ -68,7 +68,6 @@ namespace UnityEngine
         }
 
         public int renderQueue => m_RenderQueue;
-        public bool isSupported => true;
 
         public static int PropertyToID(string name)
         {
@@ -89,10 +88,8 @@ namespace UnityEngine
 
         public static void SetGlobalVector(string name, Vector4 value) { lock (s_GlobalVectors) s_GlobalVectors[name] = value; }
         public static void SetGlobalVector(int nameID, Vector4 value) => SetGlobalVector(IdToName(nameID), value);
-        public static Vector4 GetGlobalVector(string name) { lock (s_GlobalVectors) return s_GlobalVectors.TryGetValue(name, out var v) ? v : Vector4.zero; }
         public static void SetGlobalFloat(string name, float value) { lock (s_GlobalFloats) s_GlobalFloats[name] = value; }
         public static void SetGlobalFloat(int nameID, float value) => SetGlobalFloat(IdToName(nameID), value);
-        public static float GetGlobalFloat(string name) { lock (s_GlobalFloats) return s_GlobalFloats.TryGetValue(name, out var v) ? v : 0f; }
     }
 
     public class Material : Object
@@ -140,7 +137,6 @@ namespace UnityEngine
         }
 
         public bool enableInstancing { get; set; }
-        public string[] shaderKeywords { get { var a = new string[m_Keywords.Count]; m_Keywords.CopyTo(a); return a; } set { m_Keywords = new HashSet<string>(value ?? new string[0]); } }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
@@ -163,21 +159,15 @@ namespace UnityEngine
         public bool HasProperty(int nameID) => HasProperty(Shader.IdToName(nameID));
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
 
         public void SetFloat(string name, float value) => m_Values[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
-        public void SetInt(string name, int value) => m_Values[name] = (float)value;
-        public void SetInt(int nameID, int value) => SetInt(Shader.IdToName(nameID), value);
         public void SetColor(string name, Color value) => m_Values[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
         public void SetVector(string name, Vector4 value) => m_Values[name] = value;
         public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdToName(nameID), value);
         public void SetTexture(string name, Texture value) => m_Values[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
-        public void SetMatrix(string name, Matrix4x4 value) => m_Values[name] = value;
-        public void SetMatrix(int nameID, Matrix4x4 value) => SetMatrix(Shader.IdToName(nameID), value);
 
         public float GetFloat(string name)
         {
@@ -185,7 +175,6 @@ namespace UnityEngine
             return v is float f ? f : v is Color c ? c.r : v is Vector4 w ? w.x : 0f;
         }
         public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
-        public int GetInt(string name) => (int)GetFloat(name);
 
         public Color GetColor(string name)
         {
@@ -203,15 +192,12 @@ namespace UnityEngine
 
         public Texture GetTexture(string name) => m_Values.TryGetValue(name, out var v) ? v as Texture : null;
         public Texture GetTexture(int nameID) => GetTexture(Shader.IdToName(nameID));
-
-        public void CopyPropertiesFromMaterial(Material mat) { if (mat != null) { m_Values = new Dictionary<string, object>(mat.m_Values); m_Keywords = new HashSet<string>(mat.m_Keywords); } }
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
 
-        public bool isEmpty => m_Values.Count == 0;
         public void Clear() => m_Values.Clear();
         public void SetFloat(string name, float value) => m_Values[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);

@@ -45,8 +45,6 @@ namespace UnityEngine
         }
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
-        public bool isReadable => true;
-        public int vertexCount => m_Vertices.Length;
 
         public Vector3[] vertices
         {
@@ -64,12 +62,6 @@ namespace UnityEngine
         public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = value == null ? new Vector2[0] : (Vector2[])value.Clone(); }
         public Vector2[] uv2 { get => (Vector2[])m_UV2.Clone(); set => m_UV2 = value == null ? new Vector2[0] : (Vector2[])value.Clone(); }
         public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = value == null ? new Color[0] : (Color[])value.Clone(); }
-
-        public Color32[] colors32
-        {
-            get { var a = new Color32[m_Colors.Length]; for (int i = 0; i < a.Length; i++) a[i] = m_Colors[i]; return a; }
-            set { m_Colors = value == null ? new Color[0] : Array.ConvertAll(value, c => (Color)c); }
-        }
 
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_BindPoses.Clone(); set => m_BindPoses = value == null ? new Matrix4x4[0] : (Matrix4x4[])value.Clone(); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])m_BoneWeights.Clone(); set => m_BoneWeights = value == null ? new BoneWeight[0] : (BoneWeight[])value.Clone(); }
@@ -121,8 +113,6 @@ namespace UnityEngine
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
 
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs?.ToArray());
         public void SetUVs(int channel, Vector2[] uvs)
@@ -145,13 +135,6 @@ namespace UnityEngine
 
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true);
 
-        public int[] GetTriangles(int submesh)
-        {
-            if (submesh < 0 || submesh >= m_SubMeshes.Count) throw new IndexOutOfRangeException("Failed getting triangles. Submesh index is out of bounds.");
-            return (int[])m_SubMeshes[submesh].Clone();
-        }
-
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
 
         public void Clear() => Clear(true);
 
@@ -190,10 +173,6 @@ namespace UnityEngine
             m_Normals = n;
         }
 
-        public void RecalculateTangents() { m_Tangents = new Vector4[m_Vertices.Length]; }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
     }
 
     public sealed class MeshFilter : Component

@@ -17,14 +17,10 @@ namespace UnityEngine
         internal Bounds? m_LocalBounds;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public bool forceRenderingOff { get; set; }
         public bool receiveShadows { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public int lightmapIndex { get; set; } = -1;
 
         public Material sharedMaterial
         {
@@ -63,23 +59,6 @@ namespace UnityEngine
             set { sharedMaterial = value; m_OwnsMaterial = true; }
         }
 
-        public Material[] materials
-        {
-            get
-            {
-                if (!m_OwnsMaterial)
-                {
-                    var a = new Material[m_Materials.Length];
-                    for (int i = 0; i < a.Length; i++) a[i] = m_Materials[i] == null ? null : new Material(m_Materials[i]) { name = m_Materials[i].name + " (Instance)" };
-                    m_Materials = a;
-                    m_OwnsMaterial = true;
-                }
-                return (Material[])m_Materials.Clone();
-            }
-            set { sharedMaterials = value; m_OwnsMaterial = true; }
-        }
-
-        public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
@@ -107,7 +86,6 @@ namespace UnityEngine
             set => m_LocalBounds = value;
         }
 
-        public void ResetLocalBounds() => m_LocalBounds = null;
 
         // the local bounds' corners taken to world space, boxed again
         public Bounds bounds
@@ -129,7 +107,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -141,23 +118,9 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         public SkinQuality quality { get; set; } = SkinQuality.Auto;
         public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
 
         internal override Bounds MeshBounds() => sharedMesh != null ? sharedMesh.bounds : default;
 
-        // the mesh in its bind pose (no skinning is done)
-        public void BakeMesh(Mesh mesh)
-        {
-            if (mesh == null || sharedMesh == null) return;
-            mesh.Clear();
-            mesh.vertices = sharedMesh.vertices;
-            mesh.normals = sharedMesh.normals;
-            mesh.uv = sharedMesh.uv;
-            mesh.triangles = sharedMesh.triangles;
-        }
-
-        public float GetBlendShapeWeight(int index) => 0f;
-        public void SetBlendShapeWeight(int index, float value) { }
     }
 
     public sealed class LineRenderer : Renderer
@@ -172,42 +135,24 @@ namespace UnityEngine
 
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public Gradient colorGradient { get; set; } = new Gradient();
-        public AnimationCurve widthCurve { get; set; } = new AnimationCurve();
 
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public Vector3 GetPosition(int index) => m_Positions[index];
-        public void SetPositions(Vector3[] positions) { if (positions != null) { positionCount = positions.Length; positions.CopyTo(m_Positions, 0); } }
     }
 
     public sealed class TrailRenderer : Renderer
     {
         public float time { get; set; } = 5f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public float minVertexDistance { get; set; } = 0.1f;
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
         public Gradient colorGradient { get; set; } = new Gradient();
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve();
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public int positionCount => 0;
 
         public void Clear() { }
     }
 
-    [RequireComponent(typeof(MeshRenderer))]
     public sealed class TextMesh : Component
     {
         public string text { get; set; } = "";
@@ -215,13 +160,9 @@ namespace UnityEngine
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public float characterSize { get; set; } = 1f;
-        public float lineSpacing { get; set; } = 1f;
-        public float offsetZ { get; set; }
         public TextAnchor anchor { get; set; }
         public TextAlignment alignment { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool richText { get; set; } = true;
-        public float tabSize { get; set; } = 4f;
     }
 
     public struct GradientColorKey
@@ -243,39 +184,11 @@ namespace UnityEngine
         GradientColorKey[] m_Color = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         GradientAlphaKey[] m_Alpha = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_Color.Clone(); set => m_Color = value == null ? new GradientColorKey[0] : (GradientColorKey[])value.Clone(); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_Alpha.Clone(); set => m_Alpha = value == null ? new GradientAlphaKey[0] : (GradientAlphaKey[])value.Clone(); }
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
+            m_Color = colorKeys == null ? new GradientColorKey[0] : (GradientColorKey[])colorKeys.Clone();
+            m_Alpha = alphaKeys == null ? new GradientAlphaKey[0] : (GradientAlphaKey[])alphaKeys.Clone();
         }
 
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            if (m_Color.Length > 0)
-            {
-                c = m_Color[0].color;
-                for (int i = 0; i < m_Color.Length; i++)
-                {
-                    if (time <= m_Color[i].time) { c = i == 0 ? m_Color[0].color : Color.Lerp(m_Color[i - 1].color, m_Color[i].color, Mathf.InverseLerp(m_Color[i - 1].time, m_Color[i].time, time)); break; }
-                    c = m_Color[i].color;
-                }
-            }
-            float a = 1f;
-            if (m_Alpha.Length > 0)
-            {
-                a = m_Alpha[0].alpha;
-                for (int i = 0; i < m_Alpha.Length; i++)
-                {
-                    if (time <= m_Alpha[i].time) { a = i == 0 ? m_Alpha[0].alpha : Mathf.Lerp(m_Alpha[i - 1].alpha, m_Alpha[i].alpha, Mathf.InverseLerp(m_Alpha[i - 1].time, m_Alpha[i].time, time)); break; }
-                    a = m_Alpha[i].alpha;
-                }
-            }
-            c.a = a;
-            return c;
-        }
     }
 }

@@ -10,8 +10,7 @@ namespace UnityEngine.StandIn
     {
         static readonly Dictionary<Type, Callbacks> s_Cache = new Dictionary<Type, Callbacks>();
 
-        public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnGUI, OnDisable, OnDestroy;
-        public MethodInfo OnApplicationQuit, OnApplicationPause, OnApplicationFocus;
+        public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationQuit;
         public int Order;
 
         public static Callbacks For(Type type)
@@ -25,13 +24,10 @@ namespace UnityEngine.StandIn
                 cb.Start = Find(type, "Start");
                 cb.Update = Find(type, "Update");
                 cb.LateUpdate = Find(type, "LateUpdate");
-                cb.FixedUpdate = Find(type, "FixedUpdate");
                 cb.OnGUI = Find(type, "OnGUI");
                 cb.OnDisable = Find(type, "OnDisable");
                 cb.OnDestroy = Find(type, "OnDestroy");
                 cb.OnApplicationQuit = Find(type, "OnApplicationQuit");
-                cb.OnApplicationPause = Find(type, "OnApplicationPause", typeof(bool));
-                cb.OnApplicationFocus = Find(type, "OnApplicationFocus", typeof(bool));
                 var order = (DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder), true);
                 cb.Order = order?.order ?? 0;
                 s_Cache[type] = cb;
@@ -39,11 +35,11 @@ namespace UnityEngine.StandIn
             }
         }
 
-        static MethodInfo Find(Type type, string name, params Type[] args)
+        static MethodInfo Find(Type type, string name)
         {
             for (var t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
-                var m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args, null);
+                var m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 if (m != null) return m;
             }
             return null;

@@ -67,7 +67,7 @@ namespace UnityEngine.StandIn
             made.Add(go);
             go.m_ActiveSelf = src.m_ActiveSelf;
             go.layer = src.layer;
-            go.tag = src.tag;
+            go.m_Tag = src.m_Tag;
             map[src] = go;
             var t = go.m_Transform;
             var st = src.m_Transform;

@@ -87,7 +87,7 @@ namespace UnityEngine.StandIn
         static void BuildFirstScene()
         {
             var cam = new GameObject("Main Camera");
-            cam.tag = "MainCamera";
+            cam.m_Tag = "MainCamera";
             cam.AddComponent<Camera>();
             cam.AddComponent<AudioListener>();
             cam.transform.position = new Vector3(0f, 1f, -10f);

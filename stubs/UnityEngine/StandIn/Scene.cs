@@ -133,28 +133,6 @@ namespace UnityEngine.StandIn
             }
         }
 
-        internal static GameObject FindGameObject(string name)
-        {
-            if (name == null) return null;
-            string first = name.TrimStart('/');
-            int slash = first.IndexOf('/');
-            string head = slash < 0 ? first : first.Substring(0, slash);
-            foreach (var go in Snapshot())
-            {
-                if (go.m_Destroyed || !go.activeInHierarchy) continue;
-                if (slash < 0)
-                {
-                    if (go.name == head) return go;
-                }
-                else if (go.m_Transform.m_Parent == null && go.name == head)
-                {
-                    var t = go.m_Transform.Find(first.Substring(slash + 1));
-                    if (t != null && t.m_GameObject.activeInHierarchy) return t.m_GameObject;
-                }
-            }
-            return null;
-        }
-
         // every live object goes away (end of the player)
         internal static void DestroyAll()
         {

@@ -52,8 +52,8 @@ namespace L2.Boot
                 _=>"",
             };
             // Shows 0 once the item is no longer in the inventory.
-            _bar.Count=sc=> sc.Type==ShortcutType.Item && _s.Inventory.Items.TryGetValue(sc.Id,out var it)?it.Count:0;
-            _bar.CooldownLeft=sc=> sc.Type==ShortcutType.Skill?(float)_s.Skills.CooldownLeft(sc.Id):0f;
+            _bar.Count=ShortcutItemCount;
+            _bar.CooldownLeft=ShortcutCooldownLeft;
             _bar.CooldownTotal=ShortcutCooldownTotal;
             _bar.OnUse=UseShortcut;
             _bar.OnNote=AddChat;
@@ -72,7 +72,7 @@ namespace L2.Boot
             _skWnd.Icon=Names.SkillIcon;
             _skWnd.Magic=Names.SkillMagic;
             _skWnd.Oper=Names.SkillOper;
-            _skWnd.CooldownLeft=i=>(float)_s.Skills.CooldownLeft(i);
+            _skWnd.CooldownLeft=CdLeft;
             _skWnd.CooldownTotal=CdTotal;
             _skWnd.TipInfo=Names.SkillTipLines;
             _skWnd.OnUse=UseSkillFromIcon;
@@ -98,7 +98,7 @@ namespace L2.Boot
             _partyWnd.Penalties=BuffRows;
             _sysWnd.Extra=MenuExtra;
             _sysWnd.OnPick=SystemPick;
-            _partyWnd.OnSelect=SelectNpc;
+            _partyWnd.OnSelect=id=>{ if(id>0) SelectNpc(id); };  // 负数是自己的召唤兽（拖曳用），不选
             _partyWnd.OnPetClick=TogglePetWnd;  // 点宠物头像开窗
             _partyWnd.SkillName=Names.Skill;
             _partyWnd.SkillIcon=Names.SkillIcon;
@@ -112,8 +112,8 @@ namespace L2.Boot
             _fishWnd.OnSkill=ReservedUse;
             _olyWnd.ClassName=Names.Class;
             _olyWnd.SkillIcon=Names.SkillIcon;
-            _olyWnd.MyId=()=>_s.World.Me!=null?_s.World.Me.ObjectId:0;
-            _olyWnd.OnMatchList=()=>L2.State.Olympiad.OlympiadRequests.MatchList(_s);
+            _olyWnd.MyId=MyObjId;
+            _olyWnd.OnMatchList=OlyMatches;
             _olyWnd.OnEndObserve=OlyLeave;
             _olyWnd.OnWatch=OlyWatch;
             _s.Olympiad.Opened+=OlyGuard;

@@ -160,13 +160,15 @@ namespace L2.Boot
                 Face(move);
                 _act = null;
             }
+            // A run to a point keeps its own text until it arrives.
+            if (running && !_dest.HasValue) Status = "跑";
+            else if (!running && Status == "跑") Status = "站着";
             if (Rig == null) return;
             // A one-shot action plays to its end unless the hero moves.
             if (_act != null && Time.time < _actUntil) return;
             _act = null;
             string want = running ? _run : _wait;
             if (want != null && Rig.Current != want) Rig.Play(want);
-            if (running && Status != "跑" && !_dest.HasValue) Status = "跑";
         }
 
         void Face(Vector3 dir)

@@ -53,7 +53,6 @@ namespace UnityEngine
             return i;
         }
 
-
         // tangents of the key made equal, the slope between its neighbours
         public void SmoothTangents(int index, float weight)
         {
@@ -193,7 +192,6 @@ namespace UnityEngine
                 return null;
             }
         }
-
 
         public void AddClip(AnimationClip clip, string newName)
         {

@@ -119,7 +119,6 @@ namespace UnityEngine
             m_StartedAt = Now - (Rate > 0f ? from / Rate : 0f);
         }
 
-
         public void Stop()
         {
             m_Playing = false;
@@ -135,6 +134,5 @@ namespace UnityEngine
             double end = Now + (Rate > 0f ? clip.length / Rate : 0f);
             if (end > m_OneShotEnd) m_OneShotEnd = end;
         }
-
     }
 }

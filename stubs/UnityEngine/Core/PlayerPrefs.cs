@@ -84,7 +84,6 @@ namespace UnityEngine
             lock (s_Lock) return Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
         }
 
-
         // the player saves on exit what was changed since the last save
         internal static void SaveIfChanged()
         {

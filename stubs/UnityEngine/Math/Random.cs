@@ -5,7 +5,6 @@ namespace UnityEngine
     {
         static System.Random s_Rng = new System.Random();
 
-
         // [0, 1] inclusive
         public static float value => (float)(s_Rng.Next(0, 16777217) / 16777216.0);
 
@@ -18,6 +17,5 @@ namespace UnityEngine
             if (maxExclusive <= minInclusive) return minInclusive;
             return s_Rng.Next(minInclusive, maxExclusive);
         }
-
     }
 }

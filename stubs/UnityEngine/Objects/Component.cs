@@ -43,7 +43,6 @@ namespace UnityEngine
                 if (!m_Destroyed) Reconcile();
             }
         }
-
     }
 
     public class MonoBehaviour : Behaviour
@@ -58,7 +57,6 @@ namespace UnityEngine
         internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
 
         public MonoBehaviour() { m_Cb = Callbacks.For(GetType()); }
-
 
         internal override void Reconcile()
         {
@@ -119,6 +117,5 @@ namespace UnityEngine
             foreach (var co in m_Coroutines.ToArray()) co.Stop();
             m_Coroutines.Clear();
         }
-
     }
 }

@@ -61,7 +61,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type componentType)
+        internal Component AddComponent(Type componentType)
         {
             ThrowIfDestroyed();
             if (componentType == typeof(Transform) || !typeof(Component).IsAssignableFrom(componentType) || componentType.IsAbstract)
@@ -112,7 +112,6 @@ namespace UnityEngine
             results.Clear();
             Collect(this, includeInactive, results);
         }
-
 
         // depth first, the object before its children
         static void Collect<T>(GameObject go, bool includeInactive, List<T> list)

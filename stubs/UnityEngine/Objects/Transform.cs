@@ -75,8 +75,6 @@ namespace UnityEngine
             return m_Children[index];
         }
 
-
-
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             ThrowIfDestroyed();

@@ -312,7 +312,6 @@ namespace UnityEngine
             return n;
         }
 
-
         public void SetActiveVertexStreams(List<ParticleSystemVertexStream> streams) => m_Streams = new List<ParticleSystemVertexStream>(streams);
     }
 }

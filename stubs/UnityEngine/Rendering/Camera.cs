@@ -61,7 +61,6 @@ namespace UnityEngine
             set => rect = new Rect(value.x / TargetWidth, value.y / TargetHeight, value.width / TargetWidth, value.height / TargetHeight);
         }
 
-
         public float aspect
         {
             get
@@ -72,7 +71,6 @@ namespace UnityEngine
             }
             set => m_Aspect = value;
         }
-
 
         public Matrix4x4 projectionMatrix
         {
@@ -89,7 +87,6 @@ namespace UnityEngine
             set => m_Projection = value;
         }
 
-
         public Matrix4x4 worldToCameraMatrix
         {
             get
@@ -101,9 +98,7 @@ namespace UnityEngine
             set => m_WorldToCamera = value;
         }
 
-
         internal Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-
 
         // ---- projections ----
 
@@ -162,8 +157,6 @@ namespace UnityEngine
                 return null;
             }
         }
-
-
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }

@@ -11,7 +11,6 @@ namespace UnityEngine
         static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>();
         static readonly List<string> s_Names = new List<string>();
         static readonly Dictionary<string, Vector4> s_GlobalVectors = new Dictionary<string, Vector4>();
-        static readonly Dictionary<string, float> s_GlobalFloats = new Dictionary<string, float>();
 
         // the shaders the stand-in knows: the engine's built-in ones the game asks for and the
         // game's own; any other name gives null, as a shader missing from a build does
@@ -67,7 +66,6 @@ namespace UnityEngine
             }
         }
 
-        public int renderQueue => m_RenderQueue;
 
         public static int PropertyToID(string name)
         {
@@ -87,9 +85,6 @@ namespace UnityEngine
         }
 
         public static void SetGlobalVector(string name, Vector4 value) { lock (s_GlobalVectors) s_GlobalVectors[name] = value; }
-        public static void SetGlobalVector(int nameID, Vector4 value) => SetGlobalVector(IdToName(nameID), value);
-        public static void SetGlobalFloat(string name, float value) { lock (s_GlobalFloats) s_GlobalFloats[name] = value; }
-        public static void SetGlobalFloat(int nameID, float value) => SetGlobalFloat(IdToName(nameID), value);
     }
 
     public class Material : Object
@@ -128,7 +123,7 @@ namespace UnityEngine
             return m;
         }
 
-        public Shader shader { get => m_Shader; set { if (value != null) m_Shader = value; } }
+        public Shader shader => m_Shader;
 
         public int renderQueue
         {
@@ -156,42 +151,34 @@ namespace UnityEngine
         Vector4 ST => m_Values.TryGetValue("_MainTex_ST", out var v) && v is Vector4 st ? st : new Vector4(1f, 1f, 0f, 0f);
 
         public bool HasProperty(string name) => m_Values.ContainsKey(name) || (m_Shader != null && m_Shader.m_Properties.Contains(name));
-        public bool HasProperty(int nameID) => HasProperty(Shader.IdToName(nameID));
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
 
         public void SetFloat(string name, float value) => m_Values[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
         public void SetColor(string name, Color value) => m_Values[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
         public void SetVector(string name, Vector4 value) => m_Values[name] = value;
         public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdToName(nameID), value);
         public void SetTexture(string name, Texture value) => m_Values[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
 
         public float GetFloat(string name)
         {
             if (!m_Values.TryGetValue(name, out var v)) return 0f;
             return v is float f ? f : v is Color c ? c.r : v is Vector4 w ? w.x : 0f;
         }
-        public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
 
-        public Color GetColor(string name)
+        internal Color GetColor(string name)
         {
             if (!m_Values.TryGetValue(name, out var v)) return name == "_Color" ? Color.white : new Color(0f, 0f, 0f, 0f);
-            return v is Color c ? c : v is Vector4 w ? (Color)w : new Color(0f, 0f, 0f, 0f);
+            return v is Color c ? c : v is Vector4 w ? new Color(w.x, w.y, w.z, w.w) : new Color(0f, 0f, 0f, 0f);
         }
-        public Color GetColor(int nameID) => GetColor(Shader.IdToName(nameID));
 
         public Vector4 GetVector(string name)
         {
             if (!m_Values.TryGetValue(name, out var v)) return name == "_MainTex_ST" ? new Vector4(1f, 1f, 0f, 0f) : Vector4.zero;
             return v is Vector4 w ? w : v is Color c ? (Vector4)c : Vector4.zero;
         }
-        public Vector4 GetVector(int nameID) => GetVector(Shader.IdToName(nameID));
 
-        public Texture GetTexture(string name) => m_Values.TryGetValue(name, out var v) ? v as Texture : null;
-        public Texture GetTexture(int nameID) => GetTexture(Shader.IdToName(nameID));
+        internal Texture GetTexture(string name) => m_Values.TryGetValue(name, out var v) ? v as Texture : null;
     }
 
     public sealed class MaterialPropertyBlock
@@ -201,17 +188,9 @@ namespace UnityEngine
         public void Clear() => m_Values.Clear();
         public void SetFloat(string name, float value) => m_Values[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
-        public void SetColor(string name, Color value) => m_Values[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
         public void SetVector(string name, Vector4 value) => m_Values[name] = value;
         public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdToName(nameID), value);
         public void SetTexture(string name, Texture value) => m_Values[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
-        public float GetFloat(string name) => m_Values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
-        public Vector4 GetVector(string name) => m_Values.TryGetValue(name, out var v) && v is Vector4 w ? w : Vector4.zero;
-        public Vector4 GetVector(int nameID) => GetVector(Shader.IdToName(nameID));
-        public Color GetColor(string name) => m_Values.TryGetValue(name, out var v) && v is Color c ? c : new Color(0f, 0f, 0f, 0f);
 
         internal void CopyTo(MaterialPropertyBlock other)
         {

@@ -15,9 +15,7 @@ namespace UnityEngine
     {
         Vector3[] m_Vertices = new Vector3[0];
         Vector3[] m_Normals = new Vector3[0];
-        Vector4[] m_Tangents = new Vector4[0];
         Vector2[] m_UV = new Vector2[0];
-        Vector2[] m_UV2 = new Vector2[0];
         Color[] m_Colors = new Color[0];
         List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
         Matrix4x4[] m_BindPoses = new Matrix4x4[0];
@@ -32,9 +30,7 @@ namespace UnityEngine
             var m = new Mesh();
             m.m_Vertices = (Vector3[])m_Vertices.Clone();
             m.m_Normals = (Vector3[])m_Normals.Clone();
-            m.m_Tangents = (Vector4[])m_Tangents.Clone();
             m.m_UV = (Vector2[])m_UV.Clone();
-            m.m_UV2 = (Vector2[])m_UV2.Clone();
             m.m_Colors = (Color[])m_Colors.Clone();
             m.m_SubMeshes = m_SubMeshes.ConvertAll(s => (int[])s.Clone());
             m.m_BindPoses = (Matrix4x4[])m_BindPoses.Clone();
@@ -58,9 +54,7 @@ namespace UnityEngine
         }
 
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
-        public Vector4[] tangents { get => (Vector4[])m_Tangents.Clone(); set => m_Tangents = value == null ? new Vector4[0] : (Vector4[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = value == null ? new Vector2[0] : (Vector2[])value.Clone(); }
-        public Vector2[] uv2 { get => (Vector2[])m_UV2.Clone(); set => m_UV2 = value == null ? new Vector2[0] : (Vector2[])value.Clone(); }
         public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = value == null ? new Color[0] : (Color[])value.Clone(); }
 
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_BindPoses.Clone(); set => m_BindPoses = value == null ? new Matrix4x4[0] : (Matrix4x4[])value.Clone(); }
@@ -90,18 +84,28 @@ namespace UnityEngine
             set
             {
                 var t = value == null ? new int[0] : (int[])value.Clone();
-                CheckIndices(t);
+                if (!CheckIndices(t)) return;
                 m_SubMeshes = new List<int[]> { t };
                 m_Version++;
                 RecalculateBounds();
             }
         }
 
-        void CheckIndices(int[] t)
+        // like the engine: bad indices are logged and the triangles are left as they were
+        bool CheckIndices(int[] t)
         {
-            if (t.Length % 3 != 0) throw new ArgumentException("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
+            if (t.Length % 3 != 0)
+            {
+                Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
+                return false;
+            }
             foreach (int i in t)
-                if (i < 0 || i >= m_Vertices.Length) throw new ArgumentException("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: " + t.Length + ", VertexCount: " + m_Vertices.Length);
+                if (i < 0 || i >= m_Vertices.Length)
+                {
+                    Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: " + t.Length + ", VertexCount: " + m_Vertices.Length);
+                    return false;
+                }
+            return true;
         }
 
         internal List<int[]> SubMeshesInternal => m_SubMeshes;
@@ -115,33 +119,26 @@ namespace UnityEngine
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
 
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs?.ToArray());
+        // only channel 0 is kept
         public void SetUVs(int channel, Vector2[] uvs)
         {
             if (channel == 0) uv = uvs;
-            else if (channel == 1) uv2 = uvs;
         }
 
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
-
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
+        public void SetTriangles(int[] triangles, int submesh)
         {
             if (submesh < 0 || submesh >= m_SubMeshes.Count) throw new IndexOutOfRangeException("Failed setting triangles. Submesh index is out of bounds.");
             var t = triangles == null ? new int[0] : (int[])triangles.Clone();
-            CheckIndices(t);
+            if (!CheckIndices(t)) return;
             m_SubMeshes[submesh] = t;
             m_Version++;
-            if (calculateBounds) RecalculateBounds();
+            RecalculateBounds();
         }
 
-        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true);
-
-
-        public void Clear() => Clear(true);
-
-        public void Clear(bool keepVertexLayout)
+        public void Clear()
         {
-            m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_Tangents = new Vector4[0];
-            m_UV = new Vector2[0]; m_UV2 = new Vector2[0]; m_Colors = new Color[0];
+            m_Vertices = new Vector3[0]; m_Normals = new Vector3[0];
+            m_UV = new Vector2[0]; m_Colors = new Color[0];
             m_SubMeshes = new List<int[]> { new int[0] };
             m_BoneWeights = new BoneWeight[0];
             m_Bounds = default;
@@ -172,7 +169,6 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             m_Normals = n;
         }
-
     }
 
     public sealed class MeshFilter : Component
@@ -180,19 +176,5 @@ namespace UnityEngine
         Mesh m_Mesh;
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-
-        // the engine gives each filter its own copy on first access
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh == null) { m_Mesh = new Mesh(); m_Owned = true; return m_Mesh; }
-                if (!m_Owned) { m_Mesh = (Mesh)m_Mesh.CloneAsset(); m_Mesh.name = m_Mesh.name + " Instance"; m_Owned = true; }
-                return m_Mesh;
-            }
-            set { m_Mesh = value; m_Owned = false; }
-        }
-
-        bool m_Owned;
     }
 }

@@ -59,7 +59,6 @@ namespace UnityEngine
             set { sharedMaterial = value; m_OwnsMaterial = true; }
         }
 
-
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) { m_Block = null; return; }
@@ -85,7 +84,6 @@ namespace UnityEngine
             get => m_LocalBounds ?? MeshBounds();
             set => m_LocalBounds = value;
         }
-
 
         // the local bounds' corners taken to world space, boxed again
         public Bounds bounds
@@ -120,7 +118,6 @@ namespace UnityEngine
         public bool updateWhenOffscreen { get; set; }
 
         internal override Bounds MeshBounds() => sharedMesh != null ? sharedMesh.bounds : default;
-
     }
 
     public sealed class LineRenderer : Renderer
@@ -153,6 +150,7 @@ namespace UnityEngine
         public void Clear() { }
     }
 
+    [RequireComponent(typeof(MeshRenderer))]
     public sealed class TextMesh : Component
     {
         public string text { get; set; } = "";
@@ -179,6 +177,7 @@ namespace UnityEngine
         public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
 
+    [System.Serializable]
     public class Gradient
     {
         GradientColorKey[] m_Color = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
@@ -189,6 +188,5 @@ namespace UnityEngine
             m_Color = colorKeys == null ? new GradientColorKey[0] : (GradientColorKey[])colorKeys.Clone();
             m_Alpha = alphaKeys == null ? new GradientAlphaKey[0] : (GradientAlphaKey[])alphaKeys.Clone();
         }
-
     }
 }

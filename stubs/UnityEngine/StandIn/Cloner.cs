@@ -103,8 +103,7 @@ namespace UnityEngine.StandIn
                         if (t == typeof(Behaviour)) { if (f.Name == "m_Enabled") list.Add(f); continue; }
                         if (t.Assembly == s_Engine) { list.Add(f); continue; }
                         if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
-                        if (!f.IsPublic) continue;
-                        if (typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
+                        if (!f.IsPublic || !Serializable(f.FieldType)) continue;
                         list.Add(f);
                     }
                 }
@@ -112,6 +111,19 @@ namespace UnityEngine.StandIn
                 s_Fields[type] = fs;
                 return fs;
             }
+        }
+
+        // the field types the engine serializes: primitives, enums, strings, engine objects and
+        // values, [Serializable] types, and one-level arrays and lists of those
+        static bool Serializable(Type t, bool inContainer = false)
+        {
+            if (t.IsPrimitive || t.IsEnum || t == typeof(string)) return true;
+            if (typeof(Object).IsAssignableFrom(t)) return true;
+            if (t.IsArray) return !inContainer && t.GetArrayRank() == 1 && Serializable(t.GetElementType(), true);
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return !inContainer && Serializable(t.GetGenericArguments()[0], true);
+            if (t.IsAbstract || t.IsInterface || t.IsGenericType || t == typeof(object) || typeof(Delegate).IsAssignableFrom(t)) return false;
+            if (t.Assembly == s_Engine && t.IsValueType) return true;
+            return t.IsDefined(typeof(SerializableAttribute), false);
         }
 
         static void CopyFields(Component src, Component dst, Dictionary<object, object> map)

@@ -59,13 +59,10 @@ namespace UnityEngine.StandIn
                             if (a != null && m.GetParameters().Length == 0 && !m.ContainsGenericParameters) methods.Add((m, a.loadType));
                         }
                 }
-                RunInit(methods, t => t == RuntimeInitializeLoadType.SubsystemRegistration);
-                RunInit(methods, t => t == RuntimeInitializeLoadType.AfterAssembliesLoaded);
-                RunInit(methods, t => t == RuntimeInitializeLoadType.BeforeSplashScreen);
-                RunInit(methods, t => t == RuntimeInitializeLoadType.BeforeSceneLoad);
+                RunInit(methods, RuntimeInitializeLoadType.BeforeSceneLoad);
                 if (!s_Initialized) BuildFirstScene();
                 s_Initialized = true;
-                RunInit(methods, t => t == RuntimeInitializeLoadType.AfterSceneLoad);
+                RunInit(methods, RuntimeInitializeLoadType.AfterSceneLoad);
             }
             finally
             {
@@ -73,11 +70,11 @@ namespace UnityEngine.StandIn
             }
         }
 
-        static void RunInit(List<(MethodInfo m, RuntimeInitializeLoadType t)> methods, Func<RuntimeInitializeLoadType, bool> which)
+        static void RunInit(List<(MethodInfo m, RuntimeInitializeLoadType t)> methods, RuntimeInitializeLoadType which)
         {
             foreach (var (m, t) in methods)
             {
-                if (!which(t)) continue;
+                if (t != which) continue;
                 try { m.Invoke(null, null); }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
                 catch (Exception e) { Debug.LogException(e); }
@@ -133,17 +130,17 @@ namespace UnityEngine.StandIn
 
         internal static void QueueDestroy(Object obj, float delay)
         {
-            if (obj.m_DestroyQueued && delay > 0f) return;
+            if (obj.m_DestroyQueued) return;
             if (delay <= 0f) obj.m_DestroyQueued = true;
             s_Destroy.Add((obj, delay <= 0f ? float.NegativeInfinity : Time.time + delay));
         }
 
-        internal static void Invoke(MonoBehaviour mb, MethodInfo m, object[] args = null)
+        internal static void Invoke(MonoBehaviour mb, MethodInfo m)
         {
             if (m == null) return;
             try
             {
-                m.Invoke(mb, args);
+                m.Invoke(mb, null);
             }
             catch (TargetInvocationException e)
             {

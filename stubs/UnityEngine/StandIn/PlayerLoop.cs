@@ -198,7 +198,8 @@ namespace UnityEngine.StandIn
             // Start for every behaviour enabled since the last start point, also those enabled by a Start
             for (int guard = 0; s_StartQueue.Count > 0 && guard < 100; guard++)
             {
-                var batch = s_StartQueue.ToArray();
+                // in [DefaultExecutionOrder] order, then by creation
+                var batch = s_StartQueue.OrderBy(b => b.m_Cb.Order).ThenBy(b => b.m_Seq).ToArray();
                 s_StartQueue.Clear();
                 foreach (var mb in batch)
                 {

@@ -386,11 +386,11 @@ public sealed partial class GameScreen : MonoBehaviour
             _s.Mail.Sent        += () => { AddChat("（邮件）信寄出去了"); _mailWnd.ClearDraft();
                                            L2.State.Mail.MailRequests.Outbox(_s); };
             // Connects only after every handler above is attached, so no early packet is handled
-            // by a missing handler.
-            await _game.ConnectAsync(ticket, System.Threading.CancellationToken.None);
-            // The character list arrives later through Lobby.ListChanged, which moves the screen
-            // to the character step.
+            // by a missing handler. The status is set first: the character list can arrive through
+            // Lobby.ListChanged (which clears it and moves the screen to the character step)
+            // before the connect's continuation runs.
             _status = "等角色列表 …";
+            await _game.ConnectAsync(ticket, System.Threading.CancellationToken.None);
         }
         catch (LoginException lex) { _step = Step.Login; _status = "进服被拒：" + lex.Message; }
         catch (System.Exception ex) { _step = Step.Login; _status = "进服失败：" + NoIp(ex.Message); }

@@ -45,7 +45,7 @@ namespace L2.Boot
             _bar.Caption=sc=>sc.Type switch
             {
                 ShortcutType.Item =>"",  // 药水数量由右下角的 .Num 标签显示，这里不重复叠
-                ShortcutType.Macro=>Names.Npc(sc.Id)!=""?Names.Npc(sc.Id):("宏"+sc.Id),
+                ShortcutType.Macro=>ShortcutMacroText(sc)??("宏"+sc.Id),  // 宏的缩写
                 ShortcutType.Action=>"",
                 ShortcutType.Skill =>"",
                 ShortcutType.Recipe=>"",
@@ -58,7 +58,7 @@ namespace L2.Boot
             _bar.OnUse=UseShortcut;
             _bar.OnNote=AddChat;
             _bar.ForceOn=false;  // 强制攻击默认关
-            _bar.OnForceAttack=delegate{ DoAction(2); };
+            _bar.OnForceAttack=ToggleForceAttack;  // 状态键：切换强制攻击（DoAction(2) 读 ForceOn）
             _bar.OnPlace=RegisterPending;
             _bar.OnDrop=DropOnShortcut;
             // 从快捷栏往外拖：清掉对应的格子

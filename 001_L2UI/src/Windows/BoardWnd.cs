@@ -42,6 +42,9 @@ public sealed class BoardWnd
     public void Close()
     {
         Open = false;
+        // Nothing is on show any more, so the next page loads whatever its serial (a new session
+        // counts its serials from the start again).
+        _serial = -1;
         TextBox.Release("布告栏.");
     }
 

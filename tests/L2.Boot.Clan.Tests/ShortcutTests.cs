@@ -1,0 +1,160 @@
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using L2.Boot.Tests;
+using L2.UI.Common;
+using Xunit;
+
+namespace L2.Boot.Clan.Tests
+{
+    /// <summary>
+    /// Group Q of jobs.md: the shortcut bar. Its cells come from the client's layout file
+    /// (system/uiconfig.ini); the tests give it one row of cells and the lock button.
+    /// </summary>
+    [Collection("game")]
+    public sealed class ShortcutTests : GameTest
+    {
+        public ShortcutTests(Player p) : base(p) { }
+
+        string Log => string.Join("\n", _p.ServerLog);
+
+        /// <summary>0x45: action 0 (坐下) in slot 1, skill 3 level 1 in slot 2.</summary>
+        const string Bar = "send all C 0x45 D 2 D 3 D 1 D 0 D 0 D 2 D 2 D 3 D 1 C 0 D 0";
+
+        [Fact]  // job 115
+        public void PinMacro_AsksForACellAndRegistersTheMacroThere()
+        {
+            Layout();
+            EnterWorld();
+            _p.Server.Command("send all C 0xE8 D 1 C 0 C 1 C 1 D 5 S Hi S \"\" S HA C 1 C 1 C 1 C 3 D 0 C 0 S \"hello all\"");
+            _p.Do("key alt+r");
+            Assert.True(_p.Until(g => g.Contains("\"Hi\"")), _p.Gui());
+            _p.Do("click \"Hi\"");
+            _p.Do("click \"放快捷栏\"");
+            Assert.True(_p.Until(g => g.Contains("点一格放上「Hi」")), _p.Gui());
+            _p.Do("click " + Cell(1));
+            // 0x3D: type 4 (macro), slot 0, id 5, level 0, 0.
+            Assert.True(_p.Until(_ => Sent(@"<- 0x3D body \[04 00 00 00 00 00 00 00 05 00 00 00 00 00 00 00 00 00 00 00\]")), Log);
+            Assert.True(_p.Until(g => !g.Contains("点一格放上")), _p.Gui());
+            // Once the server's 0x44 puts it there, the cell runs the macro: its line is said.
+            _p.Server.Command("send all C 0x44 D 4 D 0 D 5 D 0");
+            _p.Do("wait 0.3");
+            _p.Do("key alt+r");
+            CloseWindow("按键宏");
+            // The cell is captioned with the macro's acronym.
+            Assert.True(_p.Until(g => g.Contains("\"HA\"")), _p.Gui());
+            _p.Do("click " + Cell(1));
+            Assert.True(_p.Until(_ => Sent(@"<- 0x49 body \[" + Utf16("hello all") + @" 00 00 00 00\]")), Log);
+        }
+
+        [Fact]  // job 116
+        public void BarCells_UseTheirActionAndSkill()
+        {
+            Layout();
+            EnterWorld();
+            _p.Server.Command(Bar);
+            _p.Do("wait 0.3");
+            _p.Do("click " + Cell(2));
+            Assert.True(_p.Until(_ => Sent(@"<- 0x56 body \[00 00 00 00 00 00 00 00 00\]")), Log);
+            _p.Do("click " + Cell(3));
+            Assert.True(_p.Until(_ => Sent(@"<- 0x39 body \[03 00 00 00 00 00 00 00 00\]")), Log);
+        }
+
+        [Fact]  // job 117
+        public void Arrange_BagItemOnACellMoveACellAndDragItOff()
+        {
+            Layout();
+            EnterWorld();
+            _p.Server.Command(Bar);
+            _p.Do("wait 0.3");
+            // A cell dragged onto an empty one moves there: registered at slot 4, slot 1 deleted.
+            _p.Do("drag " + Cell(2) + " " + Cell(5));
+            Assert.True(_p.Until(_ => Sent(@"<- 0x3D body \[03 00 00 00 04 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00\]")), Log);
+            Assert.True(_p.Until(_ => Sent(@"<- 0x3F body \[01 00 00 00\]")), Log);
+            // The server's 0x44 puts it in slot 4; dragged off the bar into the world, it is deleted.
+            _p.Server.Command("send all C 0x44 D 3 D 4 D 0 D 0");
+            _p.Do("wait 0.3");
+            _p.Do("drag " + Cell(5) + " 640 300");
+            Assert.True(_p.Until(_ => Sent(@"<- 0x3F body \[04 00 00 00\]")), Log);
+            // An item picked in the bag, then a cell: registered there by its object id.
+            _p.Do("key alt+i");
+            Assert.True(_p.Until(g => g.Contains("道具清单") && g.Contains("\"250\"")), _p.Gui());
+            _p.Do("click \"250\"");
+            Assert.True(_p.Until(g => g.Contains("点一格放上")), _p.Gui());
+            _p.Do("click " + Cell(6));
+            Assert.True(_p.Until(_ => Sent(@"<- 0x3D body \[01 00 00 00 05 00 00 00 (.. ){4}00 00 00 00 00 00 00 00\]")), Log);
+            _p.Do("key alt+i");
+        }
+
+        [Fact]  // job 118
+        public void LockedBar_RefusesPlacingAndDraggingOff()
+        {
+            Layout();
+            EnterWorld();
+            _p.Server.Command(Bar);
+            _p.Do("wait 0.3");
+            _p.Do("click " + Lock());
+            Assert.True(_p.Until(g => g.Contains("快捷栏：锁住")), _p.Gui());
+            _p.Do("drag " + Cell(2) + " 640 300");
+            _p.Do("key alt+i");
+            Assert.True(_p.Until(g => g.Contains("道具清单") && g.Contains("\"250\"")), _p.Gui());
+            _p.Do("click \"250\"");
+            Assert.True(_p.Until(g => g.Contains("快捷栏锁住了，先按右边的锁打开")), _p.Gui());
+            _p.Do("click " + Cell(6));
+            _p.Do("wait 0.3");
+            Assert.DoesNotContain(_p.ServerLog, l => l.Contains("<- 0x3F") || l.Contains("<- 0x3D"));
+            _p.Do("key alt+i");
+            _p.Do("click " + Lock());
+            Assert.True(_p.Until(g => g.Contains("快捷栏：解锁")), _p.Gui());
+        }
+
+        /// <summary>
+        /// The layout file with the horizontal bar's twelve cells and its lock button, read again
+        /// from the client's data (the same as a client started with it).
+        /// </summary>
+        static void Layout()
+        {
+            string dir = L2.Data.L2text.Names.Dir;
+            Directory.CreateDirectory(dir);
+            var sb = new StringBuilder();
+            for (int i = 1; i <= 12; i++)
+                sb.Append("[ShortcutWndHorizontal.Shortcut" + i + "]\nRp=1\nAp=1\nX=" + (20 + (i - 1) * 38) + "\nY=5\nW=36\nH=36\n");
+            foreach (string b in new[] { "LockBtn", "UnlockBtn" })
+                sb.Append("[ShortcutWndHorizontal." + b + "]\nRp=1\nAp=1\nX=480\nY=5\nW=20\nH=20\n");
+            string path = Path.Combine(dir, "uiconfig.ini");
+            if (File.Exists(path) && File.ReadAllText(path) == sb.ToString()) return;
+            File.WriteAllText(path, sb.ToString());
+            UiTex.Reset();
+        }
+
+        /// <summary>The F label of cell n (1-12) in the bar's first row: the cell's top left, scaled.</summary>
+        (float x, float y, float s) F(int n)
+        {
+            var f = _p.Gui().Split('\n').Last(l => l.StartsWith("Label ") && l.EndsWith("\"F" + n + "\"")).Split(' ');
+            return (float.Parse(f[1], CultureInfo.InvariantCulture), float.Parse(f[2], CultureInfo.InvariantCulture),
+                float.Parse(f[3], CultureInfo.InvariantCulture) / 16f);
+        }
+
+        static string At(float x, float y) => x.ToString("0", CultureInfo.InvariantCulture) + " " + y.ToString("0", CultureInfo.InvariantCulture);
+
+        string Cell(int n) { var (x, y, s) = F(n); return At(x + 17 * s, y + 18 * s); }
+
+        /// <summary>The lock button: 480, 5 in the row, F1's cell at 20, 5.</summary>
+        string Lock() { var (x, y, s) = F(1); return At(x + (490 - 21) * s, y + 10 * s); }
+
+        /// <summary>Presses the close box of the window with that title (top right of its frame).</summary>
+        void CloseWindow(string title)
+        {
+            System.Func<string, int> count = g => g.Split('\n').Count(l => l.StartsWith("Label ") && l.EndsWith("\"" + title + "\""));
+            string before = _p.Gui();
+            if (count(before) == 0) return;
+            var f = before.Split('\n').Last(l => l.StartsWith("Label ") && l.EndsWith("\"" + title + "\"")).Split(' ');
+            float s = 39f / 37f;
+            float x = float.Parse(f[1], CultureInfo.InvariantCulture) + float.Parse(f[3], CultureInfo.InvariantCulture) - 18 * s;
+            float y = float.Parse(f[2], CultureInfo.InvariantCulture) + 10 * s;
+            _p.Do("click " + At(x, y));
+            Assert.True(_p.Until(g => count(g) < count(before)), "still open: " + title + "\n" + _p.Gui());
+        }
+    }
+}

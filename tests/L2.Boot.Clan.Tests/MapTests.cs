@@ -9,7 +9,7 @@ namespace L2.Boot.Clan.Tests
 {
     /// <summary>Group P of jobs.md: the world map, teleport bookmarks, the airship list and the town map.</summary>
     [Collection("game")]
-    public sealed class MapTests : GameTest
+    public sealed class MapTests : ActionWindowTest
     {
         public MapTests(Player p) : base(p) { }
 
@@ -98,19 +98,6 @@ namespace L2.Boot.Clan.Tests
             Assert.True(_p.Until(g => arrows(g) == none), _p.Gui());
         }
 
-        /// <summary>Presses the close box of the window with that title (top right of its frame).</summary>
-        void CloseWindow(string title)
-        {
-            System.Func<string, int> count = g => g.Split('\n').Count(l => l.StartsWith("Label ") && l.EndsWith("\"" + title + "\""));
-            string before = _p.Gui();
-            var f = before.Split('\n').Last(l => l.StartsWith("Label ") && l.EndsWith("\"" + title + "\"")).Split(' ');
-            float s = 39f / 37f;
-            float x = float.Parse(f[1], CultureInfo.InvariantCulture) + float.Parse(f[3], CultureInfo.InvariantCulture) - 18 * s;
-            float y = float.Parse(f[2], CultureInfo.InvariantCulture) + 10 * s;
-            _p.Do("click " + x.ToString("0", CultureInfo.InvariantCulture) + " " + y.ToString("0", CultureInfo.InvariantCulture));
-            Assert.True(_p.Until(g => count(g) < count(before)), "still open: " + title + "\n" + _p.Gui());
-        }
-
         /// <summary>The centre of the first text field drawn after a label.</summary>
         string FieldAfter(string label)
         {
@@ -120,24 +107,6 @@ namespace L2.Boot.Clan.Tests
             float x = float.Parse(f[1], CultureInfo.InvariantCulture) + float.Parse(f[3], CultureInfo.InvariantCulture) / 2;
             float y = float.Parse(f[2], CultureInfo.InvariantCulture) + float.Parse(f[4], CultureInfo.InvariantCulture) / 2;
             return x.ToString("0", CultureInfo.InvariantCulture) + " " + y.ToString("0", CultureInfo.InvariantCulture);
-        }
-
-        /// <summary>actionname.tsv in the client's data: basic actions 0 and 64, pet actions 15 (set 4).</summary>
-        static void Actions()
-        {
-            string d = Names.Dir;
-            Directory.CreateDirectory(d);
-            File.WriteAllText(Path.Combine(d, "actionname.tsv"), "0\t1\t坐下\n64\t1\t自由传送\n7\t2\t邀请\n15\t4\t跟随\n56\t3\t同盟邀请\n");
-            Names.Dir = ""; Names.Dir = d;
-        }
-
-        /// <summary>The centre of cell i under a section label of the action window (37 × 36 cells, S scaled).</summary>
-        string Cell(string section, int i)
-        {
-            var f = _p.Gui().Split('\n').First(l => l.StartsWith("Label ") && l.EndsWith("\"" + section + "\"")).Split(' ');
-            float x = float.Parse(f[1], CultureInfo.InvariantCulture), y = float.Parse(f[2], CultureInfo.InvariantCulture);
-            float s = 39f / 37f;
-            return (x + (i * 37 + 18) * s).ToString("0", CultureInfo.InvariantCulture) + " " + (y + 38 * s).ToString("0", CultureInfo.InvariantCulture);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace L2.Boot.Clan.Tests
 {
     /// <summary>Group R of jobs.md: the pet window, the pet's bag and riding.</summary>
     [Collection("game")]
-    public sealed class PetTests : GameTest
+    public sealed class PetTests : ActionWindowTest
     {
         public PetTests(Player p) : base(p) { }
 
@@ -87,28 +87,6 @@ namespace L2.Boot.Clan.Tests
             Assert.True(_p.Until(g => g.Contains("骑上了 坐骑")), _p.Gui());
             _p.Server.Command("send all C 0x8C D 268435456 D 0 D 0 D 0 D 0 D 0 D 0");
             Assert.True(_p.Until(g => g.Contains("从坐骑上下来了")), _p.Gui());
-        }
-
-        /// <summary>actionname.tsv in the client's data: basic actions 0 and 64, party 7, social 56, pet actions 15 (set 4).</summary>
-        static void Actions()
-        {
-            string d = Names.Dir;
-            Directory.CreateDirectory(d);
-            File.WriteAllText(Path.Combine(d, "actionname.tsv"), "0\t1\t坐下\n64\t1\t自由传送\n7\t2\t邀请\n15\t4\t跟随\n56\t3\t同盟邀请\n");
-            Names.Dir = ""; Names.Dir = d;
-        }
-
-        /// <summary>Presses the close box of the window with that title (top right of its frame).</summary>
-        void CloseWindow(string title)
-        {
-            System.Func<string, int> count = g => g.Split('\n').Count(l => l.StartsWith("Label ") && l.EndsWith("\"" + title + "\""));
-            string before = _p.Gui();
-            var f = before.Split('\n').Last(l => l.StartsWith("Label ") && l.EndsWith("\"" + title + "\"")).Split(' ');
-            float s = 39f / 37f;
-            float x = float.Parse(f[1], CultureInfo.InvariantCulture) + float.Parse(f[3], CultureInfo.InvariantCulture) - 18 * s;
-            float y = float.Parse(f[2], CultureInfo.InvariantCulture) + 10 * s;
-            _p.Do("click " + x.ToString("0", CultureInfo.InvariantCulture) + " " + y.ToString("0", CultureInfo.InvariantCulture));
-            Assert.True(_p.Until(g => count(g) < count(before)), "still open: " + title + "\n" + _p.Gui());
         }
     }
 }

@@ -142,19 +142,5 @@ namespace L2.Boot.Clan.Tests
 
         /// <summary>The lock button: 480, 5 in the row, F1's cell at 20, 5.</summary>
         string Lock() { var (x, y, s) = F(1); return At(x + (490 - 21) * s, y + 10 * s); }
-
-        /// <summary>Presses the close box of the window with that title (top right of its frame).</summary>
-        void CloseWindow(string title)
-        {
-            System.Func<string, int> count = g => g.Split('\n').Count(l => l.StartsWith("Label ") && l.EndsWith("\"" + title + "\""));
-            string before = _p.Gui();
-            if (count(before) == 0) return;
-            var f = before.Split('\n').Last(l => l.StartsWith("Label ") && l.EndsWith("\"" + title + "\"")).Split(' ');
-            float s = 39f / 37f;
-            float x = float.Parse(f[1], CultureInfo.InvariantCulture) + float.Parse(f[3], CultureInfo.InvariantCulture) - 18 * s;
-            float y = float.Parse(f[2], CultureInfo.InvariantCulture) + 10 * s;
-            _p.Do("click " + At(x, y));
-            Assert.True(_p.Until(g => count(g) < count(before)), "still open: " + title + "\n" + _p.Gui());
-        }
     }
 }

@@ -85,6 +85,19 @@ namespace L2.Boot.Tests
             string.Join(" ", System.Text.Encoding.Unicode.GetBytes(s + "\0").Select(b => b.ToString("X2")));
 
         protected bool Sent(string pattern) => _p.ServerLog.Any(l => System.Text.RegularExpressions.Regex.IsMatch(l, pattern));
+
+        /// <summary>Closes the newest window with that title by its X and waits until it is gone.</summary>
+        protected void CloseWindow(string title)
+        {
+            System.Func<string, int> count = g => g.Split('\n').Count(l => l.StartsWith("Label ") && l.EndsWith("\"" + title + "\""));
+            string before = _p.Gui();
+            var f = before.Split('\n').Last(l => l.StartsWith("Label ") && l.EndsWith("\"" + title + "\"")).Split(' ');
+            float s = 39f / 37f;
+            float x = float.Parse(f[1], CultureInfo.InvariantCulture) + float.Parse(f[3], CultureInfo.InvariantCulture) - 18 * s;
+            float y = float.Parse(f[2], CultureInfo.InvariantCulture) + 10 * s;
+            _p.Do("click " + x.ToString("0", CultureInfo.InvariantCulture) + " " + y.ToString("0", CultureInfo.InvariantCulture));
+            Assert.True(_p.Until(g => count(g) < count(before)), "still open: " + title + "\n" + _p.Gui());
+        }
     }
 
     /// <summary>The player (started once), its data folder and the stand-in server.</summary>

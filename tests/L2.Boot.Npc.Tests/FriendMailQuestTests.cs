@@ -8,30 +8,9 @@ namespace L2.Boot.Npc.Tests
 {
     /// <summary>Groups N and O: friends, mail, quests and the tutorial.</summary>
     [Collection("game")]
-    public sealed class FriendMailQuestTests : GameTest, IDisposable
+    public sealed class FriendMailQuestTests : NpcGameTest
     {
         public FriendMailQuestTests(Player p) : base(p) { }
-
-        /// <summary>A string field as raw bytes (UTF-16LE and the 2-byte zero), so any text fits.</summary>
-        static string S(string s) => "X " + string.Concat(System.Text.Encoding.Unicode.GetBytes(s + "\0").Select(b => b.ToString("x2")));
-
-        string Log() => string.Join("\n", _p.ServerLog);
-
-        /// <summary>
-        /// Windows stay open across sessions, and a world window's own 确定 would take the press
-        /// meant for the offline popup. So a test that ends in the world is first closed from the
-        /// server side, and the popup is on screen before the shared Dispose presses 确定.
-        /// </summary>
-        void IDisposable.Dispose()
-        {
-            string g = _p.Gui();
-            if (!g.Contains("\"开始游戏\"") && !g.Contains("第一服务器") && !(g.Contains("\"登录\"") && g.Contains("TextField")))
-            {
-                _p.Server.Command("send all C 0x20");
-                _p.Until(s => s.Contains("你已离线"));
-            }
-            Dispose();
-        }
 
         /// <summary>
         /// Clicks a button of the bottom-right menu bar (icons without text): 0-3 状态 道具 动作 技能,
@@ -49,15 +28,6 @@ namespace L2.Boot.Npc.Tests
             var f = _p.Gui().Split('\n').Last(l => l.StartsWith("TextField ")).Split(' ');
             _p.Do("click " + (float.Parse(f[1], CultureInfo.InvariantCulture) + 5).ToString(CultureInfo.InvariantCulture) + " " + (float.Parse(f[2], CultureInfo.InvariantCulture) + 5).ToString(CultureInfo.InvariantCulture));
             _p.Do("type " + text);
-        }
-
-        /// <summary>Presses the close box at the top right of the window with that title.</summary>
-        void CloseBox(string title)
-        {
-            var f = _p.Gui().Split('\n').Last(l => l.StartsWith("Label ") && l.EndsWith(" \"" + title + "\"")).Split(' ');
-            float x = float.Parse(f[1], CultureInfo.InvariantCulture) + float.Parse(f[3], CultureInfo.InvariantCulture) - 19;
-            float y = float.Parse(f[2], CultureInfo.InvariantCulture) + 11;
-            _p.Do("click " + x.ToString(CultureInfo.InvariantCulture) + " " + y.ToString(CultureInfo.InvariantCulture));
         }
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);

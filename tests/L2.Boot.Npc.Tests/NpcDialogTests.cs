@@ -8,45 +8,13 @@ namespace L2.Boot.Npc.Tests
 {
     /// <summary>Group J: NPC dialogs, shops, exchange, warehouse, try-on, freight, auction, board and premium items.</summary>
     [Collection("game")]
-    public sealed class NpcDialogTests : GameTest, IDisposable
+    public sealed class NpcDialogTests : NpcGameTest
     {
         public NpcDialogTests(Player p) : base(p) { }
-
-        /// <summary>A string field as raw bytes (UTF-16LE and the 2-byte zero), so any text fits.</summary>
-        static string S(string s) => "X " + string.Concat(System.Text.Encoding.Unicode.GetBytes(s + "\0").Select(b => b.ToString("x2")));
 
         /// <summary>One item as the state layer's item reader takes it: object, item id, location, count, then zeros.</summary>
         static string Item(int oid, int itemId, long count) =>
             $"D {oid} D {itemId} D 0 Q {count} H 0 H 0 H 0 D 0 H 0 H 0 D 0 D 0 D 0 H 0 H 0 H 0 H 0 H 0 H 0 H 0 H 0 X 000000000000";
-
-        string Log() => string.Join("\n", _p.ServerLog);
-
-        /// <summary>
-        /// Windows stay open across sessions, and a world window's own 确定 would take the press
-        /// meant for the offline popup. So a test that ends in the world is first closed from the
-        /// server side, and the popup is on screen before the shared Dispose presses 确定.
-        /// </summary>
-        void IDisposable.Dispose()
-        {
-            string g = _p.Gui();
-            if (!g.Contains("\"开始游戏\"") && !g.Contains("第一服务器") && !(g.Contains("\"登录\"") && g.Contains("TextField")))
-            {
-                _p.Server.Command("send all C 0x20");
-                _p.Until(s => s.Contains("你已离线"));
-            }
-            Dispose();
-        }
-
-        void Click(string text) => _p.Do("click \"" + text + "\"");
-
-        /// <summary>Presses the close box at the top right of the window with that title.</summary>
-        void CloseBox(string title)
-        {
-            var f = _p.Gui().Split('\n').Last(l => l.StartsWith("Label ") && l.EndsWith(" \"" + title + "\"")).Split(' ');
-            float x = float.Parse(f[1], CultureInfo.InvariantCulture) + float.Parse(f[3], CultureInfo.InvariantCulture) - 19;
-            float y = float.Parse(f[2], CultureInfo.InvariantCulture) + 11;
-            _p.Do("click " + x.ToString(CultureInfo.InvariantCulture) + " " + y.ToString(CultureInfo.InvariantCulture));
-        }
 
         [Fact]
         public void NpcHtml_ShowsThePageAndItsLinksGoBackAsBypassAndLink()

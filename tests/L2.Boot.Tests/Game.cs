@@ -45,7 +45,9 @@ namespace L2.Boot.Tests
             else
             {
                 _p.Server.Command("send all C 0x20");
-                _p.Until(s => s.Contains("\"确定\""));
+                // Windows stay open across sessions and may have a 确定 of their own: wait for
+                // the offline popup itself.
+                _p.Until(s => s.Contains("你已离线") && s.Contains("\"确定\""));
                 _p.Do("click \"确定\"");
             }
             _p.Until(s => s.Contains("\"登录\"") && s.Contains("TextField"));

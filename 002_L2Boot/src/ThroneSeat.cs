@@ -16,7 +16,7 @@ namespace L2.Boot
 
         /// <summary>
         /// Runs after ActorView.Update has placed every body, so the seat wins for this frame.
-        /// SittingOn is never cleared, so only objects still sitting are seated.
+        /// ChangeWaitType takes an object out of SittingOn when it stands; only objects still sitting are seated.
         /// </summary>
         void LateUpdate()
         {

@@ -97,9 +97,9 @@ example: send 2 C 0x4A D 268435456 D 0 S GM D 0 S ""hello there""";
                     break;
                 case "S": w.S(v); break;
                 case "X":
-                    w.B(HexBytes(v));
+                    foreach (byte b in HexBytes(v)) w.C(b);
                     // Further hex groups may follow, separated by spaces.
-                    while (at < t.Count && t[at].Length % 2 == 0 && IsHex(t[at])) w.B(HexBytes(t[at++]));
+                    while (at < t.Count && t[at].Length % 2 == 0 && IsHex(t[at])) foreach (byte b in HexBytes(t[at++])) w.C(b);
                     break;
                 default: throw new FormatException($"unknown field letter '{letter}'");
             }

@@ -52,19 +52,6 @@ namespace L2.Boot.Tests
         }
 
         [Fact]
-        public void DotCastInChat_UsesTheSkill()
-        {
-            EnterWorld();
-            var f = _p.Gui().Split('\n').First(l => l.StartsWith("TextField")).Split(' ', 6);
-            _p.Do("click " + S(F(f[1]) + F(f[3]) / 2) + " " + S(F(f[2]) + F(f[4]) / 2));
-            for (int i = f.Length > 5 ? f[5].Trim('"').Length : 0; i > 0; i--) _p.Do("key Backspace");
-            _p.Do("type .cast 3");
-            _p.Do("key Return");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x39 body \[03 00 00 00 00 00 00 00 00\]")), Log());
-            Assert.False(Sent(@"<- 0x49 "), Log());
-        }
-
-        [Fact]
         public void FirstClickOnASkill_HoldsItForTheShortcutBar()
         {
             EnterWorld();

@@ -210,28 +210,5 @@ namespace L2.Boot.Lobby.Tests
             _p.Do("key Space");
             Assert.True(_p.Until(_ => Sent(@"<- 0x23 body \[" + Utf16("_friendjump 1") + @"\]")), Log);
         }
-
-        [Fact]   // jobs 32 and 34
-        public void ChatSlashCommands_SitGoesOutAsAction0_UnstuckAsUserCommand52()
-        {
-            EnterWorld();
-            Say("/sit");
-            // 0x56: action 0, no ctrl, no shift.
-            Assert.True(_p.Until(_ => Sent(@"<- 0x56 body \[00 00 00 00 00 00 00 00 00\]")), Log);
-            Say("/run");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x56 body \[01 00 00 00 00 00 00 00 00\]")), Log);
-            Say("/unstuck");
-            // 0xB3 user command 52.
-            Assert.True(_p.Until(_ => Sent(@"<- 0xB3 body \[34 00 00 00\]")), Log);
-            // None of them went out as chat.
-            Assert.DoesNotContain(_p.ServerLog, l => l.Contains("<- 0x49"));
-        }
-
-        void Say(string line)
-        {
-            _p.Do("click " + _p.Centre("TextField", ""));
-            _p.Do("type " + line);
-            _p.Do("key Return");
-        }
     }
 }

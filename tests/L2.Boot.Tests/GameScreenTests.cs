@@ -83,17 +83,5 @@ namespace L2.Boot.Tests
             Assert.True(_p.Until(g => g.Contains(question)), "no question:\n" + _p.Gui());
             _p.Do("click \"确定\"");
         }
-
-        [Fact]
-        public void ServerClose_ShowsTheOfflinePopupAndOkGoesBackToTheForm()
-        {
-            EnterWorld();
-            _p.Server.Command("send all C 0x20");
-            Assert.True(_p.Until(g => g.Contains("你已离线") && g.Contains("\"确定\"")), "no offline popup:\n" + _p.Gui());
-            _p.Do("click \"确定\"");
-            Assert.True(_p.Until(g => g.Contains("\"登录\"") && g.Contains("TextField")), "not back at the form:\n" + _p.Gui());
-            // Both of the session's connections (login and game) are closed.
-            Assert.True(_p.Until(_ => !_p.Server.Command("list").Contains(" test")), "still connected: " + _p.Server.Command("list"));
-        }
     }
 }

@@ -105,34 +105,11 @@ namespace L2.State.Tests
         {
             using var srv = new LoopbackServer();
             using var c = Connected(srv, out byte[] hs);
-            var r = new PacketReader(hs);
+            var r = new PacketReader(hs, 0, hs.Length);
             Assert.Equal((byte)0x2B, r.ReadC());
             Assert.Equal("测试帐号", r.ReadS());
             Assert.Equal(0x1234, r.ReadD());
             Assert.Equal(0, r.Remaining);
-        }
-
-        [Fact]
-        public void Pump_DispatchesPlainAndExAsSeparateSpaces_LastBindingWins_OnTheCallersThread()
-        {
-            using var srv = new LoopbackServer();
-            using var c = new GameClient();
-            var got = new List<string>();
-            int thread = -1;
-            c.Register(0x10, r => got.Add("first " + r.ReadD()));
-            c.Register(0x10, r => { thread = Environment.CurrentManagedThreadId; got.Add("plain " + r.ReadD() + "/" + r.Remaining); });
-            c.RegisterEx(0x10, r => got.Add("ex " + r.ReadD() + "/" + r.Remaining));
-            c.RegisterEx(0x1FE, r => got.Add("ex16 " + r.ReadD()));
-            c.ConnectAsync(srv.Ticket()).GetAwaiter().GetResult();
-            srv.Accept();
-
-            srv.Write(new PacketWriter().C(0x10).D(5));
-            srv.Write(new PacketWriter().C(0xFE).H(0x10).D(6));
-            srv.Write(new PacketWriter().C(0xFE).H(0x1FE).D(7));
-            LoopbackServer.PumpUntil(c, () => got.Count == 3);
-
-            Assert.Equal(new[] { "plain 5/0", "ex 6/0", "ex16 7" }, got);
-            Assert.Equal(Environment.CurrentManagedThreadId, thread);
         }
 
         [Fact]

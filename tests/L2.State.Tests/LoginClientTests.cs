@@ -21,7 +21,8 @@ namespace L2.State.Tests
             using var lc = new LoginClient();
 
             var auth = lc.AuthenticateAsync("127.0.0.1", login.Port, "测试帐号", "pw");
-            var req = new PacketReader(login.Accept());
+            byte[] b = login.Accept();
+            var req = new PacketReader(b, 0, b.Length);
             Assert.Equal((0x00, "测试帐号", "pw"), (req.ReadC(), req.ReadS(), req.ReadS()));
             login.Write(new PacketWriter().C(0x03).D(2).C(2)
                 .D(1).S("10.0.0.1").D(7777).C(0).D(0).D(0)
@@ -35,7 +36,8 @@ namespace L2.State.Tests
                 (list[1].Id, list[1].Ip, list[1].Port, list[1].Online, list[1].CurrentPlayers, list[1].MaxPlayers));
 
             var pick = lc.SelectServerAsync(lc.LastServer);
-            var sel = new PacketReader(login.Read());   // same connection, kept open
+            b = login.Read();                           // same connection, kept open
+            var sel = new PacketReader(b, 0, b.Length);
             Assert.Equal((0x02, 2), (sel.ReadC(), sel.ReadD()));
             login.Write(new PacketWriter().C(0x05).D(-99));
             var ticket = await pick;
@@ -43,7 +45,8 @@ namespace L2.State.Tests
 
             using var gc = new GameClient();
             await gc.ConnectAsync(ticket);
-            var hs = new PacketReader(game.Accept());
+            b = game.Accept();
+            var hs = new PacketReader(b, 0, b.Length);
             Assert.Equal((0x2B, "测试帐号", -99), (hs.ReadC(), hs.ReadS(), hs.ReadD()));
         }
 

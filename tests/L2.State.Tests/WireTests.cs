@@ -30,7 +30,8 @@ namespace L2.State.Tests
         [Fact]
         public void Reader_ReadsEachSizeWithItsSign()
         {
-            var r = new PacketReader(new PacketWriter().C(0xFF).H(0xFFFE).D(-5).Q(long.MinValue + 1).F(-2.25).C(7).ToArray());
+            byte[] b = new PacketWriter().C(0xFF).H(0xFFFE).D(-5).Q(long.MinValue + 1).F(-2.25).C(7).ToArray();
+            var r = new PacketReader(b, 0, b.Length);
             Assert.Equal(24, r.Remaining);
             Assert.Equal((byte)255, r.ReadC());          // C is unsigned
             Assert.Equal((short)-2, r.ReadH());          // H sign-extends
@@ -46,7 +47,7 @@ namespace L2.State.Tests
         {
             byte[] b = new PacketWriter().S("测试a").S(null).S("").ToArray();
             Assert.Equal(Encoding.Unicode.GetBytes("测试a\0\0\0"), b);
-            var r = new PacketReader(b);
+            var r = new PacketReader(b, 0, b.Length);
             Assert.Equal("测试a", r.ReadS());
             Assert.Equal("", r.ReadS());
             Assert.Equal("", r.ReadS());
@@ -60,14 +61,14 @@ namespace L2.State.Tests
         [InlineData(new byte[0])]
         public void ReadS_Malformed_ThrowsFormatException(byte[] body)
         {
-            var r = new PacketReader(body);
+            var r = new PacketReader(body, 0, body.Length);
             Assert.Throws<FormatException>(() => r.ReadS());
         }
 
         [Fact]
         public void ReadingPastTheEnd_Throws_AndKeepsThePosition()
         {
-            var r = new PacketReader(new byte[] { 1, 2, 3 });
+            var r = new PacketReader(new byte[] { 1, 2, 3 }, 0, 3);
             Assert.ThrowsAny<Exception>(() => r.ReadD());
             Assert.ThrowsAny<Exception>(() => r.ReadB(4));
             Assert.ThrowsAny<Exception>(() => r.Skip(4));

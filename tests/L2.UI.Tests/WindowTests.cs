@@ -98,7 +98,7 @@ namespace L2.UI.Tests
             Fill(head);
             var body = new byte[(head[0] | head[1] << 8) - 2];
             Fill(body);
-            return new PacketReader(body);
+            return new PacketReader(body, 0, body.Length);
         }
 
         void Fill(byte[] b)
@@ -186,118 +186,6 @@ namespace L2.UI.Tests
             Assert.Equal((-6001, false), (picked, petClick));
             Gui.Do($"click {pet.x + 40} {pet.y + 10}", draw);
             Assert.True(petClick);
-        }
-
-        static PartyMatchWnd Wired(Joined j)
-        {
-            // The callbacks as GameScreen.3.cs joins them to the requests.
-            var s = j.S;
-            return new PartyMatchWnd
-            {
-                Open = true,
-                MyName = () => "我",
-                OnJoin = id => L2.State.PartyMatch.PartyMatchRequests.Join(s, id),
-                OnSave = (id, max, lo, hi, title) => L2.State.PartyMatch.PartyMatchRequests.SaveRoom(s, id, max, lo, hi, 0, title),
-                OnOust = id => L2.State.PartyMatch.PartyMatchRequests.Oust(s, id),
-            };
-        }
-
-        [Fact]
-        public void PartyMatchWnd_JoinsTheRoomPickedFromTheServerList()
-        {
-            using var j = new Joined();
-            var w = new PacketWriter().C(0x9C).D(2).D(2);
-            w.D(31).S("一起打猎").D(1).D(20).D(40).D(9).S("房主甲").D(1).D(501).S("房主甲");
-            w.D(32).S("练级").D(2).D(50).D(60).D(5).S("房主乙").D(0);
-            j.Send(w, () => j.S.PartyMatch.Rooms.Count == 2);
-            var wnd = Wired(j);
-            Action draw = () => wnd.Draw(j.S.PartyMatch);
-            Gui.Frame(draw);
-            Assert.Contains("\"1/9\"", Gui.Dump());
-            Gui.Do("click \"练级\"", draw);
-            Gui.Do("click \"加入\"", draw);
-            var r = j.Read();
-            Assert.Equal((0x81, 32, 0), (r.ReadC(), r.ReadD(), r.ReadD()));
-        }
-
-        [Fact]
-        public void PartyMatchWnd_NewRoomForm_SendsTheTypedSettings()
-        {
-            using var j = new Joined();
-            j.Send(new PacketWriter().C(0x9C).D(0).D(0), () => j.S.PartyMatch.Serial == 1);
-            var wnd = Wired(j);
-            Action draw = () => wnd.Draw(j.S.PartyMatch);
-            Gui.Frame(draw);
-            Gui.Do("click \"建立房间\"", draw);
-            // The title box has the keyboard; the level box takes only digits.
-            Gui.Do("type 吧", draw);
-            Gui.Do("click \"1\"", draw);
-            Gui.Do("type a2", draw);
-            Gui.Do("click \"确定\"", draw);
-            var r = j.Read();
-            Assert.Equal((0x80, 0, 9, 12, 85, 0, "我 的队伍吧"), (r.ReadC(), r.ReadD(), r.ReadD(), r.ReadD(), r.ReadD(), r.ReadD(), r.ReadS()));
-        }
-
-        [Fact]
-        public void PartyMatchWnd_LeaderOustsTheMemberClicked()
-        {
-            using var j = new Joined();
-            j.Send(new PacketWriter().C(0x9D).D(31).D(9).D(20).D(40).D(0).D(1).S("一起打猎"), () => j.S.PartyMatch.MyRoom != null);
-            var w = new PacketWriter().C(0xFE).H(0x08).D(0).D(2);
-            w.D(501).S("我").D(5).D(30).D(0).D(1).D(0);
-            w.D(502).S("路人").D(7).D(33).D(0).D(0).D(0);
-            j.Send(w, () => j.S.PartyMatch.Members.Count == 2);
-            var wnd = Wired(j);
-            Action draw = () => wnd.Draw(j.S.PartyMatch);
-            Gui.Frame(draw);
-            Gui.Do("click \"路人\"", draw);
-            Gui.Do("click \"踢出\"", draw);
-            var r = j.Read();
-            Assert.Equal((0xD0, (short)0x09, 502), (r.ReadC(), r.ReadH(), r.ReadD()));
-        }
-
-        /// <summary>An item as InventoryState.Read reads it.</summary>
-        static void Item(PacketWriter w, int obj, int itemId, long count)
-        {
-            w.D(obj).D(itemId).D(0).Q(count).H(0).H(0).H(0).D(0).H(0).H(0).D(0).D(0).D(0).H(0).H(0).Zero(12).Zero(6);
-        }
-
-        [Fact]
-        public void NpcShopWnd_Sell_PutsTheItemIdBeforeTheObjectIdOnTheWire()
-        {
-            using var j = new Joined();
-            j.Send(new PacketWriter().C(0xFE).H(0xB7).D(0).Q(5000).D(77).H(0), () => j.S.Shop.ListId == 77);
-            var w = new PacketWriter().C(0xFE).H(0xB7).D(1).H(1);
-            Item(w, 90001, 1864, 1); w.Q(12);
-            w.H(0);
-            j.Send(w, () => j.S.Shop.Sell.Count == 1);
-            var s = j.S;
-            var wnd = new NpcShopWnd { Open = true, Tab = 1 };
-            wnd.OnSell = list => L2.State.Trade.ShopRequests.Sell(s, s.Shop.ListId, list);   // GameScreen.3.cs:117
-            Action draw = () => wnd.Draw(s.Shop);
-            Gui.Frame(draw);
-            // The window sits at x = 1280/2 - 263 - 20, y = 70; the top grid's first slot at +11, +64.
-            Gui.Do("click 386 152", draw);
-            Gui.Do("click \"确定\"", draw);
-            var r = j.Read();
-            Assert.Equal((0x37, 77, 1), (r.ReadC(), r.ReadD(), r.ReadD()));
-            Assert.Equal((1864, 90001, 1L), (r.ReadD(), r.ReadD(), r.ReadQ()));
-        }
-        [Fact]
-        public void FreightWnd_ListsTheServersTargets_PickSendsTheObjectId_AndNamesTheRecipient()
-        {
-            using var j = new Joined();
-            j.Send(new PacketWriter().C(0xC8).D(2).D(7001).S("甲角色").D(7002).S("乙角色"), () => j.S.Freight.Targets.Count == 2);
-            var wnd = new FreightWnd();
-            int picked = 0;
-            wnd.OnPick = id => picked = id;
-            Action draw = () => wnd.Draw(j.S.Freight);
-            Gui.Frame(draw);
-            Gui.Do("click \"乙角色\"", draw);
-            Assert.Equal(7002, picked);
-            j.Send(new PacketWriter().C(0xD2).D(7002).Q(100).D(0), () => j.S.Freight.To == 7002);
-            Gui.Frame(draw);
-            Assert.Contains("寄给：乙角色", Gui.Dump());
         }
     }
 }

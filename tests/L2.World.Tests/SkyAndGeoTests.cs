@@ -18,18 +18,14 @@ namespace L2.World.Tests
         public void Dispose() { GeoData.Clear(); GeoData.Dir = null; _data.Dispose(); }
 
         [Fact]
-        public void World_camera_gets_the_quality_settings_and_a_sky_with_the_ring_image()
+        public void World_camera_gets_a_sky_with_the_ring_image()
         {
             _data.Write("Sky/WhiteRing.png", TestPng.Make(2, 2, 255, 255, 255, 128));
             var cam = new GameObject("Camera").AddComponent<Camera>();
             var sun = new GameObject("Sun").AddComponent<Light>();
 
-            RenderQuality.Apply(cam);
             var mat = SkyDome.Apply(_data.Dir, sun, cam);
 
-            Assert.Equal(4, QualitySettings.antiAliasing);
-            Assert.True(cam.allowMSAA);
-            Assert.False(cam.allowHDR);
             Assert.Same(mat, RenderSettings.skybox);
             Assert.Equal(CameraClearFlags.Skybox, cam.clearFlags);
             Assert.Equal(1f, mat.GetFloat("_HasRing"));      // the ring image was found

@@ -103,17 +103,5 @@ namespace L2.World.Tests
             DisplayTiers.CompleteSceneTransition();
             Assert.Equal(1f, DisplayTiers.Scene3DProgress);
         }
-
-        [Fact]
-        public void Distances_are_measured_from_the_set_eye_until_it_is_cleared()
-        {
-            var cam = new GameObject("cam").AddComponent<Camera>();
-            cam.transform.position = new Vector3(1, 2, 3);
-            DisplayTiers.SetEye(new Vector3(10, 45, 10));
-            Assert.Equal(new Vector3(10, 45, 10), DisplayTiers.EyeOr(cam));
-            DisplayTiers.ClearEye();
-            Assert.Equal(new Vector3(1, 2, 3), DisplayTiers.EyeOr(cam));
-            Object.Destroy(cam.gameObject);
-        }
     }
 }

@@ -14,8 +14,6 @@ namespace L2.Net.Wire
         readonly int _end;
         int _pos;
 
-        public PacketReader(byte[] body) : this(body, 0, body.Length) { }
-
         public PacketReader(byte[] buf, int offset, int length)
         {
             if (buf == null) throw new ArgumentNullException(nameof(buf));

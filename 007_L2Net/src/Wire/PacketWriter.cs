@@ -51,12 +51,6 @@ namespace L2.Net.Wire
             return this;
         }
 
-        public PacketWriter B(byte[] b)
-        {
-            _ms.Write(b, 0, b.Length);
-            return this;
-        }
-
         public PacketWriter Zero(int n)
         {
             for (int i = 0; i < n; i++) _ms.WriteByte(0);

@@ -13,7 +13,6 @@ namespace L2.Data.L2text
     ///   skilltip.tsv    id, level, then one tooltip line per cell
     ///   classname.tsv   id, name
     ///   questname.tsv   id, name, tab
-    ///   manor.tsv       id, name
     ///   actionname.tsv  id, group (1-3 actions, 4/5 pet sets), name, icon, action id (empty = id)
     /// </summary>
     public static class Names
@@ -69,8 +68,6 @@ namespace L2.Data.L2text
         public static string Quest(int id) => Tables.Cell(Tables.Row("questname.tsv", id), 1);
 
         public static int QuestTab(int id) => Tables.Int(Tables.Row("questname.tsv", id), 2, 0);
-
-        public static string Manor(int id) => Tables.Cell(Tables.Row("manor.tsv", id), 1);
 
         public static ActionInfo Action(int id)
         {

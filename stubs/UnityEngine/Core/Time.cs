@@ -12,7 +12,6 @@ namespace UnityEngine
         internal static float s_DeltaTime;
         internal static float s_UnscaledDeltaTime;
         internal static int s_FrameCount;
-        static float s_TimeScale = 1f;
 
         public static float time => s_Time;
         public static float unscaledTime => s_UnscaledTime;
@@ -22,7 +21,6 @@ namespace UnityEngine
         public static int frameCount => s_FrameCount;
         public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
         internal static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
-        public static float timeScale { get => s_TimeScale; set => s_TimeScale = value < 0f ? 0f : value; }
 
         // called once at the start of each frame with the real time that passed since the last one
         internal static void Advance(float realDelta)
@@ -32,7 +30,7 @@ namespace UnityEngine
             s_FrameCount++;
             s_UnscaledDeltaTime = d;
             s_UnscaledTime += d;
-            s_DeltaTime = d * s_TimeScale;
+            s_DeltaTime = d;
             s_Time += s_DeltaTime;
         }
     }

@@ -64,9 +64,6 @@ namespace UnityEngine
         public bool alt => (modifiers & EventModifiers.Alt) != 0;
         public bool command => (modifiers & EventModifiers.Command) != 0;
 
-        public bool isMouse => _rawType is EventType.MouseDown or EventType.MouseUp or EventType.MouseMove or EventType.MouseDrag;
-        public bool isKey => _rawType is EventType.KeyDown or EventType.KeyUp;
-
         /// <summary>Marks the event as taken: type becomes Used, rawType keeps the original.</summary>
         public void Use()
         {

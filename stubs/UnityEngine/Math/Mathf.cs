@@ -77,11 +77,6 @@ namespace UnityEngine
             return MoveTowards(current, target, maxDelta);
         }
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-        public static float PingPong(float t, float length)
-        {
-            t = Repeat(t, length * 2f);
-            return length - Abs(t - length);
-        }
         public static float SmoothStep(float from, float to, float t)
         {
             t = Clamp01(t);

@@ -15,7 +15,6 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
     public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemStopAction { None = 0, Disable = 1, Destroy = 2, Callback = 3 }
     public enum ParticleSystemVertexStream
     {
         Position = 0, Normal = 1, Tangent = 2, Color = 3, UV = 4, UV2 = 5, UV3 = 6, UV4 = 7, AnimBlend = 8, AnimFrame = 9, Center = 10,
@@ -161,7 +160,6 @@ namespace UnityEngine
             public MinMaxCurve gravityModifier { get => m_PS.Get("main.gravityModifier", new MinMaxCurve(0f)); set => m_PS.Set("main.gravityModifier", value); }
             public ParticleSystemScalingMode scalingMode { get => m_PS.Get("main.scalingMode", ParticleSystemScalingMode.Local); set => m_PS.Set("main.scalingMode", value); }
             public ParticleSystemSimulationSpace simulationSpace { get => m_PS.Get("main.simulationSpace", ParticleSystemSimulationSpace.Local); set => m_PS.Set("main.simulationSpace", value); }
-            public float simulationSpeed { get => m_PS.Get("main.simulationSpeed", 1f); set => m_PS.Set("main.simulationSpeed", value); }
             public MinMaxGradient startColor { get => m_PS.Get("main.startColor", new MinMaxGradient(Color.white)); set => m_PS.Set("main.startColor", value); }
             public MinMaxCurve startDelay { get => m_PS.Get("main.startDelay", new MinMaxCurve(0f)); set => m_PS.Set("main.startDelay", value); }
             public MinMaxCurve startLifetime { get => m_PS.Get("main.startLifetime", new MinMaxCurve(5f)); set => m_PS.Set("main.startLifetime", value); }
@@ -176,8 +174,6 @@ namespace UnityEngine
             public MinMaxCurve startSizeY { get => m_PS.Get("main.startSizeY", new MinMaxCurve(1f)); set => m_PS.Set("main.startSizeY", value); }
             public MinMaxCurve startSizeZ { get => m_PS.Get("main.startSizeZ", new MinMaxCurve(1f)); set => m_PS.Set("main.startSizeZ", value); }
             public MinMaxCurve startSpeed { get => m_PS.Get("main.startSpeed", new MinMaxCurve(5f)); set => m_PS.Set("main.startSpeed", value); }
-            public bool prewarm { get => m_PS.Get("main.prewarm", false); set => m_PS.Set("main.prewarm", value); }
-            public ParticleSystemStopAction stopAction { get => m_PS.Get("main.stopAction", ParticleSystemStopAction.None); set => m_PS.Set("main.stopAction", value); }
         }
 
         public struct EmissionModule
@@ -186,7 +182,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem ps) { m_PS = ps; }
             public bool enabled { get => m_PS.Get("emission.enabled", true); set => m_PS.Set("emission.enabled", value); }
             public MinMaxCurve rateOverTime { get => m_PS.Get("emission.rateOverTime", new MinMaxCurve(10f)); set => m_PS.Set("emission.rateOverTime", value); }
-            public MinMaxCurve rateOverDistance { get => m_PS.Get("emission.rateOverDistance", new MinMaxCurve(0f)); set => m_PS.Set("emission.rateOverDistance", value); }
             public void SetBursts(Burst[] bursts) => m_PS.Set("emission.bursts", bursts == null ? new Burst[0] : (Burst[])bursts.Clone());
             public void SetBursts(Burst[] bursts, int size) { var a = new Burst[System.Math.Min(size, bursts?.Length ?? 0)]; if (bursts != null) System.Array.Copy(bursts, a, a.Length); m_PS.Set("emission.bursts", a); }
         }
@@ -271,7 +266,6 @@ namespace UnityEngine
             public bool enabled { get => m_PS.Get("limitVelocityOverLifetime.enabled", false); set => m_PS.Set("limitVelocityOverLifetime.enabled", value); }
             public MinMaxCurve drag { get => m_PS.Get("limitVelocityOverLifetime.drag", new MinMaxCurve(0f)); set => m_PS.Set("limitVelocityOverLifetime.drag", value); }
             public MinMaxCurve limit { get => m_PS.Get("limitVelocityOverLifetime.limit", new MinMaxCurve(1f)); set => m_PS.Set("limitVelocityOverLifetime.limit", value); }
-            public float dampen { get => m_PS.Get("limitVelocityOverLifetime.dampen", 0f); set => m_PS.Set("limitVelocityOverLifetime.dampen", value); }
         }
 
         public struct CustomDataModule

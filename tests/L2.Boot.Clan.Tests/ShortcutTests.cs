@@ -1,16 +1,13 @@
 using System.Globalization;
-using System.IO;
 using System.Linq;
-using System.Text;
 using L2.Boot.Tests;
-using L2.UI.Common;
 using Xunit;
 
 namespace L2.Boot.Clan.Tests
 {
     /// <summary>
-    /// Group Q of jobs.md: the shortcut bar. Its cells come from the client's layout file
-    /// (system/uiconfig.ini); the tests give it one row of cells and the lock button.
+    /// Group Q of jobs.md: the shortcut bar. Its cells and buttons come from the layout file that
+    /// ships with the client (001_L2UI/uiconfig.ini; the tests' client data has none).
     /// </summary>
     [Collection("game")]
     public sealed class ShortcutTests : GameTest
@@ -25,7 +22,6 @@ namespace L2.Boot.Clan.Tests
         [Fact]  // job 115
         public void PinMacro_AsksForACellAndRegistersTheMacroThere()
         {
-            Layout();
             EnterWorld();
             _p.Server.Command("send all C 0xE8 D 1 C 0 C 1 C 1 D 5 S Hi S \"\" S HA C 1 C 1 C 1 C 3 D 0 C 0 S \"hello all\"");
             _p.Do("key alt+r");
@@ -51,7 +47,6 @@ namespace L2.Boot.Clan.Tests
         [Fact]  // job 116
         public void BarCells_UseTheirActionAndSkill()
         {
-            Layout();
             EnterWorld();
             _p.Server.Command(Bar);
             _p.Do("wait 0.3");
@@ -64,7 +59,6 @@ namespace L2.Boot.Clan.Tests
         [Fact]  // job 117
         public void Arrange_BagItemOnACellMoveACellAndDragItOff()
         {
-            Layout();
             EnterWorld();
             _p.Server.Command(Bar);
             _p.Do("wait 0.3");
@@ -90,7 +84,6 @@ namespace L2.Boot.Clan.Tests
         [Fact]  // job 118
         public void LockedBar_RefusesPlacingAndDraggingOff()
         {
-            Layout();
             EnterWorld();
             _p.Server.Command(Bar);
             _p.Do("wait 0.3");
@@ -109,25 +102,6 @@ namespace L2.Boot.Clan.Tests
             Assert.True(_p.Until(g => g.Contains("快捷栏：解锁")), _p.Gui());
         }
 
-        /// <summary>
-        /// The layout file with the horizontal bar's twelve cells and its lock button, read again
-        /// from the client's data (the same as a client started with it).
-        /// </summary>
-        static void Layout()
-        {
-            string dir = L2.Data.L2text.Names.Dir;
-            Directory.CreateDirectory(dir);
-            var sb = new StringBuilder();
-            for (int i = 1; i <= 12; i++)
-                sb.Append("[ShortcutWndHorizontal.Shortcut" + i + "]\nRp=1\nAp=1\nX=" + (20 + (i - 1) * 38) + "\nY=5\nW=36\nH=36\n");
-            foreach (string b in new[] { "LockBtn", "UnlockBtn" })
-                sb.Append("[ShortcutWndHorizontal." + b + "]\nRp=1\nAp=1\nX=480\nY=5\nW=20\nH=20\n");
-            string path = Path.Combine(dir, "uiconfig.ini");
-            if (File.Exists(path) && File.ReadAllText(path) == sb.ToString()) return;
-            File.WriteAllText(path, sb.ToString());
-            UiTex.Reset();
-        }
-
         /// <summary>The F label of cell n (1-12) in the bar's first row: the cell's top left, scaled.</summary>
         (float x, float y, float s) F(int n)
         {
@@ -138,9 +112,9 @@ namespace L2.Boot.Clan.Tests
 
         static string At(float x, float y) => x.ToString("0", CultureInfo.InvariantCulture) + " " + y.ToString("0", CultureInfo.InvariantCulture);
 
-        string Cell(int n) { var (x, y, s) = F(n); return At(x + 17 * s, y + 18 * s); }
+        string Cell(int n) { var (x, y, s) = F(n); return At(x + 14 * s, y + 15 * s); }
 
-        /// <summary>The lock button: 480, 5 in the row, F1's cell at 20, 5.</summary>
-        string Lock() { var (x, y, s) = F(1); return At(x + (490 - 21) * s, y + 10 * s); }
+        /// <summary>The lock button's centre: 497, 32 in the row, F1's label at 101, 8.</summary>
+        string Lock() { var (x, y, s) = F(1); return At(x + (497 - 101) * s, y + (32 - 8) * s); }
     }
 }

@@ -21,13 +21,18 @@ namespace L2.Boot.Tests
         const int Me = 0x10000000, Guide = 0x10000009, Mob1 = 0x1000000A, Mob2 = 0x1000000B;
 
         [Fact]
-        public void ClickOnABody_SelectsItAndTheTargetFrameShowsIt()
+        public void ClickOnABody_SelectsIt_TheTargetFrameShowsItsName_AndItsXCancels()
         {
             EnterWorld();
             _p.Do("click " + OnScreen(-71100, 258200, -3104));
             Assert.True(_p.Until(_ => Sent(@"<- 0x1F body \[" + Hex(Guide))), Log());
-            // The server's 0xB9 makes it the target: the HUD's target frame comes up.
-            Assert.True(_p.Until(TargetFrame), _p.Gui());
+            // The server's 0xB9 makes it the target: the HUD's target frame comes up with its name.
+            Assert.True(_p.Until(g => TargetFrame(g) && g.Contains("\"NPC 30001\"")), _p.Gui());
+            // The frame's X (the shipped layout's btnClose, 167, 12 in the frame) cancels: 0x48.
+            _p.Do("click 723 13");
+            Assert.True(_p.Until(_ => Sent(@"<- 0x48 body")), Log());
+            // That click puts the HUD in front; the chat's tab brings the windows back.
+            _p.Do("click \"全部\"");
         }
 
         [Fact]
@@ -161,10 +166,11 @@ namespace L2.Boot.Tests
         {
             EnterWorld();
             _p.Do("key alt+t");
-            Assert.True(_p.Until(g => g.Contains("\"120/140\"")), _p.Gui());
-            // 0x18 StatusUpdate for me: HP 77 of 150.
+            Assert.True(_p.Until(g => g.Contains("\"所属血盟\"")), _p.Gui());
+            // 0x18 StatusUpdate for me: HP 77 of 150, in the window and in the HUD's status frame
+            // (its text and shadow).
             _p.Server.Command($"send all C 0x18 D {Me} D 2 D 9 D 77 D 10 D 150");
-            Assert.True(_p.Until(g => g.Contains("\"77/150\"")), _p.Gui());
+            Assert.True(_p.Until(g => g.Split('\n').Count(l => l.EndsWith("\"77/150\"")) > 2), _p.Gui());
             // Ex 0x39 screen message with its own text (npcString -1).
             _p.Server.Command("sendex all 0x39 D 0 D 0 D 2 D 0 D 1 D 0 D 0 D 0 D 5000 D 0 D -1 S \"Watch out\"");
             Assert.True(_p.Until(g => g.Contains("\"Watch out\"")), _p.Gui());
@@ -175,7 +181,7 @@ namespace L2.Boot.Tests
             _p.Server.Command("sendex all 0x8E D 0 D 1 D 0 D 0 S 0 S 0 S 0 S 0 S 0 D -1");
             Assert.True(_p.Until(g => !g.Contains("\"Race\"")), _p.Gui());
             _p.Do("key alt+t");
-            Assert.True(_p.Until(g => !g.Contains("\"77/150\"")), _p.Gui());
+            Assert.True(_p.Until(g => !g.Contains("\"所属血盟\"")), _p.Gui());
         }
 
         [Fact]

@@ -39,16 +39,19 @@ namespace L2.UI.Tests
             Assert.Equal(Rect.zero, L2Gui.L("TestWnd", "gone", win));
             Assert.Equal(Rect.zero, L2Gui.L("TestWnd", "nothing", win));
             Assert.Equal(Rect.zero, L2Gui.L("TestWnd", "loopA", win));
+            // The downloaded file wins whole: the shipped layout's entries are not read beside it.
+            Assert.Equal(Rect.zero, L2Gui.L("StatusWnd", "HPBar", win));
         }
 
         [Fact]
-        public void WithoutTheIni_WindowsKeepTheirDefaults()
+        public void WithoutTheIni_TheShippedOneIsReadAndOtherWindowsKeepTheirDefaults()
         {
             using var d = new TempClientData();
             var def = new Rect(8, 60, 338, 423);
             Assert.Equal(def, L2Gui.TopPos("TestWnd", 338, 423, def));
             Assert.Equal(new Vector2(338, 423), L2Gui.TopSize("TestWnd", new Vector2(338, 423)));
             Assert.Null(UiLayout.Place("TestWnd", "btnOk", 200, 100));
+            Assert.NotNull(UiLayout.Place("StatusWnd", "HPBar", 179, 80));
         }
     }
 }

@@ -12,7 +12,7 @@ namespace L2.UI.Common
     ///   Rp / Ap = 锚点 1–9（九宫格，1 左上，5 正中，9 右下）：Rp 在参照物上，Ap 在自己身上；
     ///   X / Y = 从锚点再挪多少；W / H = 大小；
     ///   Rel = 参照的同窗部件（不写就是窗口本身）；Tex = 逗号分隔的贴图名；Hide=1 = 不显示。
-    /// 没有这个文件时什么都查不到，各窗口用自己的默认值。
+    /// 没有这个文件时读程序旁随客户端带的那份 uiconfig.ini；那份里也没有的，各窗口用自己的默认值。
     /// </summary>
     public static class UiLayout
     {
@@ -34,7 +34,8 @@ namespace L2.UI.Common
             if (_all != null) return _all;
             _all = new Dictionary<string, Entry>();
             string path = string.IsNullOrEmpty(UiTex.SystemDir) ? null : Path.Combine(UiTex.SystemDir, "uiconfig.ini");
-            if (path == null || !File.Exists(path)) return _all;
+            if (path == null || !File.Exists(path)) path = Path.Combine(AppContext.BaseDirectory, "uiconfig.ini");
+            if (!File.Exists(path)) return _all;
             Entry cur = null;
             foreach (string raw in File.ReadAllLines(path))
             {

@@ -94,6 +94,11 @@ public sealed partial class GameScreen : MonoBehaviour
             };
             // 服务器说“打开 NPC 对话窗”——用它自己的 HTML 原文。
             _s.Npc.Opened        += OnNpcHtml;
+            _s.QuestExtra.TutorialClosed += () => { if (_dlg != null && _dlg.Visible) _dlg.Close(); };
+            // 服务器带「打开」的道具清单：像选单「道具」一样开背包。
+            _s.Inventory.OpenWindowRequested += show => { _invWnd.Open = show; Front("道具"); };
+            // 游戏服拒绝认证（0x0A）：原因当离线原因显示（之后服务器会断线）。
+            _s.LobbyExtra.LoginFailed += r => GoOffline("游戏服认证失败（原因 " + r + "）");
             // The store name is empty when the owner is not in World.All.
             _s.Store.Opened      += () => { _psWnd.StoreName = _s.World.All.TryGetValue(_s.Store.StoreId, out var obj) ? obj.Name : ""; _psWnd.Open = true; Front("摊位"); };
             _psWnd.ItemName    = L2text.Names.Item;
@@ -176,8 +181,8 @@ public sealed partial class GameScreen : MonoBehaviour
                 foreach (var x in m.Params) p.Add(ParamText(x));
                 AddChat(L2text.Names.SysMsg(m.Id, p));
             };
-            // 各频道的聊天都进聊天窗。
-            _s.Chat.Said += l => _chatWnd.Add(l.Type, (string.IsNullOrEmpty(l.Name) ? "" : l.Name + "：") + l.Text);
+            // 各频道的聊天都进聊天窗；NPC 说的走 AddNpc（「不显示NPC台词」）。
+            _s.Chat.Said += l => { string t = (string.IsNullOrEmpty(l.Name) ? "" : l.Name + "：") + l.Text; if (_s.World.All.TryGetValue(l.ObjectId, out var o) && o.Kind == ObjectKind.Npc) _chatWnd.AddNpc(t); else _chatWnd.Add(l.Type, t); };
             // 死亡：一定要清——底板残留会把点击吃掉，
             // 用户就是点了“复活村庄”却什么都不发生。
             _restartWnd.Hide();

@@ -16,6 +16,9 @@ namespace L2.Boot
         void CharsGui()
         {
             FixPreviewFacing();
+            // 问话框（二次密码、改名）盖住的点击，选角页这次不吃（同世界画面的层）。
+            Event ev = Event.current; EventType had = ev.type;
+            if ((had == EventType.MouseDown || had == EventType.MouseUp) && _extra.Hit(ev.mousePosition)) ev.type = EventType.Ignore;
             if (!_lobbyTried)
             {
                 _lobbyTried = true;
@@ -182,6 +185,8 @@ namespace L2.Boot
             }
             if (L2.UI.Common.L2Gui.Button(new Rect(cx, qwin.y + 92, cw, h), "重新登录")) { if (_pvCam != null) _pvCam.enabled = false; TearDown(); }   // 回账户重输
             if (_status != "") GUI.Label(new Rect(30 * _k, Screen.height - 100 * _k, Screen.width * 0.6f, 80 * _k), _status, _mid);
+            if (ev.type == EventType.Ignore) ev.type = had;
+            _extra.Draw(_s);                // 服务器在选角时问的：二次密码、改名
         }
 
         // 服务器拖回的种族（去重、排序）；没有模板时列全部种族

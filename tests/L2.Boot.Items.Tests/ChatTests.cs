@@ -65,7 +65,7 @@ namespace L2.Boot.Items.Tests
         }
 
         [Fact]
-        public void TradeTab_ShowsTradeLinesButNotOrdinaryTalk()
+        public void TradeTab_ShowsTradeLinesButNotOrdinaryTalk_NpcOptionHidesNpcLines()
         {
             EnterWorld();
             _p.Do("click \"+交易\"");
@@ -75,6 +75,21 @@ namespace L2.Boot.Items.Tests
             Assert.DoesNotContain("just talking", _p.Gui());
             _p.Do("click \"全部\"");
             Assert.True(_p.Until(g => g.Contains("Joe：just talking")), _p.Gui());
+            // 设 → 聊天选项 → 不显示NPC台词: the guide NPC's line is dropped, a player's is shown.
+            NpcOption();
+            _p.Server.Command($"send all C 0x4A D {0x10000009} D 0 S Guide D 0 S \"npc talk\"");
+            _p.Server.Command("send all C 0x4A D 7000001 D 0 S Joe D 0 S \"player talk\"");
+            Assert.True(_p.Until(g => g.Contains("Joe：player talk")), _p.Gui());
+            Assert.DoesNotContain("npc talk", _p.Gui());
+            NpcOption();
+        }
+
+        void NpcOption()
+        {
+            _p.Do("click \"设\"");
+            _p.Do("click \"聊天选项\"");
+            _p.Do("click \"不显示NPC台词\"");
+            _p.Do("click \"确定\"");
         }
 
         [Fact]

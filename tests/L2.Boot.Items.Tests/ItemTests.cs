@@ -35,7 +35,7 @@ namespace L2.Boot.Items.Tests
         string Log => string.Join("\n", _p.ServerLog);
 
         [Fact]
-        public void AltI_AsksForTheListAndShowsStacksTheServerAddsAndRemoves()
+        public void AltI_AsksForTheListAndShowsStacksTheServerAddsAndRemoves_AListWithTheOpenFlagOpensIt()
         {
             EnterWorld();
             OpenBag();
@@ -44,6 +44,11 @@ namespace L2.Boot.Items.Tests
             Assert.True(_p.Until(g => g.Contains("\"4321\"") && g.Contains("(5/")), _p.Gui());
             Update(3, 900101, 1864, 4321);
             Assert.True(_p.Until(g => !g.Contains("\"4321\"") && g.Contains("(4/")), _p.Gui());
+            _p.Do("key alt+i");
+            Assert.True(_p.Until(g => !g.Contains("道具清单")), _p.Gui());
+            // 0x11 with the open flag (H 1) opens the closed bag on the new list.
+            _p.Server.Command("send all C 0x11 H 1 H 1 " + Item(900103, 1864, 55, 0));
+            Assert.True(_p.Until(g => g.Contains("道具清单") && g.Contains("\"55\"")), "not opened:\n" + _p.Gui());
         }
 
         [Fact]

@@ -78,9 +78,9 @@ namespace L2.Boot.Lobby.Tests
         }
 
         [Fact]   // job 13
-        public void SecondPasswordPrompts_SendTheTypedPasswordToSetOrVerify()
+        public void SecondPasswordPromptsAtTheCharacterList_SendTheTypedPasswordToSetOrVerify()
         {
-            EnterWorld();
+            ToCharacters("test");
             // Ex 0xE5 D 0: the server asks to set a second password; 确定 sends Ex 0x95 type 0.
             _p.Server.Command("sendex all 0xE5 D 0");
             Assert.True(_p.Until(g => g.Contains("请设定二次密码")), "no prompt:\n" + _p.Gui());
@@ -94,6 +94,26 @@ namespace L2.Boot.Lobby.Tests
             Answer("4321");
             Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0094 body \[" + Utf16("4321") + @"\]")), Log);
             Assert.True(_p.Until(g => !g.Contains("二次密码")), _p.Gui());
+            // 取消 lies over the next-character arrow: the prompt takes the click, the list stays.
+            _p.Server.Command("sendex all 0xE5 D 1");
+            Assert.True(_p.Until(g => g.Contains("请输入二次密码")), _p.Gui());
+            _p.Do("click \"取消\"");
+            Assert.True(_p.Until(g => !g.Contains("二次密码")), _p.Gui());
+            Assert.Contains("\"1 / 2\"", _p.Gui());
+        }
+
+        [Fact]   // job 14
+        public void RenameBoxAndAuthFailureAtTheCharacterList_AreShown()
+        {
+            ToCharacters("test");
+            // Ex 0x69: the name must change.
+            _p.Server.Command("sendex all 0x69 D 0 D 0 S Tester");
+            Assert.True(_p.Until(g => g.Contains("「Tester」这个名字需要更改")), "no rename box:\n" + _p.Gui());
+            _p.Do("click \"知道了\"");
+            Assert.True(_p.Until(g => !g.Contains("这个名字需要更改")), _p.Gui());
+            // 0x0A: the game server refuses the login; its reason is the offline popup's.
+            _p.Server.Command("send all C 0x0A D 3");
+            Assert.True(_p.Until(g => g.Contains("你已离线") && g.Contains("游戏服认证失败（原因 3）")), "no reason:\n" + _p.Gui());
         }
 
         void Answer(string password)

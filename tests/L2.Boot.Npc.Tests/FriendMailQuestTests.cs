@@ -149,13 +149,17 @@ namespace L2.Boot.Npc.Tests
         }
 
         [Fact]
-        public void TutorialPage_OpensInTheNpcDialog()
+        public void TutorialPage_OpensInTheNpcDialogAndTheServersCloseClosesIt()
         {
             EnterWorld();
             _p.Server.Command("send all C 0xA6 " + S("<html><body>First steps<br><a action=\"bypass -h tutorial_close\">Got it</a></body></html>"));
             Assert.True(_p.Until(g => g.Contains("First steps") && g.Contains("Got it")), "no tutorial page:\n" + _p.Gui());
             _p.Do("click \"Got it\"");
             Assert.True(_p.Until(_ => Sent(@"<- 0x23 body \[" + Utf16("tutorial_close") + @"\]")), Log());
+            Assert.Contains("First steps", _p.Gui());
+            // 0xA9: the server closes the tutorial page.
+            _p.Server.Command("send all C 0xA9");
+            Assert.True(_p.Until(g => !g.Contains("First steps")), "still open:\n" + _p.Gui());
             // 0xA7 puts a "?" mark on the left; pressing it sends 0x87 with the mark and removes it.
             _p.Server.Command("send all C 0xA7 D 5");
             Assert.True(_p.Until(g => g.Contains("\"?\"")), "no tutorial mark:\n" + _p.Gui());

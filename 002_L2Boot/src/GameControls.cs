@@ -352,8 +352,8 @@ namespace L2.Boot
             if (hit != 0 && AlreadyOpen != null && AlreadyOpen(hit)) return;
             if (hit != 0)
             {
-                // 强制攻击（Ctrl+点，同 PC 客户端）：没选中就先选、下一帧再打；选中了就直接打
-                if (CtrlHeld && S.World.Me != null && hit != S.World.Me.ObjectId)
+                // 强制攻击（Ctrl+点，或快捷栏「强制」开着时点，同 PC 客户端）：没选中就先选、下一帧再打；选中了就直接打
+                if ((CtrlHeld || ForceAttack?.Invoke() == true) && S.World.Me != null && hit != S.World.Me.ObjectId)
                 {
                     // If the object is already targeted, the attack goes out at once; otherwise it
                     // is selected and Update attacks once the selection is confirmed.

@@ -528,6 +528,7 @@ namespace L2.Boot
             _hud.MyLevel = me.Level;
             _hud.SlotName[0] = "攻击";
             _hud.OnSlot = UseSlot;
+            _hud.IsTyping = () => _chatWnd.Focused;
             _hud.OnClearTarget = () => L2.State.Target.TargetRequests.Cancel(_s);
             _hud.OnSelfClick = () => { if (_s.World.Me != null) { L2.State.Target.TargetRequests.Select(_s, _s.World.Me.ObjectId, false); } };
             _dlg = Make("NPC 对话").AddComponent<L2.UI.NpcDialog.NpcDialogView>();

@@ -97,9 +97,10 @@ namespace L2.Boot
                     if (_hud != null) _hud.enabled = !on;
                     if (_plates != null) _plates.enabled = !on;
                 };
-                scp.SendEndPacket = id => _s.Net.Send(new L2.Net.Wire.PacketWriter().C(208).H(0x5B).D(id).ToArray());
+                scp.SendEndPacket = id => { _s.Screen.Movie = -1; _s.Net.Send(new L2.Net.Wire.PacketWriter().C(208).H(0x5B).D(id).ToArray()); };   // 报过了，黑边的略过不再报
                 // The handler is added once, because the guard above lets this body run only once.
                 _s.Events.SceneStart += id => scp.Play(id, true);
+                _s.Screen.MoviePlay += id => scp.Play(id, true);   // Ex 0x99 以 ScreenPackets 后绑的为准
                 // 钓鱼画面
                 Make("钓鱼画面").AddComponent<L2.Actor.Effects.FishingFx>().Init(_s, _dir);
             };

@@ -144,6 +144,7 @@ namespace L2.Boot
             _manorSetWnd.OnSend=ManorSet;
             _manorSetWnd.OnClose=ManorSetClose;
             _s.ManorSetting.Opened+=ManorSetOpened;
+            _evHud.ToWorld=L2.World.Coords.WorldCoords.ToUnity;
             _evHud.PosOf=ActorPos;
             _evHud.MyPos=MePos;
             _s.Events.Dice+=RollDice;

@@ -296,6 +296,9 @@ namespace L2.Boot
             if (_upd != null)
             {
                 _step = Step.Download;
+                // 读档要的档在清单里还没下完（Want 排得进急队）：排到最前，答「还在下」；下完一包交给 NpcModels 重读
+                L2.Data.Common.ContentHooks.PendingHook = (root, p) => _upd.Want(new[] { System.IO.Path.GetRelativePath(root, p) }, true) > 0;
+                _upd.Arrived += NpcModels.OnArrived;
                 StartCoroutine(_upd.Run());
                 if (PcLauncher)
                 {

@@ -89,13 +89,15 @@ namespace L2.Boot.Clan.Tests
             _p.Server.Command("send all C 0xEA S town_gludio D 100 D 200");
             Assert.True(_p.Until(g => g.Contains("\"地图：town_gludio\"") && g.Contains("\"位置：100, 200\"")), _p.Gui());
             CloseWindow("城镇地图");
-            // 0xF1 radar: kind 0 adds a marker (an arrow over it or at the screen edge), kind 2 clears them.
-            int arrows(string g) => g.Split('\n').Count(l => l.StartsWith("Label ") && "▼▲◀▶".Any(c => l.EndsWith("\"" + c + "\"")));
-            int none = arrows(_p.Gui());
+            // 0xF1 radar: kind 0 adds a marker, kind 2 clears them. This one is 1338 east and 729
+            // south of me (1524 away) and I face east: its distance shows ahead and to the right,
+            // off the screen's edges.
+            float[] marker(string g) => g.Split('\n').Where(l => l.StartsWith("Label ") && l.EndsWith(" \"1524\""))
+                .Select(l => l.Split(' ').Skip(1).Take(2).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray()).FirstOrDefault();
             _p.Server.Command("send all C 0xF1 D 0 D 0 D -70000 D 259000 D -3104");
-            Assert.True(_p.Until(g => arrows(g) > none), _p.Gui());
+            Assert.True(_p.Until(g => marker(g) is { } m && m[0] > 640 && m[0] < 1200 && m[1] > 60 && m[1] < 360), _p.Gui());
             _p.Server.Command("send all C 0xF1 D 2 D 0 D 0 D 0 D 0");
-            Assert.True(_p.Until(g => arrows(g) == none), _p.Gui());
+            Assert.True(_p.Until(g => marker(g) == null), _p.Gui());
         }
 
         /// <summary>The centre of the first text field drawn after a label.</summary>

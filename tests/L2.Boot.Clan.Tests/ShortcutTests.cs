@@ -109,6 +109,21 @@ namespace L2.Boot.Clan.Tests
             Assert.True(_p.Until(g => g.Contains("快捷栏：解锁")), _p.Gui());
         }
 
+        [Fact]  // job 39
+        public void ForceCellOn_APlainClickOnABodySelectsItAndThenAttacks()
+        {
+            Layout();
+            EnterWorld();
+            _p.Do("click \"强制\"");
+            Assert.True(_p.Until(g => g.Contains("强制攻击：开")), _p.Gui());
+            // A plain click on the guide NPC (0x10000009): 0x1F selects it, then 0x01 attacks it.
+            var w = UnityEngine.Camera.main.WorldToScreenPoint(L2.World.Coords.WorldCoords.ToUnity(-71100, 258200, -3104) + UnityEngine.Vector3.up * 20f);
+            _p.Do("click " + At(w.x, UnityEngine.Screen.height - w.y));
+            Assert.True(_p.Until(_ => Sent(@"<- 0x01 body \[09 00 00 10")), Log);
+            var log = _p.ServerLog.ToList();
+            Assert.InRange(log.FindIndex(l => l.Contains("<- 0x1F body [09 00 00 10")), 0, log.FindIndex(l => l.Contains("<- 0x01 ")));
+        }
+
         /// <summary>
         /// The layout file with the horizontal bar's twelve cells and its lock button, read again
         /// from the client's data (the same as a client started with it).

@@ -55,7 +55,7 @@ namespace L2.Boot.Tests
         }
 
         [Fact]
-        public void KeyOne_AttacksTheTarget_AndAsksForOneWithoutIt()
+        public void KeyOne_AttacksTheTarget_AsksForOneWithoutIt_AndIsOnlyTextInTheChatLine()
         {
             EnterWorld();
             _p.Do("click " + Ground);
@@ -64,6 +64,12 @@ namespace L2.Boot.Tests
             Assert.False(Sent(@"<- 0x01 "), Log());
             Chat("/nexttarget");
             Assert.True(_p.Until(_ => Sent(@"-> 0xB9")), Log() + "\n" + _p.Gui());
+            // Typed in the chat line, 1 is text: no attack.
+            _p.Do("click " + _p.Centre("TextField", ""));
+            _p.Do("key 1");
+            _p.Do("wait 0.3");
+            Assert.False(Sent(@"<- 0x01 "), Log());
+            _p.Do("click " + Ground);
             _p.Do("key 1");
             // 0x01 Attack: the target, then my own x, y, z and the force byte.
             Assert.True(_p.Until(_ => Sent(@"<- 0x01 body \[" + Hex(Mob1) + " " + Hex(-71338) + " " + Hex(258271) + " " + Hex(-3104) + " 00\\]")), Log());

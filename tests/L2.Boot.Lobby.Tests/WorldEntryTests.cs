@@ -91,15 +91,19 @@ namespace L2.Boot.Lobby.Tests
         }
 
         [Fact]   // job 25
-        public void Cutscene_ShowsItsBarsAndSkipReportsItsEnd()
+        public void Cutscene_PlaysWithTheHudHiddenAndOneSkipReportsItsEndOnce()
         {
+            // Scene 7 of the client's scene file: one minute with nothing in it.
+            Directory.CreateDirectory(Path.Combine(TestSettings.ClientData, "Scenes"));
+            File.WriteAllText(Path.Combine(TestSettings.ClientData, "Scenes", "场景.json"), "{\"7\":{\"items\":[{\"t\":60000}]}}");
             EnterWorld();
             _p.Server.Command("sendex all 0x99 D 7");
-            Assert.True(_p.Until(g => g.Contains("过场动画 7") && g.Contains("\"略过\"")), "no cutscene bars:\n" + _p.Gui());
-            _p.Do("click \"略过\"");
-            // Ex 0x5B with the scene id.
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x005B body \[07 00 00 00\]")), Log);
-            Assert.True(_p.Until(g => !g.Contains("过场动画 7")), _p.Gui());
+            Assert.True(_p.Until(g => g.Contains("\"跳过\"") && !g.Contains("\"全部\"")), "no scene:\n" + _p.Gui());
+            _p.Do("click \"跳过\"");
+            // Ex 0x5B with the scene id, once: the HUD comes back without a scene's bars (and their 略过).
+            Assert.True(_p.Until(g => g.Contains("\"全部\"") && Sent(@"<- 0xD0:0x005B body \[07 00 00 00\]")), Log);
+            Assert.DoesNotContain("过场动画 7", _p.Gui());
+            Assert.Single(_p.ServerLog, l => l.Contains("<- 0xD0:0x005B"));
         }
 
         [Fact]   // job 26

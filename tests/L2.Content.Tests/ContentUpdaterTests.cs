@@ -1,5 +1,12 @@
+using System;
 using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using L2.Actor.Presence;
 using L2.Boot;
+using L2.GameServer;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace L2.Content.Tests
@@ -125,6 +132,52 @@ namespace L2.Content.Tests
             var upd = Run();
             Assert.Equal(ContentUpdater.Phase.Failed, upd.State);
             Assert.Contains("连不上资料伺服器", upd.Error);
+        }
+
+        [Fact]
+        public void AModelPackStillInTheBackgroundIsFetchedFirstWhenTheGameAsksAndItsNpcGetsTheModel()
+        {
+            // The guide NPC's index and model (npc 30001) come in a background pack; the last
+            // mirror, where background downloads start, takes the request and never answers.
+            var hang = new TcpListener(IPAddress.Loopback, 0);
+            hang.Start();
+            var data = ServerData.Load(Path.Combine(AppContext.BaseDirectory, "data.json"));
+            var server = new StandInServer(data);
+            server.Start(0, 0);
+            _c.Reset(_c.Url + ",http://127.0.0.1:" + ((IPEndPoint)hang.LocalEndpoint).Port + "/");
+            File.AppendAllText(Path.Combine(_c.Root, "测试设定.txt"), "host=127.0.0.1\nport=" + server.LoginPort + "\naccount=test\npassword=test\n");
+            var m = new MemoryStream();
+            using (var z = new ZipArchive(m, ZipArchiveMode.Create, true))
+            {
+                using (var s = z.CreateEntry("Npcs/NPC模型索引.json").Open()) s.Write(System.Text.Encoding.UTF8.GetBytes("{\"30001\":{\"model\":\"guide.glb\"}}"));
+                using (var s = z.CreateEntry("Npcs/guide.glb").Open()) s.Write(L2.Actor.Tests.Glb.Rig("Wait"));
+            }
+            _c.Serve("向导.zip", m.ToArray());
+            _c.Manifest(null, ContentSite.Entry("向导.zip", m.ToArray(), false, "Npcs/NPC模型索引.json", "Npcs/guide.glb"));
+
+            PlayerLoop.Init(_c.Root, new[] { typeof(GameScreen).Assembly });
+            foreach (var (shown, click) in new[] { ("更新完成", "启动游戏"), ("\"登录\"", "登录"), ("第一服务器", "第一服务器"), ("\"开始游戏\"", "开始游戏") })
+            {
+                Assert.True(_c.FramesUntil(() => PlayerLoop.Command("gui").Contains(shown)), PlayerLoop.Command("gui"));
+                PlayerLoop.Command("click \"" + click + "\"");
+            }
+            // In the world the game asks for the index: the pack comes at once (nothing is left to
+            // download), while the guide stands as a pillar.
+            Assert.True(_c.FramesUntil(() => ContentUpdater.Active.RestLeft == 0));
+            Assert.True(File.Exists(Path.Combine(_c.ClientData, "Npcs", "guide.glb")));
+            Assert.Equal(0, NpcModels.LiveCount);
+            // The guide leaves and comes back (0x08, then its NpcInfo): now with its model.
+            var guide = data.Npcs.Find(n => n.NpcId == 30001);
+            server.Command("send all C 0x08 D " + guide.ObjectId + " D 0");
+            server.Command("send all X " + Convert.ToHexString(Messages.NpcInfo(guide)));
+            Assert.True(_c.FramesUntil(() => NpcModels.LiveCount == 1));
+
+            // Back to the form (the offline popup), and the screen goes.
+            server.Stop();
+            hang.Stop();
+            Assert.True(_c.FramesUntil(() => PlayerLoop.Command("gui").Contains("你已离线")));
+            PlayerLoop.Command("click \"确定\"");
+            UnityEngine.Object.Destroy(UnityEngine.Object.FindAnyObjectByType<GameScreen>().gameObject);
         }
     }
 }

@@ -24,6 +24,8 @@ namespace L2.UI.Hud
         public bool HasTarget;
 
         public System.Action<int> OnSlot;
+        /// <summary>聊天输入框有焦点时为真：这时数字键不触发快捷栏。</summary>
+        public System.Func<bool> IsTyping;
         /// <summary>点目标框右上的 X 取消目标</summary>
         public System.Action OnClearTarget;
         // 快捷栏 12 格：数字键 1~6 对应第一排，Shift+1~6 对应第二排。冷却时长由外部维护。
@@ -225,6 +227,7 @@ namespace L2.UI.Hud
         void Update()
         {
             // 数字键 1~6 触发快捷栏第一排，Shift+数字触发第二排
+            if (IsTyping is { } t && t()) return;
             for (int k = 0; k < 6; k++)
             {
                 if (Input.GetKeyDown(KeyCode.Alpha1 + k))

@@ -194,7 +194,7 @@ namespace L2.Boot
         {
             ActionRequests.Use(_s, a.Id, false, false);
         }
-        void HoldAction(Names.ActionInfo a) { Pend(ShortcutType.Action, a.Id, 0, a.Name); }
+        void HoldAction(Names.ActionInfo a) { Pend(ShortcutType.Action, a.Action, 0, a.Name); }
 
         void PickInv(InventoryItem it)
         {
@@ -351,7 +351,7 @@ namespace L2.Boot
         void AnswerParty(bool yes) { PartyRequests.Answer(_s, yes); }
         void OpenPetWnd() { _petWnd.Open = true; Front("召唤"); }
 
-        void RunAction(Names.ActionInfo a) { DoAction(a.Id); }
+        void RunAction(Names.ActionInfo a) { DoAction(a.Action); }
         void AbortQuest(int id) { QuestRequests.Abort(_s, id); }
 
         void LeaveClan() { ClanRequests.Leave(_s); }

@@ -58,6 +58,7 @@ namespace L2.Boot
             {
                 _step = Step.Login; // 密码错 —— 回去让他改，别把他带进「单机」糊弄过去
                 _status = "登录被拒：" + e.Message;
+                lc.Dispose();
                 return;
             }
             catch (Exception e)

@@ -11,12 +11,12 @@ namespace L2.Boot.Clan.Tests
     {
         protected ActionWindowTest(Player p) : base(p) { }
 
-        /// <summary>actionname.tsv in the client's data: basic actions 0 and 64, party 7, social 56, pet actions 15 (set 4).</summary>
+        /// <summary>actionname.tsv in the client's data: basic actions 0, 64 and 13 (server id 28), party 7, social 56, pet actions 15 (set 4, server id 29).</summary>
         protected static void Actions()
         {
             string d = Names.Dir;
             Directory.CreateDirectory(d);
-            File.WriteAllText(Path.Combine(d, "actionname.tsv"), "0\t1\t坐下\n64\t1\t自由传送\n7\t2\t邀请\n15\t4\t跟随\n56\t3\t同盟邀请\n");
+            File.WriteAllText(Path.Combine(d, "actionname.tsv"), "0\t1\t坐下\n64\t1\t自由传送\n13\t1\t召唤动作\t\t28\n7\t2\t邀请\n15\t4\t跟随\t\t29\n56\t3\t同盟邀请\n");
             Names.Dir = ""; Names.Dir = d;
         }
 

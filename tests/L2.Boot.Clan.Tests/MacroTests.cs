@@ -62,18 +62,19 @@ namespace L2.Boot.Clan.Tests
         }
 
         [Fact]  // job 119
-        public void ActionWindow_DoubleTapSendsTheActionAndPartyInviteWantsATarget()
+        public void ActionWindow_DoubleTapSendsTheActionsServerIdAndPartyInviteWantsATarget()
         {
             Actions();
             EnterWorld();
             if (!_p.Gui().Contains("\"基本动作\"")) _p.Do("click 1207 649");
             Assert.True(_p.Until(g => g.Contains("\"基本动作\"")), "no action window:\n" + _p.Gui());
-            // 坐下 (0): the first tap picks it, the second uses it → 0x56 id 0, ctrl 0, shift 0.
-            string sit = Cell("基本动作", 0);
-            _p.Do("click " + sit);
+            // 召唤动作 (row 13): the first tap picks it, the second uses it → 0x56 with the table's
+            // server id 28, ctrl 0, shift 0.
+            string act = Cell("基本动作", 2);
+            _p.Do("click " + act);
             Assert.DoesNotContain(_p.ServerLog, l => l.Contains("<- 0x56"));
-            _p.Do("click " + sit);
-            Assert.True(_p.Until(_ => Sent(@"<- 0x56 body \[00 00 00 00 00 00 00 00 00\]")), Log);
+            _p.Do("click " + act);
+            Assert.True(_p.Until(_ => Sent(@"<- 0x56 body \[1C 00 00 00 00 00 00 00 00\]")), Log);
             // 邀请 (7) is handled by the client: with no player targeted it only says so.
             string invite = Cell("队伍动作", 0);
             _p.Do("click " + invite);

@@ -39,12 +39,12 @@ namespace L2.Boot.Clan.Tests
             EnterWorld();
             ShowPet();
             _p.Do("click \"动作\"");
-            // The first action of set 4 (跟随, 15) in the 动作 tab.
+            // The first action of set 4 (跟随, 15, server id 29) in the 动作 tab.
             var f = _p.Gui().Split('\n').Last(l => l.StartsWith("Label ") && l.EndsWith("\"情报\"")).Split(' ');
             float s = 39f / 37f;
             float x = float.Parse(f[1], CultureInfo.InvariantCulture) + 17 * s, y = float.Parse(f[2], CultureInfo.InvariantCulture) + 43 * s;
             _p.Do("click " + x.ToString("0", CultureInfo.InvariantCulture) + " " + y.ToString("0", CultureInfo.InvariantCulture));
-            Assert.True(_p.Until(_ => Sent(@"<- 0x56 body \[0F 00 00 00 00 00 00 00 00\]")), Log);
+            Assert.True(_p.Until(_ => Sent(@"<- 0x56 body \[1D 00 00 00 00 00 00 00 00\]")), Log);
             CloseWindow("召唤界面");
         }
 

@@ -13,7 +13,7 @@ namespace L2.Boot.Clan.Tests
     /// (system/uiconfig.ini); the tests give it one row of cells and the lock button.
     /// </summary>
     [Collection("game")]
-    public sealed class ShortcutTests : GameTest
+    public sealed class ShortcutTests : ActionWindowTest
     {
         public ShortcutTests(Player p) : base(p) { }
 
@@ -64,6 +64,7 @@ namespace L2.Boot.Clan.Tests
         [Fact]  // job 117
         public void Arrange_BagItemOnACellMoveACellAndDragItOff()
         {
+            Actions();
             Layout();
             EnterWorld();
             _p.Server.Command(Bar);
@@ -85,6 +86,13 @@ namespace L2.Boot.Clan.Tests
             _p.Do("click " + Cell(6));
             Assert.True(_p.Until(_ => Sent(@"<- 0x3D body \[01 00 00 00 05 00 00 00 (.. ){4}00 00 00 00 00 00 00 00\]")), Log);
             _p.Do("key alt+i");
+            // An action picked in the action window goes on a cell by its server id: 召唤动作 (13) is 28.
+            if (!_p.Gui().Contains("\"基本动作\"")) _p.Do("click 1207 649");
+            Assert.True(_p.Until(g => g.Contains("\"基本动作\"")), "no action window:\n" + _p.Gui());
+            _p.Do("click " + Cell("基本动作", 2));
+            _p.Do("click " + Cell(7));
+            Assert.True(_p.Until(_ => Sent(@"<- 0x3D body \[03 00 00 00 06 00 00 00 1C 00 00 00 00 00 00 00 00 00 00 00\]")), Log);
+            CloseWindow("动作");
         }
 
         [Fact]  // job 118
@@ -94,6 +102,9 @@ namespace L2.Boot.Clan.Tests
             EnterWorld();
             _p.Server.Command(Bar);
             _p.Do("wait 0.3");
+            // The bar dragged up by its handle and let go there, away from any button: the next
+            // click on the lock still counts.
+            _p.Do("drag " + Handle(0) + " " + Handle(-60));
             _p.Do("click " + Lock());
             Assert.True(_p.Until(g => g.Contains("快捷栏：锁住")), _p.Gui());
             _p.Do("drag " + Cell(2) + " 640 300");
@@ -107,6 +118,7 @@ namespace L2.Boot.Clan.Tests
             _p.Do("key alt+i");
             _p.Do("click " + Lock());
             Assert.True(_p.Until(g => g.Contains("快捷栏：解锁")), _p.Gui());
+            _p.Do("drag " + Handle(0) + " " + Handle(60));
         }
 
         /// <summary>
@@ -139,6 +151,9 @@ namespace L2.Boot.Clan.Tests
         static string At(float x, float y) => x.ToString("0", CultureInfo.InvariantCulture) + " " + y.ToString("0", CultureInfo.InvariantCulture);
 
         string Cell(int n) { var (x, y, s) = F(n); return At(x + 17 * s, y + 18 * s); }
+
+        /// <summary>The bar's drag handle (6 in from its left edge, F1's cell at 20), dy px lower.</summary>
+        string Handle(float dy) { var (x, y, s) = F(1); return At(x - 15 * s, y + 18 * s + dy); }
 
         /// <summary>The lock button: 480, 5 in the row, F1's cell at 20, 5.</summary>
         string Lock() { var (x, y, s) = F(1); return At(x + (490 - 21) * s, y + 10 * s); }

@@ -51,17 +51,22 @@ namespace L2.Boot.Npc.Tests
         public void ShopSell_OpensOnTheSellTabAndSendsItemObjectAndCount()
         {
             EnterWorld();
-            // Ex 0xB7, sell branch: 1, one sell line (item, price), no refund lines.
-            _p.Server.Command("sendex all 0xB7 D 1 H 1 " + Item(0x7000002, 1835, 250) + " Q 3 H 0");
+            // Ex 0xB7, sell branch: 1, two sell lines (item, price), no refund lines.
+            _p.Server.Command("sendex all 0xB7 D 1 H 2 " + Item(0x7000002, 1835, 250) + " Q 3 " + Item(0x7000004, 1463, 40) + " Q 5 H 0");
             Assert.True(_p.Until(g => g.Contains("出售清单")), "no sell tab:\n" + _p.Gui());
             Click("250");
             Assert.True(_p.Until(g => g.Contains("\"最多\"")), "no count prompt:\n" + _p.Gui());
+            Click("确定");
+            // Under the second line's prompt the first line's 全部 does nothing.
+            Click("40");
+            Assert.True(_p.Until(g => g.Contains("\"最多\"")), "no count prompt:\n" + _p.Gui());
+            Click("全部");
             Click("最多");
             Click("确定");
-            Assert.True(_p.Until(g => g.Contains("\"750\"")), "the price of 250 is not shown:\n" + _p.Gui());
+            Assert.True(_p.Until(g => g.Contains("\"203\"")), "the price of 1 and 40 is not shown:\n" + _p.Gui());
             Click("确定");
-            // list 0 (the sell branch keeps the list id), one line: item 1835, object, count 250.
-            Assert.True(_p.Until(_ => Sent(@"<- 0x37 body \[00 00 00 00 01 00 00 00 2B 07 00 00 02 00 00 07 FA 00 00 00 00 00 00 00\]")), Log());
+            // list 0 (the sell branch keeps the list id), two lines: item 1835, object, count 1; item 1463, object, count 40.
+            Assert.True(_p.Until(_ => Sent(@"<- 0x37 body \[00 00 00 00 02 00 00 00 2B 07 00 00 02 00 00 07 01 00 00 00 00 00 00 00 B7 05 00 00 04 00 00 07 28 00 00 00 00 00 00 00\]")), Log());
             Click("取消");
         }
 
@@ -120,7 +125,7 @@ namespace L2.Boot.Npc.Tests
         }
 
         [Fact]
-        public void TryOn_PicksAnItemAndAsksToWearIt()
+        public void TryOn_PicksAnItemAsksToWearItAndWearsItUntilClosed()
         {
             EnterWorld();
             // 0xF5: four bytes, money, list 31, one line: item 1146, type2, body part, fee 40.
@@ -134,9 +139,17 @@ namespace L2.Boot.Npc.Tests
             Click("试穿");
             // 0, list 31, one id: 1146.
             Assert.True(_p.Until(_ => Sent(@"<- 0xC7 body \[00 00 00 00 1F 00 00 00 01 00 00 00 7A 04 00 00\]")), Log());
+            // 0xF6: the tried items by slot, 1101 in the chest (10): my character wears it until the window closes.
+            _p.Server.Command("send all C 0xF6 D 11 " + string.Concat(Enumerable.Repeat("D 0 ", 10)) + "D 1101");
+            Assert.True(_p.Until(_ => MyParts().Contains("装备:coat_u") && !MyParts().Contains("装备:shirt_u")), MyParts());
             Click("关闭");
             Assert.True(_p.Until(g => !g.Contains("点一下＝选／不选")), _p.Gui());
+            Assert.True(_p.Until(_ => MyParts().Contains("装备:shirt_u") && !MyParts().Contains("装备:coat_u")), MyParts());
         }
+
+        /// <summary>The parts my character is drawn with.</summary>
+        static string MyParts() =>
+            string.Join(" ", UnityEngine.Object.FindFirstObjectByType<L2.Actor.Presence.ActorDirector>().Views.Values.First(v => v.IsMe).Lod.Orig.Parts.Keys);
 
         [Fact]
         public void Freight_PickACharacterThenSendAStack()

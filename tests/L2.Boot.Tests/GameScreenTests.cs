@@ -41,6 +41,8 @@ namespace L2.Boot.Tests
             string g = _p.Gui();
             Assert.Contains("\"登录\"", g);
             Assert.DoesNotContain("第一服务器", g);
+            // The refused login's connection is closed.
+            Assert.True(_p.Until(_ => !_p.Server.Command("list").Contains("login")), "still connected: " + _p.Server.Command("list"));
         }
 
         [Fact]

@@ -127,7 +127,7 @@ namespace L2.UI.Windows
                     if (!_qty.Busy && L2Gui.Button(new Rect(bx, by, 28, 17), step.Item1)) SetCount(_sel, InCart(_sel) + step.Item2, max);
                     bx += 30;
                 }
-                if (Tab == 1 && L2Gui.Button(new Rect(bx, by, 36, 17), "全部")) SetCount(_sel, max, max);
+                if (Tab == 1 && !_qty.Busy && L2Gui.Button(new Rect(bx, by, 36, 17), "全部")) SetCount(_sel, max, max);
             }
 
             L2Gui.Nine(S("BottomListBg", 7, 201, 247, 118), "GroupBox.GroupBox_DF", 3);

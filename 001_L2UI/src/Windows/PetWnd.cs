@@ -115,7 +115,7 @@ namespace L2.UI.Windows
                     L2Gui.ItemCell(cell, UiTex.Get(a.Icon), 0, 0, false, false);
                     if (L2Gui.Hit(L2Gui.Scr(cell)))
                     {
-                        OnAction?.Invoke(a.Id);
+                        OnAction?.Invoke(a.Action);
                     }
                     if (++col >= 6)
                     {

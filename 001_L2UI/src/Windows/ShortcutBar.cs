@@ -197,9 +197,9 @@ namespace L2.UI.Windows
                 // 锁住时长按有快捷的格子只给提示
                 if (Locked && st.Slots.ContainsKey(_holdSlot)) OnNote?.Invoke("快捷栏锁住了，要换格子先按锁打开");
             }
-            // rawType still reports a MouseUp that was already Used, so the hold always ends on
-            // release.
-            if (ev != null && ev.rawType == EventType.MouseUp) _holdSlot = -1;
+            // rawType still reports a MouseUp that was already Used, so the hold and a bar drag
+            // always end on release (after the buttons have seen it).
+            if (ev != null && ev.rawType == EventType.MouseUp) { _holdSlot = -1; _drag = false; }
         }
 
         void DragStrip(Rect r)
@@ -232,8 +232,7 @@ namespace L2.UI.Windows
             // The hit area extends 3 px beyond the button on each side (7 px on mobile).
             bool hit = L2Gui.Hit(L2Gui.Scr(new Rect(r.x - (Application.isMobilePlatform ? 7 : 3), r.y - (Application.isMobilePlatform ? 7 : 3),
                 r.width + (Application.isMobilePlatform ? 14 : 6), r.height + (Application.isMobilePlatform ? 14 : 6))), false);
-            // Releasing over a button after a bar drag does not count as a click, and this is
-            // where _drag gets cleared.
+            // Releasing over a button after a bar drag does not count as a click.
             if (hit && _drag) { _drag = false; return false; }
             return hit;
         }

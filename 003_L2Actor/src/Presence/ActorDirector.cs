@@ -31,6 +31,9 @@ namespace L2.Actor.Presence
             _s = session;
             _playerGlb = playerGlb;
             ActorView.OnChair = id => _s != null && _s.WorldExtra.SittingOn.ContainsKey(id);
+            // 试穿窗开着时自己穿上试穿的物品，关窗换回原样
+            ActorView.TryOn = () => _s.Preview.Open ? _s.Preview.Worn : null;
+            _s.Preview.Changed += () => { if (_s.World.Me != null && _views.TryGetValue(_s.World.Me.ObjectId, out var v)) v.ApplyWeapons(); };
             _s.World.Appeared += OnAppeared;
             _s.World.Changed += OnChanged;
             _s.World.Disappeared += id =>

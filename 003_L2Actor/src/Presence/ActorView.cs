@@ -134,6 +134,8 @@ namespace L2.Actor.Presence
         /// treated as chair-seated.
         /// </summary>
         public static Func<int, bool> OnChair;
+        /// <summary>试穿中自己身上要显示的物品（UserInfo 的格子顺序，0 = 照旧）；null = 没在试穿。</summary>
+        public static Func<int[]> TryOn;
         /// <summary>Set in SetupLod from the rig in use.</summary>
         private string _cCastMid, _cCastLong, _cSwim, _cSwimWait;
         private string _cCastShort, _cCastEnd, _cHurt;
@@ -181,10 +183,12 @@ namespace L2.Actor.Presence
             // between the own player's layout and other players'. NPCs carry their hand ids
             // directly.
             var p = Obj as global::L2.State.Objects.PlayerObject;
+            var worn = IsMe ? TryOn?.Invoke() : null;
+            int Shown(int i) => worn != null && i < worn.Length && worn[i] != 0 ? worn[i] : i < p.PaperdollDisplay.Length ? p.PaperdollDisplay[i] : 0;
             if (p != null)
             {
-                rh = p.PaperdollDisplay[IsMe ? 7 : 2];
-                lh = p.PaperdollDisplay[IsMe ? 8 : 3];
+                rh = Shown(IsMe ? 7 : 2);
+                lh = Shown(IsMe ? 8 : 3);
             }
             else if (Obj is global::L2.State.Objects.NpcObject npc)
             {
@@ -200,7 +204,7 @@ namespace L2.Actor.Presence
                 // Slot indices past the end of the paperdoll count as empty (0), so the signature
                 // always has one entry per body slot.
                 for (int k = 0; k < body.Length; k++)
-                    ids[k] = body[k] < p.PaperdollDisplay.Length ? p.PaperdollDisplay[body[k]] : 0;
+                    ids[k] = Shown(body[k]);
                 // Example: ids 1, 0 and 5 give "1,0,5"; a change in any slot changes the string
                 // and triggers a re-dress of both rigs.
                 string sig = string.Join(",", ids);

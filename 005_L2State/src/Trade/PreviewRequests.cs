@@ -17,6 +17,7 @@ public static class PreviewRequests
     public static void Close(GameSession s)
     {
         s.Preview.Open = false;
+        System.Array.Clear(s.Preview.Worn, 0, s.Preview.Worn.Length);   // 下次打开从自己的样子开始
         s.Preview.Raise();
     }
 }

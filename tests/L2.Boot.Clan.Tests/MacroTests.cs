@@ -13,8 +13,6 @@ namespace L2.Boot.Clan.Tests
     {
         public MacroTests(Player p) : base(p) { }
 
-        string Log => string.Join("\n", _p.ServerLog);
-
         /// <summary>0xE8: revision 1, one macro: id 5 "Hi", icon 1, one text line "hello all".</summary>
         const string MacroHi = "send all C 0xE8 D 1 C 0 C 1 C 1 D 5 S Hi S \"\" S \"\" C 1 C 1 C 1 C 3 D 0 C 0 S \"hello all\"";
 

@@ -13,8 +13,6 @@ namespace L2.Boot.Clan.Tests
     {
         public MapTests(Player p) : base(p) { }
 
-        string Log => string.Join("\n", _p.ServerLog);
-
         [Fact]  // job 108
         public void WorldMap_AsksForTheWorldInfoAndShowsTimeSealsAndItsLists()
         {

@@ -13,8 +13,6 @@ namespace L2.Boot.Clan.Tests
     {
         public PetTests(Player p) : base(p) { }
 
-        string Log => string.Join("\n", _p.ServerLog);
-
         /// <summary>12 and 24 zero bytes as X hex.</summary>
         const string Zeros12 = "000000000000000000000000", Zeros24 = Zeros12 + Zeros12;
 

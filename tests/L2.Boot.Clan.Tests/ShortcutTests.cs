@@ -14,8 +14,6 @@ namespace L2.Boot.Clan.Tests
     {
         public ShortcutTests(Player p) : base(p) { }
 
-        string Log => string.Join("\n", _p.ServerLog);
-
         /// <summary>0x45: action 0 (坐下) in slot 1, skill 3 level 1 in slot 2.</summary>
         const string Bar = "send all C 0x45 D 2 D 3 D 1 D 0 D 0 D 2 D 2 D 3 D 1 C 0 D 0";
 

@@ -25,12 +25,12 @@ namespace L2.Boot.Tests
         {
             EnterWorld();
             _p.Do("click " + OnScreen(-71100, 258200, -3104));
-            Assert.True(_p.Until(_ => Sent(@"<- 0x1F body \[" + Hex(Guide))), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x1F body \[" + Hex(Guide))), Log);
             // The server's 0xB9 makes it the target: the HUD's target frame comes up with its name.
             Assert.True(_p.Until(g => TargetFrame(g) && g.Contains("\"NPC 30001\"")), _p.Gui());
             // The frame's X (the shipped layout's btnClose, 167, 12 in the frame) cancels: 0x48.
             _p.Do("click 723 13");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x48 body")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x48 body")), Log);
             // That click puts the HUD in front; the chat's tab brings the windows back.
             _p.Do("click \"全部\"");
         }
@@ -41,10 +41,10 @@ namespace L2.Boot.Tests
             EnterWorld();
             _p.Do("dclick " + OnScreen(-71100, 258200, -3104));
             // The first 0x1F selects; once 0xB9 confirms it, the second one interacts.
-            Assert.True(_p.Until(_ => Count(@"<- 0x1F body \[" + Hex(Guide)) == 2), Log());
+            Assert.True(_p.Until(_ => Count(@"<- 0x1F body \[" + Hex(Guide)) == 2), Log);
             // A further click on the current target interacts again.
             _p.Do("click " + OnScreen(-71100, 258200, -3104));
-            Assert.True(_p.Until(_ => Count(@"<- 0x1F body \[" + Hex(Guide)) == 3), Log());
+            Assert.True(_p.Until(_ => Count(@"<- 0x1F body \[" + Hex(Guide)) == 3), Log);
         }
 
         [Fact]
@@ -52,7 +52,7 @@ namespace L2.Boot.Tests
         {
             EnterWorld();
             _p.Do("click 100 40");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x1F body \[" + Hex(Me))), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x1F body \[" + Hex(Me))), Log);
             // That click puts the HUD in front of the windows, and the next click on a window
             // does not reach its controls (the chat input stays unfocused, even in the next
             // session). A click on the chat's tab brings the windows back for later tests.
@@ -66,18 +66,18 @@ namespace L2.Boot.Tests
             _p.Do("click " + Ground);
             _p.Do("key 1");
             Assert.True(_p.Until(g => g.Contains("先选一个目标")), _p.Gui());
-            Assert.False(Sent(@"<- 0x01 "), Log());
+            Assert.False(Sent(@"<- 0x01 "), Log);
             Chat("/nexttarget");
-            Assert.True(_p.Until(_ => Sent(@"-> 0xB9")), Log() + "\n" + _p.Gui());
+            Assert.True(_p.Until(_ => Sent(@"-> 0xB9")), Log + "\n" + _p.Gui());
             // Typed in the chat line, 1 is text: no attack.
             _p.Do("click " + _p.Centre("TextField", ""));
             _p.Do("key 1");
             _p.Do("wait 0.3");
-            Assert.False(Sent(@"<- 0x01 "), Log());
+            Assert.False(Sent(@"<- 0x01 "), Log);
             _p.Do("click " + Ground);
             _p.Do("key 1");
             // 0x01 Attack: the target, then my own x, y, z and the force byte.
-            Assert.True(_p.Until(_ => Sent(@"<- 0x01 body \[" + Hex(Mob1) + " " + Hex(-71338) + " " + Hex(258271) + " " + Hex(-3104) + " 00\\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x01 body \[" + Hex(Mob1) + " " + Hex(-71338) + " " + Hex(258271) + " " + Hex(-3104) + " 00\\]")), Log);
         }
 
         [Fact]
@@ -87,9 +87,9 @@ namespace L2.Boot.Tests
             _p.Do("keydown LeftControl");
             _p.Do("click " + OnScreen(-71100, 258200, -3104));
             _p.Do("keyup LeftControl");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x1F body \[" + Hex(Guide))), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x1F body \[" + Hex(Guide))), Log);
             // Once the selection is confirmed the attack follows without another click.
-            Assert.True(_p.Until(_ => Sent(@"<- 0x01 body \[" + Hex(Guide))), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x01 body \[" + Hex(Guide))), Log);
         }
 
         [Fact]
@@ -98,17 +98,17 @@ namespace L2.Boot.Tests
             EnterWorld();
             Chat("/nexttarget");
             // The nearer monster first; the guide NPC is not attackable and is skipped.
-            Assert.True(_p.Until(_ => Sent(@"<- 0x1F body \[" + Hex(Mob1))), Log());
-            Assert.True(_p.Until(_ => Sent(@"-> 0xB9")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x1F body \[" + Hex(Mob1))), Log);
+            Assert.True(_p.Until(_ => Sent(@"-> 0xB9")), Log);
             // Pressed again, it moves on past the current target.
             Chat("/nexttarget");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x1F body \[" + Hex(Mob2))), Log());
-            Assert.True(_p.Until(_ => Count(@"-> 0xB9") == 2), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x1F body \[" + Hex(Mob2))), Log);
+            Assert.True(_p.Until(_ => Count(@"-> 0xB9") == 2), Log);
             // The monster now targets the guide (0x23 TargetSelected); /assist selects that.
             _p.Server.Command($"send all C 0x23 D {Mob2} D {Guide} D -72000 D 258000 D -3104 D 0");
             _p.Do("wait 0.3");
             Chat("/assist");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x1F body \[" + Hex(Guide))), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x1F body \[" + Hex(Guide))), Log);
         }
 
         [Fact]
@@ -125,7 +125,7 @@ namespace L2.Boot.Tests
             Assert.DoesNotContain("回到城堡", _p.Gui());
             _p.Do("click \"原地复活\"");
             // 0x7D carries the point's own code (5 in place), not its row.
-            Assert.True(_p.Until(_ => Sent(@"<- 0x7D body \[05 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x7D body \[05 00 00 00\]")), Log);
             // One pick per death: a second click sends nothing more.
             _p.Do("click \"回到村庄\"");
             _p.Do("wait 0.3");
@@ -143,7 +143,7 @@ namespace L2.Boot.Tests
             Assert.True(_p.Until(g => g.Contains("（讯息 1510）") && g.Contains("\"确定\"") && g.Contains(" 秒\"")), _p.Gui());
             _p.Do("click \"确定\"");
             // 0xC6: the message id, yes, the asker.
-            Assert.True(_p.Until(_ => Sent(@"<- 0xC6 body \[E6 05 00 00 01 00 00 00 " + Hex(Guide) + @"\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xC6 body \[E6 05 00 00 01 00 00 00 " + Hex(Guide) + @"\]")), Log);
             Assert.True(_p.Until(g => !g.Contains("\"取消\"")), _p.Gui());
         }
 
@@ -155,11 +155,11 @@ namespace L2.Boot.Tests
             _p.Server.Command("send all C 0xF3 D 1511 D 0");
             Assert.True(_p.Until(g => g.Contains("（讯息 1510）") && !g.Contains("（讯息 1511）")), _p.Gui());
             _p.Do("click \"取消\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xC6 body \[E6 05 00 00 00 00 00 00 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xC6 body \[E6 05 00 00 00 00 00 00 00 00 00 00\]")), Log);
             // The second one comes up once the first is answered.
             Assert.True(_p.Until(g => g.Contains("（讯息 1511）")), _p.Gui());
             _p.Do("click \"确定\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xC6 body \[E7 05 00 00 01 00 00 00 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xC6 body \[E7 05 00 00 01 00 00 00 00 00 00 00\]")), Log);
             // Half a second to answer: the box shows, then leaves by itself, and nothing is sent.
             _p.Server.Command("send all C 0xF3 D 1512 D 0 D 500");
             Assert.True(_p.Until(g => g.Contains("（讯息 1512）")), _p.Gui());
@@ -243,7 +243,5 @@ namespace L2.Boot.Tests
         static string Hex(int v) => string.Join(" ", BitConverter.GetBytes(v).Select(b => b.ToString("X2")));
 
         int Count(string pattern) => _p.ServerLog.Count(l => System.Text.RegularExpressions.Regex.IsMatch(l, pattern));
-
-        string Log() => string.Join("\n", _p.ServerLog);
     }
 }

@@ -22,7 +22,7 @@ namespace L2.Boot.Tests
         {
             EnterWorld();
             OpenSkills();
-            Assert.True(_p.Until(_ => Sent(@"<- 0x50\b")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x50\b")), Log);
             // The 0x5F reply fills the window: skill 3 under the physical skills of the 主动 tab.
             Assert.True(_p.Until(g => g.Contains("\"物理技能\"")), _p.Gui());
             Assert.DoesNotContain("\"能力技能\"", _p.Gui());
@@ -41,10 +41,10 @@ namespace L2.Boot.Tests
             string cell = FirstCell(_p.Gui());
             _p.Do("click " + cell);
             Assert.True(_p.Until(g => g.Contains("\"技能 3  Lv 1\"")), _p.Gui());
-            Assert.False(Sent(@"<- 0x39 "), Log());
+            Assert.False(Sent(@"<- 0x39 "), Log);
             _p.Do("click " + cell);
             // 0x39: skill 3, no force (4 bytes), no shift (1 byte).
-            Assert.True(_p.Until(_ => Sent(@"<- 0x39 body \[03 00 00 00 00 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x39 body \[03 00 00 00 00 00 00 00 00\]")), Log);
             // 0x49: my cast was interrupted.
             _p.Server.Command($"send all C 0x49 D {Me}");
             Assert.True(_p.Until(g => g.Contains("施法被打断了。")), _p.Gui());
@@ -72,7 +72,7 @@ namespace L2.Boot.Tests
             _p.Do("click " + FirstCell(_p.Gui()));
             _p.Do("click \"技能强化\"");
             // 0xD0 sub 0x0E asks for skill 3 level 1's enchant routes.
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x000E body \[03 00 00 00 01 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x000E body \[03 00 00 00 01 00 00 00\]")), Log);
             // Tester is level 5: the window says why it can't go on.
             Assert.True(_p.Until(g => g.Contains("76 级以上")), _p.Gui());
             // Its close button shuts it.
@@ -92,12 +92,12 @@ namespace L2.Boot.Tests
             Assert.True(_p.Until(g => g.Contains("\"技能 1011  Lv1/3\"") && g.Contains("\"SP 500\"")), _p.Gui());
             _p.Do("click \"技能 1011  Lv1/3\"");
             // 0x73: skill, level, list type.
-            Assert.True(_p.Until(_ => Sent(@"<- 0x73 body \[F3 03 00 00 01 00 00 00 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x73 body \[F3 03 00 00 01 00 00 00 00 00 00 00\]")), Log);
             // 0x91 reply: 500 SP, no items.
             _p.Server.Command("send all C 0x91 D 1011 D 1 D 500 D 0 D 0");
             Assert.True(_p.Until(g => g.Contains("\"需要 SP 500\"")), _p.Gui());
             _p.Do("click \"学习\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x7C body \[F3 03 00 00 01 00 00 00 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x7C body \[F3 03 00 00 01 00 00 00 00 00 00 00\]")), Log);
             _p.Server.Command("send all C 0x94");
             Assert.True(_p.Until(g => !g.Contains("技能 1011")), _p.Gui());
         }
@@ -159,7 +159,5 @@ namespace L2.Boot.Tests
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
         static string S(float v) => v.ToString("0", CultureInfo.InvariantCulture);
-
-        string Log() => string.Join("\n", _p.ServerLog);
     }
 }

@@ -12,8 +12,6 @@ namespace L2.Boot.Items.Tests
     {
         public ChatTests(Player p) : base(p) { }
 
-        string Log => string.Join("\n", _p.ServerLog);
-
         /// <summary>Clicks the chat line (the last text field drawn), types and presses Return.</summary>
         void Say(string text)
         {

@@ -32,8 +32,6 @@ namespace L2.Boot.Items.Tests
             _p.Do("wait 0.2");
         }
 
-        string Log => string.Join("\n", _p.ServerLog);
-
         [Fact]
         public void AltI_AsksForTheListAndShowsStacksTheServerAddsAndRemoves_AListWithTheOpenFlagOpensIt()
         {

@@ -11,8 +11,6 @@ namespace L2.Boot.Items.Tests
     {
         public TradeTests(Player p) : base(p) { }
 
-        string Log => string.Join("\n", _p.ServerLog);
-
         /// <summary>One 68-byte item record, read as InventoryState.Read reads it.</summary>
         static string Item(int obj, int itemId, long count) =>
             $"D {obj} D {itemId} D 0 Q {count} H 0 H 0 H 0 D 0 H 0 H 0 D 0 D 0 D 0 H 0 H 0 X {new string('0', 36)}";

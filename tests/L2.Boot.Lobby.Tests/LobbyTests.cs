@@ -14,8 +14,6 @@ namespace L2.Boot.Lobby.Tests
     {
         public LobbyTests(Player p) : base(p) { }
 
-        string Log => string.Join("\n", _p.ServerLog);
-
         static float F(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>A point for click: "X Y".</summary>

@@ -18,8 +18,6 @@ namespace L2.Boot.Lobby.Tests
         /// <summary>Tester's object id: the first the stand-in server hands out (data.json).</summary>
         const int Me = 0x10000000;
 
-        string Log => string.Join("\n", _p.ServerLog);
-
         static float F(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>A point for click: "X Y".</summary>

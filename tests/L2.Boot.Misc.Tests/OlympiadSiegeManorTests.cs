@@ -14,8 +14,6 @@ namespace L2.Boot.Misc.Tests
     {
         public OlympiadSiegeManorTests(Player p) : base(p) { }
 
-        string Log => string.Join("\n", _p.ServerLog);
-
         static string Hex(int v) => string.Join(" ", BitConverter.GetBytes(v).Select(b => b.ToString("X2")));
 
         static string Zeros(int n) => " X " + string.Concat(Enumerable.Repeat("00", n));

@@ -19,8 +19,6 @@ namespace L2.Boot.Misc.Tests
         /// <summary>The stand-in server gives Tester the first object id of its data.</summary>
         const int Me = 0x10000000;
 
-        string Log => string.Join("\n", _p.ServerLog);
-
         /// <summary>
         /// The menu bar's icon buttons at the bottom right, in drawing order: 状态 道具 动作 技能 /
         /// 任务 血盟 地图 系统, then 布告栏 and 商城.
@@ -30,18 +28,6 @@ namespace L2.Boot.Misc.Tests
             var b = _p.Gui().Split('\n').Where(l => l.StartsWith("Button ") && l.EndsWith(" \"\""))
                 .Select(l => l.Split(' ')).Where(f => int.Parse(f[1]) > 1000 && int.Parse(f[2]) > 600).ElementAt(index);
             _p.Do($"click {int.Parse(b[1]) + 19} {int.Parse(b[2]) + 19}");
-        }
-
-        /// <summary>
-        /// Clicks the close box of the window with that title: 26 px in from its right edge, 14 px
-        /// down from its top, the title line (19 px high) being 12 px below the top.
-        /// </summary>
-        void CloseWindow(string title)
-        {
-            bool Title(string l) => l.StartsWith("Label ") && l.EndsWith(" 19 \"" + title + "\"");
-            var f = _p.Gui().Split('\n').Last(Title).Split(' ');
-            _p.Do($"click {int.Parse(f[1]) + int.Parse(f[3]) - 18} {int.Parse(f[2]) + 10}");
-            Assert.True(_p.Until(g => !g.Split('\n').Any(Title)), _p.Gui());
         }
 
         [Fact]

@@ -15,8 +15,6 @@ namespace L2.Boot.Misc.Tests
     {
         public SocialAndCraftTests(Player p) : base(p) { }
 
-        string Log => string.Join("\n", _p.ServerLog);
-
         void Chat(string line)
         {
             _p.Do("click " + _p.Centre("TextField", ""));

@@ -54,7 +54,7 @@ namespace L2.Boot.Npc.Tests
             Assert.True(_p.Until(g => g.Contains("要加的角色名字")), _p.Gui());
             TypeInLastField("Evan");
             _p.Do("click \"送出\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x77 body \[" + Utf16("Evan") + @"\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x77 body \[" + Utf16("Evan") + @"\]")), Log);
             // A picked friend can be deleted (0x7A) or sent a message (0x6B: text, then name), which
             // is echoed into chat.
             _p.Do("click \"Dora\"");
@@ -63,11 +63,11 @@ namespace L2.Boot.Npc.Tests
             Assert.True(_p.Until(g => g.Contains("私讯给 Dora")), _p.Gui());
             TypeInLastField("hi");
             _p.Do("click \"送出\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x6B body \[" + Utf16("hi") + " " + Utf16("Dora") + @"\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x6B body \[" + Utf16("hi") + " " + Utf16("Dora") + @"\]")), Log);
             Assert.True(_p.Until(g => g.Contains("（好友）→Dora：hi")), _p.Gui());
             _p.Do("click \"删除\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x7A body \[" + Utf16("Dora") + @"\]")), Log());
-            CloseBox("好友名单");
+            Assert.True(_p.Until(_ => Sent(@"<- 0x7A body \[" + Utf16("Dora") + @"\]")), Log);
+            CloseWindow("好友名单");
             Assert.True(_p.Until(g => !g.Contains("好友 1 人")), _p.Gui());
         }
 
@@ -78,7 +78,7 @@ namespace L2.Boot.Npc.Tests
             _p.Server.Command("send all C 0x83 " + S("Dora"));
             Assert.True(_p.Until(g => g.Contains("Dora 想加你为好友")), "no friend ask:\n" + _p.Gui());
             _p.Do("click \"同意\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x78 body \[01 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x78 body \[01 00 00 00\]")), Log);
             Assert.True(_p.Until(g => !g.Contains("想加你为好友")), _p.Gui());
         }
 
@@ -87,13 +87,13 @@ namespace L2.Boot.Npc.Tests
         {
             EnterWorld();
             SystemMenu("邮件箱");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0067 body \[\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0067 body \[\]")), Log);
             // Ex 0xAA: start, one header: id 7, subject, sender, COD, expiry, unread, topic, attachment,
             // returned, by system, one more dword.
             _p.Server.Command("sendex all 0xAA D 0 D 1 D 7 " + S("Hello") + " " + S("Ann") + " D 0 D 200000 D 1 D 0 D 0 D 0 D 0 D 0");
             Assert.True(_p.Until(g => g.Contains("\"Hello\"") && g.Contains("收件箱(1)") && g.Contains("剩2天")), "no inbox row:\n" + _p.Gui());
             _p.Do("click \"Hello\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0069 body \[07 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0069 body \[07 00 00 00\]")), Log);
             // Ex 0xAB: id, COD, post type, sender, subject, text, no items, amount, attachment flag, by system.
             _p.Server.Command("sendex all 0xAB D 7 D 0 D 0 " + S("Ann") + " " + S("Hello") + " " + S("See you") + " D 0 Q 0 D 0 D 0");
             Assert.True(_p.Until(g => g.Contains("寄件人：Ann") && g.Contains("主题：Hello") && g.Contains("See you")), "no letter:\n" + _p.Gui());
@@ -102,15 +102,15 @@ namespace L2.Boot.Npc.Tests
             _p.Do("click \"回信\"");
             Assert.True(_p.Until(g => g.Contains("\"Re: Hello\"") && g.Contains("\"Ann\"") && g.Contains("\"收件箱\"")), "no reply page:\n" + _p.Gui());
             _p.Do("click \"寄出\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0066 body \[" + Utf16("Ann") + " 00 00 00 00 " + Utf16("Re: Hello") + " " + Utf16("") + @" 00 00 00 00 00 00 00 00 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0066 body \[" + Utf16("Ann") + " 00 00 00 00 " + Utf16("Re: Hello") + " " + Utf16("") + @" 00 00 00 00 00 00 00 00 00 00 00 00\]")), Log);
             // Ex 0xB4 (sent): a chat line, the draft is cleared and the outbox asked for (Ex 0x6C).
             _p.Server.Command("sendex all 0xB4");
             Assert.True(_p.Until(g => g.Contains("信寄出去了") && !g.Contains("\"Re: Hello\"")), _p.Gui());
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x006C body \[\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x006C body \[\]")), Log);
             // Ex 0xA9 (new mail): a chat line.
             _p.Server.Command("sendex all 0xA9");
             Assert.True(_p.Until(g => g.Contains("有新的信到了")), _p.Gui());
-            CloseBox("邮件箱");
+            CloseWindow("邮件箱");
             Assert.True(_p.Until(g => !g.Contains("\"写信\"")), _p.Gui());
         }
 
@@ -133,7 +133,7 @@ namespace L2.Boot.Npc.Tests
         {
             EnterWorld();
             Menu(4);
-            Assert.True(_p.Until(_ => Sent(@"<- 0x62 body \[\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x62 body \[\]")), Log);
             _p.Server.Command("send all C 0x86 H 1 D 101 D 3");
             Assert.True(_p.Until(g => g.Contains("\"任务 101\"")), "no quest row:\n" + _p.Gui());
             _p.Do("click \"任务 101\"");
@@ -143,7 +143,7 @@ namespace L2.Boot.Npc.Tests
             Assert.True(_p.Until(g => g.Contains("确定放弃？")), _p.Gui());
             Assert.DoesNotContain(_p.ServerLog, l => l.Contains("<- 0x63"));
             _p.Do("click \"确定放弃？\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x63 body \[65 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x63 body \[65 00 00 00\]")), Log);
             Menu(4);
             Assert.True(_p.Until(g => !g.Contains("\"任务 101\"")), _p.Gui());
         }
@@ -155,7 +155,7 @@ namespace L2.Boot.Npc.Tests
             _p.Server.Command("send all C 0xA6 " + S("<html><body>First steps<br><a action=\"bypass -h tutorial_close\">Got it</a></body></html>"));
             Assert.True(_p.Until(g => g.Contains("First steps") && g.Contains("Got it")), "no tutorial page:\n" + _p.Gui());
             _p.Do("click \"Got it\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x23 body \[" + Utf16("tutorial_close") + @"\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x23 body \[" + Utf16("tutorial_close") + @"\]")), Log);
             Assert.Contains("First steps", _p.Gui());
             // 0xA9: the server closes the tutorial page.
             _p.Server.Command("send all C 0xA9");
@@ -164,7 +164,7 @@ namespace L2.Boot.Npc.Tests
             _p.Server.Command("send all C 0xA7 D 5");
             Assert.True(_p.Until(g => g.Contains("\"?\"")), "no tutorial mark:\n" + _p.Gui());
             _p.Do("click \"?\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x87 body \[05 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x87 body \[05 00 00 00\]")), Log);
             Assert.True(_p.Until(g => !g.Contains("\"?\"")), _p.Gui());
             // The guide book (Ex 0x38) and the quest info (Ex 0x20) only leave a hint in chat.
             _p.Server.Command("sendex all 0x38");
@@ -182,24 +182,24 @@ namespace L2.Boot.Npc.Tests
             Assert.True(_p.Until(g => g.Contains("\"邮件联络人\"")), "no hub:\n" + _p.Gui());
             // Mail contacts: opening asks for the list (Ex 0x86); Ex 0xD3 fills it; 加入 sends Ex 0x84.
             _p.Do("click \"邮件联络人\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0086 body \[\]")), Log());
-            CloseBox("更多功能");
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0086 body \[\]")), Log);
+            CloseWindow("更多功能");
             Assert.True(_p.Until(g => !g.Contains("\"打怪计数\"")), _p.Gui());
             _p.Server.Command("sendex all 0xD3 D 1 " + S("Fay"));
             Assert.True(_p.Until(g => g.Contains("\"Fay\"")), "no contact:\n" + _p.Gui());
             TypeInLastField("Gus");
             _p.Do("click \"加入\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0084 body \[" + Utf16("Gus") + @"\]")), Log());
-            CloseBox("邮件联络人");
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0084 body \[" + Utf16("Gus") + @"\]")), Log);
+            CloseWindow("邮件联络人");
             Assert.True(_p.Until(g => !g.Contains("\"Fay\"")), _p.Gui());
             // Kill counts (Ex 0xC5: quest, count, then npc+1000000, a byte, the count) are listed per quest.
             _p.Server.Command("sendex all 0xC5 D 101 C 1 D 1020001 C 0 D 7");
             SystemMenu("更多功能");
             Assert.True(_p.Until(g => g.Contains("\"打怪计数\"")), "no hub:\n" + _p.Gui());
             _p.Do("click \"打怪计数\"");
-            CloseBox("更多功能");
+            CloseWindow("更多功能");
             Assert.True(_p.Until(g => g.Contains("\"任务 101\"") && g.Contains("NPC 20001：7")), "no kill counts:\n" + _p.Gui());
-            CloseBox("打怪计数");
+            CloseWindow("打怪计数");
             Assert.True(_p.Until(g => !g.Contains("NPC 20001：7")), _p.Gui());
         }
     }

@@ -23,9 +23,9 @@ namespace L2.Boot.Npc.Tests
             _p.Server.Command("send all C 0x19 D 0 " + S("<html><body>Welcome, traveller.<br><a action=\"bypass -h npc_7_Chat 2\">Ask about work</a><br><a action=\"link quest_1.htm\">Read the notice</a></body></html>"));
             Assert.True(_p.Until(g => g.Contains("Ask about work") && g.Contains("Welcome, traveller.")), "no dialog:\n" + _p.Gui());
             Click("Ask about work");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x23 body \[" + Utf16("npc_7_Chat 2") + @"\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x23 body \[" + Utf16("npc_7_Chat 2") + @"\]")), Log);
             Click("Read the notice");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x22 body \[" + Utf16("quest_1.htm") + @"\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x22 body \[" + Utf16("quest_1.htm") + @"\]")), Log);
         }
 
         [Fact]
@@ -43,7 +43,7 @@ namespace L2.Boot.Npc.Tests
             Assert.True(_p.Until(g => g.Contains("\"14\"")), "the price of 2 is not shown:\n" + _p.Gui());
             Click("确定");          // the shop's
             // list 77, one line: item 1835, count 2.
-            Assert.True(_p.Until(_ => Sent(@"<- 0x40 body \[4D 00 00 00 01 00 00 00 2B 07 00 00 02 00 00 00 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x40 body \[4D 00 00 00 01 00 00 00 2B 07 00 00 02 00 00 00 00 00 00 00\]")), Log);
             Click("取消");
         }
 
@@ -66,7 +66,7 @@ namespace L2.Boot.Npc.Tests
             Assert.True(_p.Until(g => g.Contains("\"203\"")), "the price of 1 and 40 is not shown:\n" + _p.Gui());
             Click("确定");
             // list 0 (the sell branch keeps the list id), two lines: item 1835, object, count 1; item 1463, object, count 40.
-            Assert.True(_p.Until(_ => Sent(@"<- 0x37 body \[00 00 00 00 02 00 00 00 2B 07 00 00 02 00 00 07 01 00 00 00 00 00 00 00 B7 05 00 00 04 00 00 07 28 00 00 00 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x37 body \[00 00 00 00 02 00 00 00 2B 07 00 00 02 00 00 07 01 00 00 00 00 00 00 00 B7 05 00 00 04 00 00 07 28 00 00 00 00 00 00 00\]")), Log);
             Click("取消");
         }
 
@@ -86,7 +86,7 @@ namespace L2.Boot.Npc.Tests
             Assert.True(_p.Until(g => g.Contains("\"90\"")), _p.Gui());
             Click("确定");
             // Ex 0x75: list 77, one index: 3.
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0075 body \[4D 00 00 00 01 00 00 00 03 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0075 body \[4D 00 00 00 01 00 00 00 03 00 00 00\]")), Log);
             Click("取消");
         }
 
@@ -104,7 +104,7 @@ namespace L2.Boot.Npc.Tests
             Assert.True(_p.Until(g => g.Contains("需要 3,300　拥有 12,000")), _p.Gui());
             Click("交换");
             // list 5, entry 11, 11 sets, then zeros.
-            Assert.True(_p.Until(_ => Sent(@"<- 0xB0 body \[05 00 00 00 0B 00 00 00 0B 00 00 00 00 00 00 00 00 00( 00){24}\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xB0 body \[05 00 00 00 0B 00 00 00 0B 00 00 00 00 00 00 00 00 00( 00){24}\]")), Log);
             Click("取消");
         }
 
@@ -120,7 +120,7 @@ namespace L2.Boot.Npc.Tests
             Assert.True(_p.Until(g => g.Contains("\"+10\"")), _p.Gui());
             Click("全部");
             Click("确定");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x3C body \[01 00 00 00 01 00 00 07 21 00 00 00 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x3C body \[01 00 00 00 01 00 00 07 21 00 00 00 00 00 00 00\]")), Log);
             Assert.DoesNotContain("个人仓库（取回）", _p.Gui());
         }
 
@@ -138,7 +138,7 @@ namespace L2.Boot.Npc.Tests
             Assert.True(_p.Until(g => g.Contains("试穿费 40　金币 500")), _p.Gui());
             Click("试穿");
             // 0, list 31, one id: 1146.
-            Assert.True(_p.Until(_ => Sent(@"<- 0xC7 body \[00 00 00 00 1F 00 00 00 01 00 00 00 7A 04 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xC7 body \[00 00 00 00 1F 00 00 00 01 00 00 00 7A 04 00 00\]")), Log);
             // 0xF6: the tried items by slot, 1101 in the chest (10): my character wears it until the window closes.
             _p.Server.Command("send all C 0xF6 D 11 " + string.Concat(Enumerable.Repeat("D 0 ", 10)) + "D 1101");
             Assert.True(_p.Until(_ => MyParts().Contains("装备:coat_u") && !MyParts().Contains("装备:shirt_u")), MyParts());
@@ -158,13 +158,13 @@ namespace L2.Boot.Npc.Tests
             _p.Server.Command("send all C 0xC8 D 1 D 0x7300001 " + S("Helper"));
             Assert.True(_p.Until(g => g.Contains("寄给哪个角色") && g.Contains("\"Helper\"")), "no freight window:\n" + _p.Gui());
             Click("Helper");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xA7 body \[01 00 30 07\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xA7 body \[01 00 30 07\]")), Log);
             // 0xD2: the recipient, adena, one sendable stack.
             _p.Server.Command("send all C 0xD2 D 0x7300001 Q 12000 D 1 " + Item(0x7000003, 1835, 44) + " D 0");
             Assert.True(_p.Until(g => g.Contains("\"44\"")), _p.Gui());
             Click("44");
             Click("寄出");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xA8 body \[01 00 30 07 01 00 00 00 03 00 00 07 2C 00 00 00 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xA8 body \[01 00 30 07 01 00 00 00 03 00 00 07 2C 00 00 00 00 00 00 00\]")), Log);
         }
 
         [Fact]
@@ -179,9 +179,9 @@ namespace L2.Boot.Npc.Tests
             _p.Do("click " + (float.Parse(f[1], CultureInfo.InvariantCulture) + 5).ToString(CultureInfo.InvariantCulture) + " " + (float.Parse(f[2], CultureInfo.InvariantCulture) + 5).ToString(CultureInfo.InvariantCulture));
             _p.Do("type 1500");
             Click("出价");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0039 body \[09 00 00 00 DC 05 00 00 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0039 body \[09 00 00 00 DC 05 00 00 00 00 00 00\]")), Log);
             Click("刷新");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x003A body \[09 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x003A body \[09 00 00 00\]")), Log);
             Click("关闭");
         }
 
@@ -190,14 +190,14 @@ namespace L2.Boot.Npc.Tests
         {
             EnterWorld();
             _p.Do("key alt+b");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x5E body \[01 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x5E body \[01 00 00 00\]")), Log);
             // 0x7B: shown, eight links, the page.
             _p.Server.Command("send all C 0x7B C 1 " + string.Concat(Enumerable.Repeat(S("") + " ", 8)) + S("<html><body>Board home <a action=\"bypass _bbstop;2\">Top posts</a></body></html>"));
             Assert.True(_p.Until(g => g.Contains("Top posts") && g.Contains("\"状态大师\"")), "no board:\n" + _p.Gui());
             Click("Top posts");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x23 body \[" + Utf16("_bbstop;2") + @"\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x23 body \[" + Utf16("_bbstop;2") + @"\]")), Log);
             Click("商店");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x23 body \[" + Utf16("_bbsgetfav") + @"\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x23 body \[" + Utf16("_bbsgetfav") + @"\]")), Log);
             // A hide message closes it.
             _p.Server.Command("send all C 0x7B C 0 " + string.Concat(Enumerable.Repeat(S("") + " ", 9)));
             Assert.True(_p.Until(g => !g.Contains("\"状态大师\"")), _p.Gui());
@@ -210,7 +210,7 @@ namespace L2.Boot.Npc.Tests
             string links = string.Concat(Enumerable.Repeat(S("") + " ", 8));
             _p.Server.Command("send all C 0x7B C 1 " + links + S("<html><body>First page</body></html>"));
             Assert.True(_p.Until(g => g.Contains("First page")), "no board:\n" + _p.Gui());
-            CloseBox("布告栏");
+            CloseWindow("布告栏");
             Assert.True(_p.Until(g => !g.Contains("First page")), _p.Gui());
             // A new session counts its pages from the start again.
             _p.Server.Command("send all C 0x20");
@@ -225,7 +225,7 @@ namespace L2.Boot.Npc.Tests
             Assert.DoesNotContain("Part one", _p.Gui());
             _p.Server.Command("send all C 0x7B C 1 " + links + S("103\bpart three</body></html>"));
             Assert.True(_p.Until(g => g.Contains("Part one part two part three")), "no whole page:\n" + _p.Gui());
-            CloseBox("布告栏");
+            CloseWindow("布告栏");
         }
 
         [Fact]
@@ -244,7 +244,7 @@ namespace L2.Boot.Npc.Tests
             Click("物品 1463  ×20");
             Click("领取");
             // Ex 0x52: the row's number and character, the whole stack.
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0052 body \[04 00 00 00 63 00 00 00 14 00 00 00 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0052 body \[04 00 00 00 63 00 00 00 14 00 00 00 00 00 00 00\]")), Log);
             Click("取消");
             Assert.True(_p.Until(g => !g.Contains("送礼人：Shop")), _p.Gui());
         }

@@ -25,12 +25,12 @@ namespace L2.Boot.Npc.Tests
             EnterWorld();
             // /invite with a name invites by name (0x42: name, loot mode 0); /leave leaves (0x44).
             Chat("/invite Bob");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x42 body \[" + Utf16("Bob") + @" 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x42 body \[" + Utf16("Bob") + @" 00 00 00 00\]")), Log);
             // The answer (0x3A) is told in chat.
             _p.Server.Command("send all C 0x3A D 1");
             Assert.True(_p.Until(g => g.Contains("对方同意入队。")), _p.Gui());
             Chat("/leave");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x44 body \[\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x44 body \[\]")), Log);
             // Kicking and handing over the lead need a player target; without one the user is told so.
             Chat("/action 9");
             Assert.True(_p.Until(g => g.Contains("先选要驱逐的队员")), _p.Gui());
@@ -46,7 +46,7 @@ namespace L2.Boot.Npc.Tests
             _p.Server.Command("send all C 0x39 " + S("Bob") + " D 0");
             Assert.True(_p.Until(g => g.Contains("Bob 邀请你加入队伍")), "no invite box:\n" + _p.Gui());
             _p.Do("click \"同意\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x43 body \[01 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x43 body \[01 00 00 00\]")), Log);
             Assert.True(_p.Until(g => !g.Contains("邀请你加入队伍")), _p.Gui());
         }
 
@@ -71,7 +71,7 @@ namespace L2.Boot.Npc.Tests
             _p.Server.Command("sendex all 0xBF " + S("Bob") + " D 1");
             Assert.True(_p.Until(g => g.Contains("Bob 要把分配方式改成「随机分配」")), "no loot vote:\n" + _p.Gui());
             _p.Do("click \"同意\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0079 body \[01 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0079 body \[01 00 00 00\]")), Log);
             Assert.True(_p.Until(g => !g.Contains("要把分配方式改成")), _p.Gui());
         }
 
@@ -81,21 +81,21 @@ namespace L2.Boot.Npc.Tests
             EnterWorld();
             Chat("/action 11");
             // 0x7F: 1, region 0, all levels.
-            Assert.True(_p.Until(_ => Sent(@"<- 0x7F body \[01 00 00 00 00 00 00 00 01 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x7F body \[01 00 00 00 00 00 00 00 01 00 00 00\]")), Log);
             // 0x9C: total, one room 42 "Farm" (location, levels 10-30, up to 6) owned by Bob, with Bob in it.
             _p.Server.Command("send all C 0x9C D 1 D 1 D 42 " + S("Farm") + " D 1 D 10 D 30 D 6 " + S("Bob") + " D 1 D 0x7100001 " + S("Bob"));
             Assert.True(_p.Until(g => g.Contains("\"Farm\"") && g.Contains("Bob  Lv10-30") && g.Contains("\"1/6\"")), "no room list:\n" + _p.Gui());
             Click("Farm");
             Click("加入");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x81 body \[2A 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x81 body \[2A 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00\]")), Log);
             Click("自动加入");
-            Assert.True(_p.Until(_ => Sent(@"<- 0x81 body \[00 00 00 00 FF FF FF FF 01 00 00 00 01 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0x81 body \[00 00 00 00 FF FF FF FF 01 00 00 00 01 00 00 00\]")), Log);
             // A room invite (Ex 0x35) asks in the confirm box; 确定 answers with Ex 0x30.
             _p.Server.Command("sendex all 0x35 " + S("Bob"));
             Assert.True(_p.Until(g => g.Contains("Bob 邀请你进入他的队伍房间")), "no room invite:\n" + _p.Gui());
             Click("确定");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0030 body \[01 00 00 00\]")), Log());
-            CloseBox("寻找队友");
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0030 body \[01 00 00 00\]")), Log);
+            CloseWindow("寻找队友");
             // Closing outside a room leaves the waiting list.
             Assert.True(_p.Until(g => !g.Contains("\"Farm\"")), _p.Gui());
         }
@@ -107,7 +107,7 @@ namespace L2.Boot.Npc.Tests
             _p.Server.Command("sendex all 26 " + S("Carl"));
             Assert.True(_p.Until(g => g.Contains("Carl 邀请你的队伍加入指挥频道")), "no channel invite:\n" + _p.Gui());
             _p.Do("click \"同意\"");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0007 body \[01 00 00 00\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0007 body \[01 00 00 00\]")), Log);
         }
 
         [Fact]
@@ -120,7 +120,7 @@ namespace L2.Boot.Npc.Tests
             _p.Do("click " + (float.Parse(f[1], CultureInfo.InvariantCulture) + 5).ToString(CultureInfo.InvariantCulture) + " " + (float.Parse(f[2], CultureInfo.InvariantCulture) + 5).ToString(CultureInfo.InvariantCulture));
             _p.Do("type Dave");
             Click("邀请");
-            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0006 body \[" + Utf16("Dave") + @"\]")), Log());
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0006 body \[" + Utf16("Dave") + @"\]")), Log);
             // Ex 19: the channel is gone and so is its window.
             _p.Server.Command("sendex all 19");
             Assert.True(_p.Until(g => !g.Contains("频道长：")), _p.Gui());

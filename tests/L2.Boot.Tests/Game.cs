@@ -86,6 +86,9 @@ namespace L2.Boot.Tests
         protected static string Utf16(string s) =>
             string.Join(" ", System.Text.Encoding.Unicode.GetBytes(s + "\0").Select(b => b.ToString("X2")));
 
+        /// <summary>Every line the server has logged since the test began, for failure messages.</summary>
+        protected string Log => string.Join("\n", _p.ServerLog);
+
         protected bool Sent(string pattern) => _p.ServerLog.Any(l => System.Text.RegularExpressions.Regex.IsMatch(l, pattern));
 
         /// <summary>Closes the newest window with that title by its X and waits until it is gone.</summary>

@@ -293,7 +293,7 @@ namespace L2.UI.Common
                 // Samples at texel centres in design units. dy=0 gives 0.25 and dy=1 gives 0.75,
                 // so both land on design row 0.
                 float uy = (dy + 0.5f) / 2f; int sy;
-                if (uy < b) sy = SH - 1 - (int)uy;
+                if (uy < b) sy = (int)uy;
                 else if (uy >= h - b) sy = SH - (int)Mathf.Ceil(h - uy);   // clamps to y=0
                 else sy = b + (int)((uy - b) * (SH - 2 * b) / Mathf.Max(1f, h - 2 * b));
                 // Keeps the row index inside the source when the window is smaller than the

@@ -173,7 +173,7 @@ namespace L2.UI.Hud
                 _order.Add(p);
             }
             // 选中者排最前，其余按距离（上一帧画过的优先）
-            _order.Sort((a, b) => a == Selected ? -1 : b == Selected ? 1 : Key(a).CompareTo(Key(b)));
+            _order.Sort((a, b) => a == b ? 0 : a == Selected ? -1 : b == Selected ? 1 : Key(a).CompareTo(Key(b)));
             _taken.Clear();
             // For example, 2560x1440 gives 1440/1080 ≈ 1.33, so a 23 px plate draws about 31 px
             // tall.

@@ -122,6 +122,7 @@ namespace L2.UI.NpcDialog
                         : a.Groups[4].Success ? a.Groups[4].Value : a.Groups[5].Value;
 
                 if (name == "center" && !closing) _center++;
+                if (name == "center" && closing && _bgIdx >= 0) _center = Mathf.Max(0, _center - 1);
                 // 页面里的字体色；字面是 HTML 颜色名或 LEVEL
                 if (name == "font")
                 {

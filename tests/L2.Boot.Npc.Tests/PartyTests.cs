@@ -125,5 +125,22 @@ namespace L2.Boot.Npc.Tests
             _p.Server.Command("sendex all 19");
             Assert.True(_p.Until(g => !g.Contains("频道长：")), _p.Gui());
         }
+
+        [Fact]
+        public void CommandChannelWindow_DownScrollsTheLongPartyList()
+        {
+            EnterWorld();
+            // Ex 49: leader Carl, loot 0, 72 members, twelve parties P1 to P12 of 6 (leaders 0x7100001 on).
+            string parties = string.Concat(Enumerable.Range(1, 12).Select(i => " " + S("P" + i) + " D " + (0x7100000 + i) + " D 6"));
+            _p.Server.Command("sendex all 49 " + S("Carl") + " D 0 D 72 D 12" + parties);
+            Assert.True(_p.Until(g => g.Contains("\"P1 的队伍（6 人）\"") && !g.Contains("\"P12 的队伍（6 人）\"")), _p.Gui());
+            for (int i = 0; i < 12; i++) Click("▼");
+            Assert.True(_p.Until(g => g.Contains("\"P12 的队伍（6 人）\"")), _p.Gui());
+            Click("P12 的队伍（6 人）");
+            // Ex 45 asks for P12's members by its leader.
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x002D body \[0C 00 10 07\]")), Log);
+            _p.Server.Command("sendex all 19");
+            Assert.True(_p.Until(g => !g.Contains("频道长：")), _p.Gui());
+        }
     }
 }

@@ -38,6 +38,8 @@ namespace L2.UI.Windows
         private char _op = ' ';
         private int _colorPick;
         private int _scroll;
+        private readonly List<int> _scrolls = new List<int>();
+        private int _listNo;
         private bool _birthday, _coupon;
         private GameSession _bound;
 
@@ -64,9 +66,9 @@ namespace L2.UI.Windows
 
         public bool IsOpen(string k) => _open.Contains(k);
         /// <summary>
-        /// Opening any window resets the shared scroll, so a new list starts at its top.
+        /// Opening any window resets every list's scroll, so a new list starts at its top.
         /// </summary>
-        public void Open(string k) { _open.Add(k); _scroll = 0; }
+        public void Open(string k) { _open.Add(k); _scroll = 0; _scrolls.Clear(); }
         public void Close(string k) => _open.Remove(k);
 
         public bool Hit(Vector2 p)
@@ -125,6 +127,7 @@ namespace L2.UI.Windows
             // Rects is cleared before the null return. That way Hit never reports areas left over
             // from an earlier frame.
             Rects.Clear();
+            _listNo = 0;
             if (s == null) return;
             Bind(s);
             DrawHud(s);
@@ -236,7 +239,10 @@ namespace L2.UI.Windows
             L2Gui.Nine(area, "GroupBox.GroupBox_DF", 3);
             // The minimum of 1 keeps at least one row visible when the area is very short.
             int per = Mathf.Max(1, (int)((area.height - 4) / 18));
-            // A single _scroll is shared by every list, and each call clamps it to 0..rows-per.
+            // Each list keeps its own scroll in _scrolls, by draw order, and each call clamps it to 0..rows-per.
+            int n = _listNo++;
+            if (n >= _scrolls.Count) _scrolls.Add(0);
+            _scroll = _scrolls[n];
             // Example: an area of height 130 gives per = (130-4)/18 = 7, so with 10 rows _scroll
             // stays in 0..3. The ▲▼ buttons below change it after the clamp, so the next call
             // clamps it again.
@@ -255,6 +261,7 @@ namespace L2.UI.Windows
                 if (L2Gui.Button(new Rect(area.xMax - 19, area.y + 2, 16, 16), "▲")) _scroll--;
                 if (L2Gui.Button(new Rect(area.xMax - 19, area.yMax - 18, 16, 16), "▼")) _scroll++;
             }
+            _scrolls[n] = _scroll;
             if (rows.Count == 0)
                 L2Gui.Label(new Rect(area.x + 6, area.y + 4, area.width - 10, 16), "（没有资料）", L2Gui.TextGray);
             return clicked;

@@ -161,6 +161,22 @@ namespace L2.Boot.Misc.Tests
         }
 
         [Fact]
+        public void ManorSeedShop_NextPageShowsAndBuysTheLastSeed()
+        {
+            EnterWorld();
+            // 0xE9: adena, manor 3, twenty seed records (items 5016 to 5035), each at price 12.
+            string seeds = string.Concat(Enumerable.Range(0, 20).Select(i => $" D {1001 + i} D {5016 + i} D 0 Q 40" + Zeros(48) + " Q 12"));
+            _p.Server.Command("send all C 0xE9 Q 9000 D 3 H 20" + seeds);
+            Assert.True(_p.Until(g => g.Contains("\"物品 5016\"") && !g.Contains("\"物品 5035\"")), _p.Gui());
+            _p.Do("click \"下页\"");
+            Assert.True(_p.Until(g => g.Contains("\"物品 5035\"")), _p.Gui());
+            _p.Do("click \"物品 5035\"");
+            _p.Do("click \"买\"");
+            // 0xC5: manor 3, one lot: seed 5035 and the quantity in the box.
+            Assert.True(_p.Until(_ => Sent(@"<- 0xC5 body \[03 00 00 00 01 00 00 00 AB 13 00 00 ")), Log);
+        }
+
+        [Fact]
         public void ManorCropSetting_CopyThisPeriodAndSend()
         {
             EnterWorld();

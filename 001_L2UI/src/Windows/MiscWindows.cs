@@ -222,6 +222,11 @@ namespace L2.UI.Windows
             // This is the number of 18px rows that fit after 60px is held back for the header and
             // the footer. An inner height of 330 gives 15 rows.
             int rows = (int)((inner.height - 60) / 18);
+            if (m.Mode == 1 || m.Mode == 2)
+            {
+                if (L2Gui.Button(new Rect(inner.xMax - 76, y - 1, 36, 16), "上页")) _row -= rows;
+                if (L2Gui.Button(new Rect(inner.xMax - 38, y - 1, 36, 16), "下页")) _row += rows;
+            }
             switch (m.Mode)
             {
                 case 1: // 买种子表

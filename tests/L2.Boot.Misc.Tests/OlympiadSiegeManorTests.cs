@@ -82,6 +82,25 @@ namespace L2.Boot.Misc.Tests
         }
 
         [Fact]
+        public void CastleSiegeDefenders_StepDownShowsAndApprovesTheLastClan()
+        {
+            EnterWorld();
+            _p.Server.Command("send all C 0xC9 D 3 D 1 D 77 S Lions S Boss D 0 S - D 1800000000 D 0 D 0");
+            Assert.True(_p.Until(_ => Sent(@"<- 0xAC body \[03 00 00 00\]")), Log);
+            // 0xCB: twenty defenders (clans 101 to 120), all waiting for approval.
+            string clans = string.Concat(Enumerable.Range(1, 20).Select(i => $" D {100 + i} S Clan{i} S Lead{i} D 0 D 0 D 2 D 0 S - S - D 0"));
+            _p.Server.Command("send all C 0xCB D 3 D 0 D 1 D 0 D 20 D 0" + clans);
+            Assert.True(_p.Until(g => g.Contains("\"守方 20\"")), _p.Gui());
+            _p.Do("click \"守方 20\"");
+            Assert.True(_p.Until(g => g.Contains("\"Clan1\"") && !g.Contains("\"Clan20\"")), _p.Gui());
+            for (int i = 0; i < 20; i++) _p.Do("click \"下\"");
+            Assert.True(_p.Until(g => g.Contains("\"Clan20\"")), _p.Gui());
+            // The newest 批准 is the last row's: clan 120.
+            _p.Do("click \"批准\"");
+            Assert.True(_p.Until(_ => Sent(@"<- 0xAE body \[03 00 00 00 78 00 00 00 01 00 00 00\]")), Log);
+        }
+
+        [Fact]
         public void CastleAndFortLists_ClickingAFortAsksForItsMap()
         {
             EnterWorld();

@@ -78,6 +78,9 @@ namespace L2.UI.Windows
             // Switching tabs resets scrolling to the top of the other list.
             if (L2Gui.Tab(new Rect(c.x, y, 90, 22), "攻方 " + g.Attackers.Count, _tab == 0)) { _tab = 0; _row = 0; }
             if (L2Gui.Tab(new Rect(c.x + 92, y, 90, 22), "守方 " + g.Defenders.Count, _tab == 1)) { _tab = 1; _row = 0; }
+            // Step the first visible row; the clamp below keeps it in range.
+            if (L2Gui.Button(new Rect(c.xMax - 46, y, 22, 22), "上")) _row--;
+            if (L2Gui.Button(new Rect(c.xMax - 22, y, 22, 22), "下")) _row++;
             y += 24;
 
             var list = _tab == 0 ? g.Attackers : g.Defenders;

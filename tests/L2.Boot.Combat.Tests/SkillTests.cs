@@ -84,6 +84,28 @@ namespace L2.Boot.Tests
         }
 
         [Fact]
+        public void EnchantWindow_AtPlusTenOtherRoutesPlusTenChangesRoute()
+        {
+            EnterWorld();
+            OpenSkills();
+            Assert.True(_p.Until(g => g.Contains("\"物理技能\"")), _p.Gui());
+            _p.Do("click " + FirstCell(_p.Gui()));
+            _p.Do("click \"技能强化\"");
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x000E body \[03 00 00 00 01 00 00 00\]")), Log);
+            // Ex 0x2A: skill 1011 (not learned) at route 1 +10, can enchant, routes 1 and 2.
+            _p.Server.Command("sendex all 0x2A D 1011 D 110 D 1 D 1 D 2 D 110 D 210");
+            Assert.True(_p.Until(g => g.Contains("\"+10\"")), _p.Gui());
+            _p.Do("click \"+10\"");
+            // 0xD0 sub 0x46: route change (3), skill 1011, level 210.
+            Assert.True(_p.Until(_ => Sent(@"<- 0xD0:0x0046 body \[03 00 00 00 F3 03 00 00 D2 00 00 00\]")), Log);
+            var t = _p.Gui().Split('\n').Where(l => l.StartsWith("Label ") && l.EndsWith("\"技能强化\"")).Select(l => l.Split(' ')).OrderBy(f => F(f[3])).Last();
+            float k = F(t[4]) / 18f;
+            _p.Do("click " + S(F(t[1]) + F(t[3]) - 18 * k) + " " + S(F(t[2]) + 10 * k));
+            Assert.True(_p.Until(g => !g.Contains("\"+10\"")), _p.Gui());
+            ToggleSkills();
+        }
+
+        [Fact]
         public void LearnList_OpensTheWindow_RowAsksInfo_LearnSendsIt_DoneCloses()
         {
             EnterWorld();

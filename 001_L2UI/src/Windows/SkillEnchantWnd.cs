@@ -68,7 +68,7 @@ public sealed class SkillEnchantWnd
             {
                 // Cell level uses the same encoding: route 3, page 0, column 3 gives n=4 and level
                 // 304.
-                int n=page*10+col+1,level=rn*100+n;
+                int n=(rn!=curR&&curN>0?(curN-1)/10:page)*10+col+1,level=rn*100+n;
                 Rect box=P($"ResearchRoot_{row+1}_{col}",13+col*43,218+row*43,34,34);
                 if(!LevelExists(e.SkillId,level)){L2Gui.Fill(box,new Color(0,0,0,0.35f));continue;}// 没有这一级就没这格
                 // With no route started, the +1 cell of every route is a candidate. Afterwards

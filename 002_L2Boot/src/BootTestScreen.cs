@@ -291,7 +291,7 @@ namespace L2.Boot
             GUI.color = Color.white;
             GUILayout.BeginArea(rect);
             _scroll = GUILayout.BeginScrollView(_scroll);
-            if (Event.current.type == EventType.Repaint)
+            if (Event.current.type == EventType.Layout)
             {
                 // Copied under the same lock that Say takes, so the labels are drawn from a
                 // snapshot and never from the list while a line is being added.

@@ -391,7 +391,7 @@ namespace L2.Boot
                     // The GUI double tap is used only if Input found none and it is not over UI.
                     // It replaces the single tap from the same frame.
                     if (doubleTap == null && !OverUi(_guiDouble.Value)) // 被 IMGUI 吃掉的双击由 OnGUI 补上
-                    { doubleTap = _guiDouble; singleTap = null; _lastTapTime = -1; }
+                    { doubleTap = _guiDouble; singleTap = null; _lastTapTime = -1; _downTime = float.NegativeInfinity; }
                     _guiDouble = null;
                 }
                 if (_stickId == -1) stick = Vector2.ClampMagnitude((_stickNow - _stickOrigin) / radius, 1);

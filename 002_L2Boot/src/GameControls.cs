@@ -615,7 +615,7 @@ namespace L2.Boot
                     // A system double-click caught in OnGUI replaces this frame's single tap,
                     // unless a double was already detected or the point lies over UI.
                     if (doubleTap == null && !OverUi(_guiDouble.Value))
-                    { doubleTap = _guiDouble; singleTap = null; _lastTapTime = -1; }
+                    { doubleTap = _guiDouble; singleTap = null; _lastTapTime = -1; _downTime = float.NegativeInfinity; }
                     _guiDouble = null;
                 }
                 if (_stickId == -1) stick = UnityEngine.Vector2.ClampMagnitude((_stickNow - _stickOrigin) / R, 1f);

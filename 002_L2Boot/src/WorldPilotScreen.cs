@@ -342,6 +342,7 @@ namespace L2.Boot
                 if (_lastPinch > 0f)
                 {
                     wheel = (d - _lastPinch) * 0.02f;
+                    _camDist = Mathf.Clamp(_camDist * (1f - wheel * 0.1f), 80f, 900f);
                 }
                 _lastPinch = d;
                 // Counting the pinch as a drag keeps the fingers' release from being read as a

@@ -65,7 +65,7 @@ namespace L2.Actor.Effects
             _cb.ClearRenderTarget(true, true, Color.clear);
             // 用渲染这台相机的视图矩阵和 GPU 投影矩阵。
             _cb.SetViewProjectionMatrices(_cam.worldToCameraMatrix,
-                GL.GetGPUProjectionMatrix(_cam.projectionMatrix, false));
+                GL.GetGPUProjectionMatrix(_cam.projectionMatrix, true));
             foreach (var x in Sources)
             {
                 if (x.Mesh == null || x.Mat == null || !x.gameObject.activeInHierarchy) continue;

@@ -42,9 +42,10 @@ namespace L2.Actor.Tests
                 foreach (var name in new[] { "skill/cast.wav", "skill/hit.wav" })
                     using (var e = zip.CreateEntry(name).Open())
                         e.Write(Wav(0.5f));
-            // Scene 7: two script items, 200 ms apart.
+            // Scene 7: two script items, 200 ms apart. Scene 9: one shot on an actor it never adds.
             Directory.CreateDirectory(Path.Combine(Data, "Scenes"));
-            File.WriteAllText(Path.Combine(Data, "Scenes", "场景.json"), "{\"7\":{\"name\":\"测试\",\"items\":[{\"t\":0},{\"t\":200}]}}");
+            File.WriteAllText(Path.Combine(Data, "Scenes", "场景.json"), "{\"7\":{\"name\":\"测试\",\"items\":[{\"t\":0},{\"t\":200}]},"
+                + "\"9\":{\"name\":\"镜头\",\"items\":[{\"t\":0,\"cam\":{\"TargetIndex\":5,\"dist\":200}},{\"t\":1000}]}}");
             // The human fighter's race rig, as the game screen's crowd loads it.
             Directory.CreateDirectory(Path.Combine(Data, "Animations"));
             File.WriteAllBytes(Path.Combine(Data, "Animations", "MFighter-绑骨.glb"), Glb.Part("fighter_u", "Wait", "Walk", "Run", "Death", "DeathWait", "Wait_2HS"));

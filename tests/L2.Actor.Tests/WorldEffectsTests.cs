@@ -135,6 +135,28 @@ namespace L2.Actor.Tests
         }
 
         [Fact]
+        public void A_scene_shot_on_an_absent_actor_holds_the_camera_still()
+        {
+            using var net = new Loopback();
+            var dir = Engine.Make("角色们").AddComponent<ActorDirector>();
+            dir.Init(net.S, null);
+            var cam = NewCamera(new Vector3(0f, 80f, 0f));
+            var scp = Engine.Make("过场动画").AddComponent<ScenePlayer>();
+            scp.Cam = cam;
+            scp.ClientData = Engine.Data;
+            scp.Dir = dir;
+            scp.Init(net.S);
+
+            scp.Play(9, true);
+            Engine.Frames(2);
+            var at = cam.transform.position;
+            Engine.Frames(3);
+            Assert.Equal(at, cam.transform.position);
+            scp.Stop(false);
+            DisplayTiers.ClearEye();
+        }
+
+        [Fact]
         public void A_fishers_float_sits_on_the_water_with_a_line_to_the_rod_splashes_when_hooked_and_goes_at_the_end()
         {
             using var net = new Loopback();

@@ -449,7 +449,7 @@ namespace L2.Actor.Effects
             if (cam == null || _cam == null) return;
 
             // TargetIndex：0 = 我，其余是场景里的演员。
-            Vector3 host = cam.transform.position + cam.transform.forward * 300f, heading = Vector3.forward;
+            Vector3 host = _slidePos + _slideRot * Vector3.forward * 300f, heading = Vector3.forward;
             int ti = I(_cam, "TargetIndex");
             float colR = 0f; bool hasBody = false;
             if (_actors.TryGetValue(ti, out var tc) && tc.Go != null) { host = tc.Go.transform.position + Vector3.up * tc.H; heading = tc.Go.transform.forward; colR = tc.R; hasBody = tc.Rig != null; }

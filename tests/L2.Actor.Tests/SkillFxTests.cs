@@ -42,6 +42,26 @@ namespace L2.Actor.Tests
         }
 
         [Fact]
+        public void A_cast_started_before_the_previous_one_ends_keeps_its_cast_effect_for_its_own_time()
+        {
+            using var net = new Loopback();
+            var dir = Engine.Make("角色们").AddComponent<ActorDirector>();
+            dir.Init(net.S, null);
+            var fx = Engine.Make("战斗特效").AddComponent<CombatFx>();
+            fx.Init(net.S, dir, Engine.Data);
+            Engine.Frames(2);
+            net.Feed(Loopback.NpcInfo(5121, 20101, 0, 0, 0), () => dir.Views.ContainsKey(5121));
+
+            net.Feed(Loopback.MagicSkillUse(5121, 0, 1177, 1000, 0, 0, 0, 0, 0, 0), () => SkillFx.Instance.BusyUntil(5121) > 0f);
+            Engine.Seconds(0.5f);
+            float first = SkillFx.Instance.BusyUntil(5121);
+            net.Feed(Loopback.MagicSkillUse(5121, 0, 1177, 1000, 0, 0, 0, 0, 0, 0), () => SkillFx.Instance.BusyUntil(5121) > first);
+            // Past the first cast's end, well inside the second's.
+            Engine.Seconds(0.7f);
+            Assert.Single(Engine.Fx("t_cast"));
+        }
+
+        [Fact]
         public void A_skill_borrows_effects_only_at_its_mapped_level_and_one_without_effects_still_keeps_the_caster_busy()
         {
             using var net = new Loopback();

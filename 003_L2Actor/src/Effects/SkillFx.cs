@@ -285,9 +285,9 @@ namespace L2.Actor.Effects
                 if (!Near(me != null ? me.T.position : tpos) && !Near(tpos)) return;
 
             // 连发 / 顶掉上一个的时候，上一次的还站在那儿就永远灭不掉。
-            //   这个施法者还没到点的读条光效、停读条和放出都撤掉
+            //   这个施法者还没到点的读条光效、停读条、收读条光效和放出都撤掉
             _jobs.RemoveAll(x => x.Caster == c.CasterId
-                                && (x.What == Act.StopCast || x.What == Act.Release
+                                && (x.What == Act.StopCast || x.What == Act.Release || x.What == Act.KillCast
                                     || (x.What == Act.Spawn && x.ToCast)));
             // Pending jobs are removed first, then effects already spawned are killed, so nothing
             // from the previous cast survives the new list on the next line.

@@ -75,6 +75,24 @@ namespace L2.Actor.Tests
         }
 
         [Fact]
+        public void The_scripted_camera_holds_still_when_its_target_has_no_model()
+        {
+            using var net = new Loopback();
+            var dir = Engine.Make("角色们").AddComponent<ActorDirector>();
+            dir.Init(net.S, null);
+            var cam = NewCamera(new Vector3(0f, 50f, 0f));
+            var sc = Engine.Make("过场镜头").AddComponent<SpecialCameraFx>();
+            sc.Cam = cam;
+            sc.Init(net.S, dir);
+
+            net.Feed(Loopback.SpecialCamera(5399, 200, 0, 10, 0, 600), () => net.S.Events.SpecialCam);
+            Engine.Frames(1);
+            var at = cam.transform.position;
+            Engine.Frames(3);
+            Assert.Equal(at, cam.transform.position);
+        }
+
+        [Fact]
         public void Night_dims_and_tints_the_sun_and_removing_the_component_gives_the_daylight_back()
         {
             using var net = new Loopback();

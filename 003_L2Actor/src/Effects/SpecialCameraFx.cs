@@ -43,7 +43,7 @@ namespace L2.Actor.Effects
                     _active = true; _fromPos = cam.transform.position; _fromRot = cam.transform.rotation; _fromFov = cam.fieldOfView;
                 }
                 // 焦点：目标模型；模型还没起 → 镜头正前方 300 处
-                var center = cam.transform.position + cam.transform.forward * 300f; var yaw = Vector3.forward;
+                var center = _fromPos + _fromRot * Vector3.forward * 300f; var yaw = Vector3.forward;
                 // The tv != null check also rejects views that have been destroyed but are still
                 // in the map.
                 if (_dir != null && _dir.Views.TryGetValue(ev.CamTarget, out var tv) && tv != null)

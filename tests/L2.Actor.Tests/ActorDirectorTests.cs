@@ -114,6 +114,25 @@ namespace L2.Actor.Tests
         }
 
         [Fact]
+        public void A_player_moving_through_deep_water_keeps_swimming()
+        {
+            using var net = new Loopback();
+            var dir = Director(net, PlayerGlb);
+            var sea = (System.Collections.Generic.Dictionary<string, object>)L2.Data.Common.MiniJson.Parse("{\"rect\":[-5000,-5000,5000,5000],\"z\":200}");
+            L2.World.Map.WaterSurface.Build(Engine.Make("海").transform, sea, Engine.Data);
+            net.Feed(Loopback.CharInfo(7004, "游的人", 0, 0, 0), () => dir.Views.ContainsKey(7004));
+            net.Feed(Loopback.MoveToLocation(7004, 3000, 0, 0, 0, 0, 0), () => net.S.World.All[7004].Moving);
+            var v = dir.Views[7004];
+            // A swimmer cannot jump, on any frame.
+            for (int i = 0; i < 4; i++)
+            {
+                Engine.Frames(1);
+                v.Jump(1);
+                Assert.False(v.InAir, "frame " + i);
+            }
+        }
+
+        [Fact]
         public void A_jump_with_no_motion_table_still_rises_and_lands()
         {
             using var net = new Loopback();

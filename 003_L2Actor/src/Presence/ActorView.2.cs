@@ -73,6 +73,7 @@ namespace L2.Actor.Presence
         public static System.Func<int, bool> OnChair;
         string _cCastMid, _cCastLong, _cSwim, _cSwimWait, _cCastShort, _cCastEnd, _cHurt, _cAtkWait;
         bool _swimming;
+        float _swimLift;
         float _castUntil, _combatUntil, _buffHoldAt = -1f, _castEndUntil;
         int _actSeq, _atkIdx;
         bool _castEndPending, _buffSlowDown;
@@ -478,7 +479,7 @@ namespace L2.Actor.Presence
                 // are needed only then.
                 if (o is PlayerObject && _stance != "1HS") StanceClips();   // 先拿上的武器
             }
-            _pos = WorldCoords.ToUnity(o.X, o.Y, o.Z);
+            _pos = WorldCoords.ToUnity(o.X, o.Y, o.Z); _swimLift = 0f;
             _yaw = WorldCoords.HeadingToYaw(o.Heading);
             // 头一帧就摆在地面上——不然每开一个界面、每换一张图就会看见人从地底升上来
             SnapGround();
@@ -561,7 +562,7 @@ namespace L2.Actor.Presence
             ApplyWeapons();
             var to = WorldCoords.ToUnity(Obj.X, Obj.Y, Obj.Z);
             // 瞬移过来的：没有路可走——该在哪就在哪
-            if (Obj.LastMoveKind == "TeleportToLocation") { _pos = to; _gy = float.NaN; return; }
+            if (Obj.LastMoveKind == "TeleportToLocation") { _pos = to; _gy = float.NaN; _swimLift = 0f; return; }
             if (!Obj.Moving)
             {
                 // 停着：若服务器说的地点比现在离得远就直接对上（比如走完到了跟前）
@@ -608,6 +609,7 @@ namespace L2.Actor.Presence
         void Update()
         {
             if (Obj == null) return;
+            _pos.y -= _swimLift; _swimLift = 0f;
             if (Obj.MoveSeq != _seenSeq)
             {
                 // 新的一次同步：离得太远就直接跳过去
@@ -646,7 +648,7 @@ namespace L2.Actor.Presence
             // Swimming starts once the water surface is more than 40 above the world Z.
             _swimming = water.HasValue && water.Value - wz > 40f && !Obj.IsDead;
             // Shifts by surface − 32 − Z. Example: surface 100 and Z 20 give +48.
-            if (_swimming) _pos.y += water.Value - 32f - wz;
+            if (_swimming) { _swimLift = water.Value - 32f - wz; _pos.y += _swimLift; }
             Apply();
             // 自己走动打断了还没播完的攻击/读条动作（读条引起的移动除外）
             if (moving && Obj.Moving && Obj.MoveSeq != _actSeq && Time.time < _attackUntil && Obj.LastMoveKind != "Cast")

@@ -159,6 +159,7 @@ namespace L2.Actor.Presence
         /// </summary>
         private string _curEnd;
         private bool _swimming;
+        private float _swimLift;
         /// <summary>
         /// Only the armour is forced. The weapon ids stay cached, so ApplyWeapons re-attaches
         /// weapons only if they changed.
@@ -321,7 +322,7 @@ namespace L2.Actor.Presence
             Vector3 truth = WorldCoords.ToUnity(Obj.X, Obj.Y, Obj.Z);
             // TeleportToLocation moves the body with no MoveTo — it has to snap or the
             // actor walks back from where it was.
-            if (Obj.LastMoveKind == "TeleportToLocation") { _pos = truth; _gy = float.NaN; return; }
+            if (Obj.LastMoveKind == "TeleportToLocation") { _pos = truth; _gy = float.NaN; _swimLift = 0f; return; }
             if (!Obj.Moving)
             {
                 // Idle: take the server's position outright once the drawn body is
@@ -664,7 +665,7 @@ namespace L2.Actor.Presence
                 // replacing the one-handed defaults.
                 if (o is global::L2.State.Objects.PlayerObject && _stance != "1HS") StanceClips();
             }
-            _pos = WorldCoords.ToUnity(o.X, o.Y, o.Z);
+            _pos = WorldCoords.ToUnity(o.X, o.Y, o.Z); _swimLift = 0f;
             _yaw = WorldCoords.HeadingToYaw(o.Heading);
             SnapGround();
             Apply();
@@ -722,6 +723,7 @@ namespace L2.Actor.Presence
         private void Update()
         {
             if (Obj == null) return;
+            _pos.y -= _swimLift; _swimLift = 0f;
             // A fresh position packet: snap when the server's position is more
             // than 60 units from the drawn body, glide otherwise.
             if (Obj.MoveSeq != _seenSeq)
@@ -787,7 +789,7 @@ namespace L2.Actor.Presence
             // height then gains (surface − 32) − body Z, holding the body just below the surface.
             _swimming = topW.HasValue && topW.Value - wz > 40f && !Obj.IsDead;
             if (_swimming)
-                _pos.y += (topW.Value - 32f) - wz;
+            { _swimLift = (topW.Value - 32f) - wz; _pos.y += _swimLift; }
 
             Apply();
             // A new move that is not a cast ends whatever action clip was playing.

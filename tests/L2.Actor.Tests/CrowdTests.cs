@@ -47,6 +47,22 @@ namespace L2.Actor.Tests
         }
 
         [Fact]
+        public void A_running_jump_keeps_its_airborne_clip()
+        {
+            using var net = new Loopback();
+            var dir = CrowdDirector(net);
+            net.Feed(Loopback.CharInfo(7107, "跳的人", 0, 0, 0), () => dir.Views.ContainsKey(7107));
+            net.Feed(Loopback.MoveToLocation(7107, 2000, 0, 0, 0, 0, 0), () => net.S.World.All[7107].Moving);
+            Engine.Frames(2);
+            var v = dir.Views[7107];
+            Assert.Equal("Run", v.Lod.Orig.Current);
+
+            v.Jump(1);
+            Engine.Frames(2);
+            Assert.Equal("Falling", v.Lod.Orig.Current);
+        }
+
+        [Fact]
         public void A_two_handed_sword_goes_to_the_right_hand_and_sets_the_two_handed_stance()
         {
             using var net = new Loopback();

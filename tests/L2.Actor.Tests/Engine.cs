@@ -48,7 +48,7 @@ namespace L2.Actor.Tests
                 + "\"9\":{\"name\":\"镜头\",\"items\":[{\"t\":0,\"cam\":{\"TargetIndex\":5,\"dist\":200}},{\"t\":1000}]}}");
             // The human fighter's race rig, as the game screen's crowd loads it.
             Directory.CreateDirectory(Path.Combine(Data, "Animations"));
-            File.WriteAllBytes(Path.Combine(Data, "Animations", "MFighter-绑骨.glb"), Glb.Part("fighter_u", "Wait", "Walk", "Run", "Death", "DeathWait", "Wait_2HS"));
+            File.WriteAllBytes(Path.Combine(Data, "Animations", "MFighter-绑骨.glb"), Glb.Part("fighter_u", "Wait", "Walk", "Run", "Death", "DeathWait", "Wait_2HS", "Falling"));
             // One two-handed sword (handness 2) in the weapon index.
             Directory.CreateDirectory(Path.Combine(Data, "Weapons"));
             File.WriteAllText(Path.Combine(Data, "Weapons", "武器模型索引.json"), "{\"2369\":{\"r\":\"sword.glb\",\"type\":1,\"handness\":2}}");

@@ -1186,6 +1186,7 @@ namespace L2.Actor.Presence
                 PlayAir("Falling");
             }
             // ApplyJump resets this on landing, ending the action early if the jump is cut short.
+            _actSeq = Obj.MoveSeq;
             _attackUntil = Time.time + _jDur;
         }
 

@@ -161,6 +161,21 @@ namespace L2.Actor.Tests
         }
 
         [Fact]
+        public void An_actor_with_only_a_fine_rig_shows_it_up_close()
+        {
+            var cam = Engine.Make("镜头").AddComponent<Camera>();
+            // Inside the band where the fine rig fades out and the original one would fade in.
+            cam.transform.position = new Vector3(0f, 25f, -0.9f * L2.World.Render.DisplayTiers.Current.CharFine);
+            var crowd = Engine.Make("人物").AddComponent<CrowdLod>();
+            crowd.Cam = cam;
+            var fine = L2.Actor.Model.CharacterRig.Build(Glb.Rig("Wait"), "细模");
+            fine.transform.SetParent(crowd.transform, false);
+            var a = crowd.Add(crowd.transform, fine, null, "细");
+            Engine.Frames(2);
+            Assert.Equal("加细", a.TierName);
+        }
+
+        [Fact]
         public void A_monsters_spell_plays_its_mid_cast_clip_for_the_cast_time_then_its_end_clip()
         {
             using var net = new Loopback();

@@ -121,11 +121,22 @@ namespace L2.Actor.Presence
                 bool shot = false;
                 if (!Alive(key))          // 还没有 / 图被释放了 就重拍，不能老拿着废图
                 {
-                    if (_cards.TryGetValue(key, out var old))
-                    { _cards.Remove(key); Free(old); }
                     var c = Shoot(a.Orig, t);
                     // A failed shot does not end the tick, so the next actor still gets a turn.
                     if (c == null) continue;
+                    if (_cards.TryGetValue(key, out var old))
+                    {
+                        // Actors already holding this key keep their share and their quad mesh.
+                        c.Refs = old.Refs;
+                        if (old.Quad != null)
+                        {
+                            old.Quad.vertices = c.Quad.vertices;
+                            old.Quad.bounds = c.Quad.bounds;
+                            UnityEngine.Object.Destroy(c.Quad);
+                            c.Quad = old.Quad; old.Quad = null;
+                        }
+                        _cards.Remove(key); Free(old);
+                    }
                     _cards[key] = c; shot = true;
                 }
                 Attach(a, key);
@@ -444,7 +455,7 @@ namespace L2.Actor.Presence
             SetActive(Fine, wantFine, Orig, _wantClip, _wantLoop);
             SetActive(Orig, wantOrig, Fine, _wantClip, _wantLoop);
             // Keeps both rigs on the same frame while they crossfade.
-            if (wantFine && wantOrig) Orig.SyncTime(Fine);
+            if (wantFine && wantOrig && Orig != null) Orig.SyncTime(Fine);
 
             // ── 照片 ──
             if (CardR != null)

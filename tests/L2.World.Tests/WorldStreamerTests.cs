@@ -112,6 +112,22 @@ namespace L2.World.Tests
         }
 
         [Fact]
+        public void A_layout_entry_without_rotation_or_scale_is_placed_and_the_rest_still_follow()
+        {
+            string model = "rock_" + Guid.NewGuid().ToString("N");
+            WriteBlock(model);
+            _data.Write("Maps/20_18.json",
+                "{\"objects\":[" +
+                "{\"file\":\"StaticMeshes/test/" + model + ".glb\",\"l2\":[16500,16400,-20]}," +
+                "{\"file\":\"StaticMeshes/test/" + model + ".glb\",\"l2\":[16700,16400,-20],\"rot\":[0,0,0,1],\"scale\":[2,2,2]}]}");
+            var blk = Streamer().LoadNow(20, 18);
+
+            Assert.Equal(2, blk.Placer.Placed);
+            var bare = blk.Placer.Instances.Select(i => i.go).Single(g => g.transform.position == WorldCoords.ToUnity(16500f, 16400f, -20f));
+            Assert.Equal(Vector3.one, bare.transform.localScale);
+        }
+
+        [Fact]
         public void StaticLod_hides_a_small_placed_model_once_the_eye_is_past_its_tier_distance()
         {
             WriteBlock("post_" + Guid.NewGuid().ToString("N"));

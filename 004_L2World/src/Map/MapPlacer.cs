@@ -351,9 +351,9 @@ namespace L2.World.Map
                         // identity under it; Instances stores the wrapper.
                         var root = new GameObject(proto.name);
                         root.transform.SetParent(m.Root.transform, false);
-                        root.transform.localPosition = WorldCoords.ToUnity(F(l2[0]), F(l2[1]), F(l2[2]));
-                        root.transform.localRotation = new Quaternion(F(rot[0]), F(rot[1]), F(rot[2]), F(rot[3]));
-                        root.transform.localScale    = new Vector3(F(scale[0]), F(scale[1]), F(scale[2]));
+                        if (l2 != null)    root.transform.localPosition = WorldCoords.ToUnity(F(l2[0]), F(l2[1]), F(l2[2]));
+                        if (rot != null)   root.transform.localRotation = new Quaternion(F(rot[0]), F(rot[1]), F(rot[2]), F(rot[3]));
+                        if (scale != null) root.transform.localScale    = new Vector3(F(scale[0]), F(scale[1]), F(scale[2]));
 
                         var go = UnityEngine.Object.Instantiate(proto, root.transform);
                         go.transform.localPosition = Vector3.zero;

@@ -151,6 +151,7 @@ namespace L2.World.Map {
                 for (float d = 0; d < 2f; d += Time.deltaTime) {   // 约 2 秒淡出淡入
                     float k = d / 2f;
                     if (clip != null) _a.volume = Volume * k;
+                    else _a.volume = Mathf.Min(_a.volume, Volume * (1 - k));
                     // Min only lets the old source fall, so a source left quieter by an
                     // interrupted fade never jumps up.
                     _b.volume = Mathf.Min(_b.volume, Volume * (1 - k));
@@ -158,6 +159,7 @@ namespace L2.World.Map {
                 }
                 _b.Stop(); _b.volume = 0f;
                 if (clip == null) {
+                    _a.Stop(); _a.volume = 0f;
                     // Stops once every file in the zone has failed in a row. A null zone or an
                     // empty file list stops after the single fade-out.
                     if (z == null || ++fails >= z.Files.Count) break;

@@ -128,6 +128,20 @@ namespace L2.World.Tests
         }
 
         [Fact]
+        public void A_terrain_layer_without_uScale_still_loads_the_block()
+        {
+            WriteBlock("moss_" + Guid.NewGuid().ToString("N"));
+            _data.Write("Terrain/_layers/grass.png", TestPng.Make(2, 2, 0, 128, 0, 255));
+            _data.Write("Terrain/20_18/terrain.json",
+                "{\"location\":[16384,16384,-100],\"scale\":[128,128,76],\"size\":[3],\"control\":[]," +
+                "\"layers\":[{\"texture\":\"grass.png\",\"size\":[256]}],\"water\":[]}");
+            var blk = Streamer().LoadNow(20, 18);
+
+            Assert.NotNull(blk.Terrain);
+            Assert.True(blk.Terrain.Root.activeInHierarchy);
+        }
+
+        [Fact]
         public void StaticLod_hides_a_small_placed_model_once_the_eye_is_past_its_tier_distance()
         {
             WriteBlock("post_" + Guid.NewGuid().ToString("N"));

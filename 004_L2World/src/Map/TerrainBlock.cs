@@ -278,7 +278,7 @@ namespace L2.World.Map
                 mat.SetTexture("_L" + i, LoadPng(path, true, TextureWrapMode.Repeat, keys));
                 if (fresh) yield return null;
                 var sz = MiniJson.A(L, "size");
-                float uk = F(L["uScale"]); if (uk <= 0) uk = 1;
+                float uk = F(L.TryGetValue("uScale", out var us) ? us : null); if (uk <= 0) uk = 1;
                 // Repeats of the layer over the block; with scale 128, size 256 and uScale 1 this
                 // is 256 * 128 / 256 = 128.
                 tile[i] = 256f * sx / (F(sz[0]) * uk);
@@ -308,7 +308,7 @@ namespace L2.World.Map
                     var L = (Dictionary<string, object>)layers[i + 10];
                     ov.SetTexture("_L" + i, LoadPng(Path.Combine(layerDir, MiniJson.S(L, "texture")), true, TextureWrapMode.Repeat, keys));
                     var sz = MiniJson.A(L, "size");
-                    float uk = F(L["uScale"]); if (uk <= 0) uk = 1;
+                    float uk = F(L.TryGetValue("uScale", out var us) ? us : null); if (uk <= 0) uk = 1;
                     ot[i] = 256f * sx / (F(sz[0]) * uk);
                     yield return null;
                 }

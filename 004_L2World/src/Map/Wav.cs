@@ -40,6 +40,7 @@ namespace L2.World.Map
             }
             if (dataOff < 0) throw new Exception("没有声音资料");
             if (fmt != 1) throw new Exception("不是 PCM（格式 " + fmt + "）");
+            if (bits != 8 && bits != 16) throw new Exception("不支持的位数（" + bits + "）");
 
             int bytes = bits / 8;
             // A partial trailing frame is dropped. For example, 10 bytes of 16-bit stereo gives 2

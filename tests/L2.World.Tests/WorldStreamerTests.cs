@@ -142,6 +142,29 @@ namespace L2.World.Tests
         }
 
         [Fact]
+        public void A_second_LoadAsync_stops_the_first_and_its_waiters_get_the_finished_block()
+        {
+            // 20_18 has terrain only; 21_18 has the same terrain and a layout, so it takes more steps.
+            WriteBlock("pier_" + Guid.NewGuid().ToString("N"));
+            System.IO.File.Move(System.IO.Path.Combine(_data.Dir, "Maps", "20_18.json"), System.IO.Path.Combine(_data.Dir, "Maps", "21_18.json"));
+            _data.Write("Terrain/21_18/terrain.json",
+                "{\"location\":[49152,16384,-100],\"scale\":[128,128,76],\"size\":[3],\"control\":[],\"layers\":[],\"water\":[]}");
+            System.IO.File.Copy(System.IO.Path.Combine(_data.Dir, "Terrain", "20_18", "height.r16"), System.IO.Path.Combine(_data.Dir, "Terrain", "21_18", "height.r16"));
+            var ws = Streamer();
+            ws.BudgetMs = 0;   // one step a frame
+            WorldStreamer.Block got = null;
+            bool done = false;
+
+            ws.StartCoroutine(ws.LoadAsync(20, 18, 16384, 16384));
+            ws.StartCoroutine(ws.LoadAsync(21, 18, 49152, 16384));
+            ws.StartCoroutine(ws.LoadAsync(21, 18, 49152, 16384, done: b => { got = b; done = true; }));
+
+            Assert.True(Engine.FramesUntil(() => done));
+            Assert.True(got.Done);
+            Assert.Same(got, ws.Loaded["21_18"]);
+        }
+
+        [Fact]
         public void StaticLod_hides_a_small_placed_model_once_the_eye_is_past_its_tier_distance()
         {
             WriteBlock("post_" + Guid.NewGuid().ToString("N"));

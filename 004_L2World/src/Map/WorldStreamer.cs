@@ -228,10 +228,10 @@ namespace L2.World.Map
                 done?.Invoke(got);
                 yield break;
             }
-            IEnumerator routine = LoadSteps(bx, by, terrainReady, focusX, focusY);
-            // Stepped here instead of through Run, so _job stays unset and Prioritize cannot stop
-            // this load.
-            while (routine.MoveNext()) { yield return routine.Current; }
+            // Started through Run, so _job is set and Prioritize can stop this load; waits until it
+            // finishes or is stopped.
+            Run(LoadSteps(bx, by, terrainReady, focusX, focusY), n, false);
+            while (_loadingName == n) { yield return null; }
             Loaded.TryGetValue(n, out Block all);
             done?.Invoke(all);
         }
@@ -481,6 +481,7 @@ namespace L2.World.Map
             {
                 b.Terrain = t;
                 //地形就绪 = 登场/换图的垫子可以收了（这时摆放还没接上）
+                if (Loaded.TryGetValue(n, out Block o) && o != b) { Unload(n); }
                 Loaded[n] = b;
                 GeoData.Preload(bx, by);        //这块地图块的填色格转头就用
                 terrainReady?.Invoke(b);
@@ -492,6 +493,7 @@ namespace L2.World.Map
             maxSlice = Math.Max(maxSlice, slice.ElapsedMilliseconds);
             // Registered again in case the ready callback never ran, for example when there is no
             // terrain.
+            if (Loaded.TryGetValue(n, out Block had) && had != b) { Unload(n); }
             Loaded[n] = b;
             long tTerrain = sw.ElapsedMilliseconds;
             int frames0 = Time.frameCount;

@@ -205,9 +205,9 @@ namespace L2.Boot
         }
 
         /// <summary>
-        /// Trading requires skill 248. Without a session this returns false.
+        /// Crystallizing requires skill 248. Without a session this returns false.
         /// </summary>
-        bool CanTrade() { return _s != null && _s.Skills.Find(248) != null; }   // SkillId 248 Private Sell
+        bool CanCrystallize() { return _s != null && _s.Skills.Find(248) != null; }   // SkillId 248 Crystallize
 
         /// <summary>破坏/丢弃/结晶化(cmd 0/1/2)。</summary>
         void DoItemOp(int k, int obj, long c)

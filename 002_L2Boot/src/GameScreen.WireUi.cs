@@ -92,7 +92,7 @@ namespace L2.Boot
             _actWnd.OnPick=HoldAction;
             _invWnd.OnSelect=PickInv;
             _itemOps.ItemName=Names.Item;
-            _itemOps.CanCrystallize=CanTrade;
+            _itemOps.CanCrystallize=CanCrystallize;
             _itemOps.OnDo=DoItemOp;
             _etcIcons.SkillIcon=Names.SkillIcon;
             _partyWnd.Penalties=BuffRows;

@@ -38,7 +38,7 @@ public static class RaceModels
     static readonly HashSet<string> _running = new();   // 后台读取中的，不能再开一个
 
     static GameObject _park;                 // 存原型的地方，场景里看不见
-    static readonly Dictionary<string, (CharacterRig Race, CharacterRig RaceFine)> _cache = new();
+    static readonly Dictionary<string, (CharacterRig Fine, CharacterRig Main)> _cache = new();
 
     /// <summary>
     /// 后台预读各键的 -绑骨 / -加细 两包 GLB，一次只读一个。
@@ -163,7 +163,7 @@ public static class RaceModels
     /// 该族没有绑骨包时退回男战士。
     /// </summary>
     // 墙钟账：耗时记进 ActorLoadClock
-    public static (CharacterRig Race, CharacterRig RaceFine) Get(string key)
+    public static (CharacterRig Fine, CharacterRig Main) Get(string key)
     {
         // Time is added in finally, so failed loads and cache hits are counted as well.
         var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -171,7 +171,7 @@ public static class RaceModels
         finally { ActorLoadClock.Race += sw.ElapsedMilliseconds; ActorLoadClock.RaceN++; }
     }
 
-    static (CharacterRig Race, CharacterRig RaceFine) GetInner(string key)
+    static (CharacterRig Fine, CharacterRig Main) GetInner(string key)
     {
         if (_cache.TryGetValue(key, out var v)) return v;
         // The inactive parent keeps prototypes hidden, DontDestroyOnLoad keeps it across scene

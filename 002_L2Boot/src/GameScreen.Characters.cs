@@ -136,7 +136,7 @@ namespace L2.Boot
                 EquipPanel.Draw(o, "", null, _ => 0, null);
                 L2.UI.Common.L2Gui.Center(new Rect(o.x, o.y + 150, EquipPanel.W, 18), "还没有角色，请按「创造角色」", L2.UI.Common.L2Gui.TextGold);
             }
-            if (_previewNote != "") GUI.Label(new Rect(30 * _k, Screen.height * 0.45f, Screen.width * 0.6f, 80 * _k), _previewNote, _mid);
+            if (_previewNote != "") GUI.Label(new Rect(30 * _uiScale, Screen.height * 0.45f, Screen.width * 0.6f, 80 * _uiScale), _previewNote, _mid);
 
             // 右侧角色选择窗
             float rx0 = o.x + EquipPanel.W + 14 + 30 + 26, rw = 150;
@@ -184,7 +184,7 @@ namespace L2.Boot
                 { _confirmDelete = false; CreateRequests.Delete(_s, sel.Slot); }
             }
             if (L2.UI.Common.L2Gui.Button(new Rect(cx, qwin.y + 92, cw, h), "重新登录")) { if (_pvCam != null) _pvCam.enabled = false; TearDown(); }   // 回账户重输
-            if (_status != "") GUI.Label(new Rect(30 * _k, Screen.height - 100 * _k, Screen.width * 0.6f, 80 * _k), _status, _mid);
+            if (_status != "") GUI.Label(new Rect(30 * _uiScale, Screen.height - 100 * _uiScale, Screen.width * 0.6f, 80 * _uiScale), _status, _mid);
             if (ev.type == EventType.Ignore) ev.type = had;
             _extra.Draw(_s);                // 服务器在选角时问的：二次密码、改名
         }
@@ -398,21 +398,21 @@ namespace L2.Boot
         // 选项行：标题 + 选项按钮（超宽自动换行）；返回点选后的值
         int Row(string label, string[] opts, int cur, ref float y, float x, float bw, float bh, int perRow)
         {
-            GUI.Label(new Rect(x, y, bw, 40 * _k), label, _small);
-            y += 40 * _k;
-            // With bw 300, 3 per row and _k 1, each button is (300 - 16) / 3 ≈ 94.7 wide.
-            float w = (bw - (perRow - 1) * 8 * _k) / perRow;
+            GUI.Label(new Rect(x, y, bw, 40 * _uiScale), label, _small);
+            y += 40 * _uiScale;
+            // With bw 300, 3 per row and _uiScale 1, each button is (300 - 16) / 3 ≈ 94.7 wide.
+            float w = (bw - (perRow - 1) * 8 * _uiScale) / perRow;
             for (int j = 0; j < opts.Length; j++)
             {
                 int r = j / perRow, c = j % perRow;
                 Color old = GUI.color;
                 if (j == cur) GUI.color = new Color(1f, 0.85f, 0.4f);
-                if (GUI.Button(new Rect(x + c * (w + 8 * _k), y + r * (bh + 8 * _k), w, bh), opts[j], _btn)) cur = j;
+                if (GUI.Button(new Rect(x + c * (w + 8 * _uiScale), y + r * (bh + 8 * _uiScale), w, bh), opts[j], _btn)) cur = j;
                 GUI.color = old;
             }
             // This is a ceiling division: 7 options at 4 per row make 2 rows.
             int rows = (opts.Length + perRow - 1) / perRow;
-            y += rows * (bh + 8 * _k) + 8 * _k;
+            y += rows * (bh + 8 * _uiScale) + 8 * _uiScale;
             return cur;
         }
     }

@@ -63,8 +63,8 @@ namespace L2.Boot
         void OnGUI()
         {
             // The scale follows the shorter screen side against 1080. For example, 1920x1080 with
-            // Mobile at 1 gives _k = 1, so the big font is 48.
-            _k = Mathf.Min(Screen.width, Screen.height) / 1080f * L2Gui.Mobile;
+            // Mobile at 1 gives _uiScale = 1, so the big font is 48.
+            _uiScale = Mathf.Min(Screen.width, Screen.height) / 1080f * L2Gui.Mobile;
             // The styles are built once, on the first OnGUI call, because GUI.skin is only usable
             // inside OnGUI. Font sizes are reassigned every frame so a resolution change takes
             // effect.
@@ -75,11 +75,11 @@ namespace L2.Boot
                 _small = new GUIStyle(GUI.skin.label) { wordWrap = true };
                 _btn = new GUIStyle(GUI.skin.button);
             }
-            _big.fontSize = Mathf.RoundToInt(48 * _k);
-            _mid.fontSize = Mathf.RoundToInt(32 * _k);
-            _small.fontSize = Mathf.RoundToInt(24 * _k);
-            _btn.fontSize = Mathf.RoundToInt(32 * _k);
-            GUI.skin.textField.fontSize = Mathf.RoundToInt(34 * _k);
+            _big.fontSize = Mathf.RoundToInt(48 * _uiScale);
+            _mid.fontSize = Mathf.RoundToInt(32 * _uiScale);
+            _small.fontSize = Mathf.RoundToInt(24 * _uiScale);
+            _btn.fontSize = Mathf.RoundToInt(32 * _uiScale);
+            GUI.skin.textField.fontSize = Mathf.RoundToInt(34 * _uiScale);
             // Box, Win and the screen GUIs refill this list each frame, so OverUi only sees rects
             // from the latest GUI pass.
             _uiRects.Clear();
@@ -127,7 +127,7 @@ namespace L2.Boot
         // 窗口：带标题、能拖，背景块自动记进挡鼠标的表。
         Rect Win(string id, float x, float y, float w, float h, float a = 0.8f)
         {
-            float bar = 70 * _k;
+            float bar = 70 * _uiScale;
             var r = WindowDrag.Place(id, new Rect(x, y, w, h), bar);
             WindowDrag.Draw(r, bar, a);
             _uiRects.Add(r);
@@ -137,7 +137,7 @@ namespace L2.Boot
         void Center(string text)
         {
             var w = Screen.width * 0.6f;
-            var rc = Box((Screen.width - w) / 2, Screen.height * 0.4f, w, 140 * _k);
+            var rc = Box((Screen.width - w) / 2, Screen.height * 0.4f, w, 140 * _uiScale);
             GUI.Label(rc, text, _big);
         }
 

@@ -351,7 +351,7 @@ namespace L2.Boot
                 if (_world != null) show += "\n已载入 " + string.Join("、", _world.Loaded.Keys) + "　画质「" + DisplayTiers.Current.Name + "」";
                 if (_crowd != null) { show += "\n人物："; foreach (KeyValuePair<string, int> c in _crowd.Counts) show += $"{c.Key} {c.Value}　"; }
                 // HUD 打开时把文字放在血条右侧；关了退回左上
-                GUI.Label(new Rect(_hud != null && _hud.MeRect.width > 0 ? _hud.MeRect.xMax + 20f * _k : 20f * _k, 20f * _k, Screen.width * 0.5f, 160f * _k), show, _small);
+                GUI.Label(new Rect(_hud != null && _hud.MeRect.width > 0 ? _hud.MeRect.xMax + 20f * _uiScale : 20f * _uiScale, 20f * _uiScale, Screen.width * 0.5f, 160f * _uiScale), show, _small);
             }
         }
 
@@ -368,20 +368,20 @@ namespace L2.Boot
         private void BagGui()
         {
             // 位置跟随尺寸缩放（右侧大致对齐），高度 = 屏高 × 0.6
-            float w = 640f * _k, ph = Screen.height * 0.6f;
-            Rect win = Win("背包", Screen.width - w - 20f * _k, 120f * _k, w, ph, 0.85f);
-            GUI.Label(new Rect(win.x + CoverMax * _k, win.y + 5f * _k, w, 50f * _k),
+            float w = 640f * _uiScale, ph = Screen.height * 0.6f;
+            Rect win = Win("背包", Screen.width - w - 20f * _uiScale, 120f * _uiScale, w, ph, 0.85f);
+            GUI.Label(new Rect(win.x + CoverMax * _uiScale, win.y + 5f * _uiScale, w, 50f * _uiScale),
                 $"背包（{_s.Inventory.Items.Count} 件）　金币 {_s.Inventory.Adena}", _mid);
             // 装备中的放在最前，其余按 ID 排
             var items = new List<InventoryItem>(_s.Inventory.Items.Values);
             // Equipped items come first, then all items by ascending ItemId. For example, an
             // unequipped 57 and an equipped 90 sort as 90, 57.
             items.Sort((a, b) => a.Equipped != b.Equipped ? (a.Equipped ? -1 : 1) : a.ItemId.CompareTo(b.ItemId));
-            float rh = 55f * _k;                                           // 行高随缩放
-            Rect outer = new Rect(win.x + CoverMax * _k, win.y + 60f * _k, w - 20f * _k, win.height - 70f * _k);      // 列表显示区
-            // The content is at least as tall as the view, so a short list never scrolls. With _k
+            float rh = 55f * _uiScale;                                           // 行高随缩放
+            Rect outer = new Rect(win.x + CoverMax * _uiScale, win.y + 60f * _uiScale, w - 20f * _uiScale, win.height - 70f * _uiScale);      // 列表显示区
+            // The content is at least as tall as the view, so a short list never scrolls. With _uiScale
             // = 1, 20 items need 1100 units.
-            Rect content = new Rect(0, 0, outer.width - 30f * _k, Mathf.Max(outer.height, items.Count * rh));         // 内容区（比显示区高才出现滚动）
+            Rect content = new Rect(0, 0, outer.width - 30f * _uiScale, Mathf.Max(outer.height, items.Count * rh));         // 内容区（比显示区高才出现滚动）
             // 拖动滚动（手机长列表）
             if (Input.touchCount > 0)
             {
@@ -408,7 +408,7 @@ namespace L2.Boot
                     if (_bagSel == it.ObjectId) GUI.color = new Color(1f, 0.85f, 0.4f);
                     // The button is 50 tall inside a 55-unit row, which leaves a 5-unit gap
                     // between rows.
-                    if (GUI.Button(new Rect(0, yy, content.width, 50f * _k), $"{ItemLabel(it)}　×{it.Count}", _btn))
+                    if (GUI.Button(new Rect(0, yy, content.width, 50f * _uiScale), $"{ItemLabel(it)}　×{it.Count}", _btn))
                     {
                         // A second tap on the same item within 0.4 s uses it. The selection is
                         // then reset, so a third tap starts over instead of using the item again.

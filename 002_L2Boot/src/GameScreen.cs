@@ -148,7 +148,7 @@ namespace L2.Boot
         private readonly List<Rect> _uiRects = new List<Rect>();   // 面板区域
 
         private GUIStyle _big, _mid, _small, _btn;
-        private float _k;
+        private float _uiScale;
 
         // ---------------- 下载更新 ----------------
 

@@ -61,7 +61,7 @@ namespace L2.UI.Hud
         }
         GUIStyle _txt, _small, _slotTxt;
         // 随屏幕走的缩放
-        float _k;
+        float _uiScale;
 
         void Box(Rect r, Color c)
         {
@@ -94,7 +94,7 @@ namespace L2.UI.Hud
             // A lower GUI.depth draws in front, so -1 puts the HUD ahead of depth 5.
             GUI.depth = L2Gui.HudOnTop ? -1 : 5;
             // 按屏幕短边缩放
-            _k = Mathf.Min(Screen.width, Screen.height) / 1080f * L2Gui.Mobile;
+            _uiScale = Mathf.Min(Screen.width, Screen.height) / 1080f * L2Gui.Mobile;
             // GUI.skin is only usable inside OnGUI, so styles are built here once. Font sizes are
             // reapplied every frame to follow screen resizes.
             if (_txt == null)
@@ -104,12 +104,12 @@ namespace L2.UI.Hud
                 _slotTxt = new GUIStyle(GUI.skin.label)
                     { alignment = TextAnchor.MiddleCenter, fontStyle = FontStyle.Bold, wordWrap = true };
             }
-            _txt.fontSize = Mathf.RoundToInt(34 * _k);
-            _small.fontSize = Mathf.RoundToInt(26 * _k);
-            _slotTxt.fontSize = Mathf.RoundToInt(28 * _k);
+            _txt.fontSize = Mathf.RoundToInt(34 * _uiScale);
+            _small.fontSize = Mathf.RoundToInt(26 * _uiScale);
+            _slotTxt.fontSize = Mathf.RoundToInt(28 * _uiScale);
             _txt.normal.textColor = _small.normal.textColor = _slotTxt.normal.textColor = Color.white;
             Rects.Clear();
-            float pad = 16 * _k, gap = 12 * _k;
+            float pad = 16 * _uiScale, gap = 12 * _uiScale;
             // The two frames are laid out in L2Gui scaled units. BeginFrame(0f) below switches
             // back to raw pixels.
             L2Gui.BeginFrame(L2Gui.BaseS * L2Gui.HudMobile);  // 状态框与目标框按界面基准定位
@@ -184,7 +184,7 @@ namespace L2.UI.Hud
 
             if (!ShowSlots) return;   // 只留状态框和目标框
             // 右下快捷栏：两排各 6 格，底边再往上留 10% 屏高
-            float slot = 118 * _k;
+            float slot = 118 * _uiScale;
             // Example at k = 1 on 1920x1080: slot 118, gap 12, pad 16 and a row width of 768. That
             // gives qx = 1136 and qy = 1080 - 16 - 248 - 108 = 708.
             float qx = Screen.width - pad - (slot * 6 + gap * 5);
@@ -200,7 +200,7 @@ namespace L2.UI.Hud
                 bool flash = Time.time < _flash[i];
                 Box(btn0, flash ? new Color(1f, 1f, 0.6f, 0.9f) : new Color(0.12f, 0.12f, 0.16f, 0.85f));
                 // 槽顶一道金边
-                Box(new Rect(btn0.x, btn0.y, btn0.width, 3f * _k), new Color(0.6f, 0.55f, 0.35f, 0.9f));
+                Box(new Rect(btn0.x, btn0.y, btn0.width, 3f * _uiScale), new Color(0.6f, 0.55f, 0.35f, 0.9f));
                 var nm0 = SlotName[i];
                 // Names longer than four characters show only their first four.
                 GUI.Label(btn0, string.IsNullOrEmpty(nm0) ? "" : nm0.Length > 4 ? nm0.Substring(0, 4) : nm0, _slotTxt);
@@ -216,7 +216,7 @@ namespace L2.UI.Hud
                     // whole seconds.
                     GUI.Label(btn0, wait.ToString(wait >= 10 ? "0" : "0.0"), _slotTxt);   // 剩余时间叠上去
                 }
-                GUI.Label(new Rect(btn0.x + 4 * _k, btn0.y + 2 * _k, 40 * _k, 30 * _k), (rowI == 0 ? "" : "⇧") + (col + 1), _small);
+                GUI.Label(new Rect(btn0.x + 4 * _uiScale, btn0.y + 2 * _uiScale, 40 * _uiScale, 30 * _uiScale), (rowI == 0 ? "" : "⇧") + (col + 1), _small);
                 // The button is tested first, so it takes the click even on an empty slot, which
                 // then invokes nothing.
                 if (GUI.Button(btn0, GUIContent.none, GUIStyle.none) && !string.IsNullOrEmpty(nm0))

@@ -497,8 +497,8 @@ namespace L2.Boot
         }
 
         // ---------- 窗之间的叠放 ----------
-        /// <summary>把一扇窗提到最前（_z 末尾在最前面）。</summary>
-        private void Front(string k) { if (_z.Remove(k)) _z.Add(k); }
+        /// <summary>把一扇窗提到最前（_zOrder 末尾在最前面）。</summary>
+        private void Front(string k) { if (_zOrder.Remove(k)) _zOrder.Add(k); }
 
         private bool BaseHit(string k, UnityEngine.Vector2 p)
         {

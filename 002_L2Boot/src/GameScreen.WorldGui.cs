@@ -122,7 +122,7 @@ namespace L2.Boot
             _tpY = int.MinValue;
             _raceAsked = new HashSet<string>();
             // 窗口叠放顺序：越靠后越在上面
-            _z = new List<string>
+            _zOrder = new List<string>
             {
                 "状态", "道具", "技能", "技能强化", "动作", "召唤", "任务", "摊位", "商店", "兑换",
                 "我的摊位", "交易", "仓库", "血盟", "地图", "物品强化", "纹样", "生产", "好友", "按键宏",
@@ -131,7 +131,7 @@ namespace L2.Boot
                 "试穿", "物品拍卖", "庄园", "庄园设定", "技能学习", "系统"
             };
             // 底板（常驻面板）的叠放顺序
-            _baseZ = new List<string> { "选单", "聊天", "快捷栏", "队伍" };
+            _baseZOrder = new List<string> { "选单", "聊天", "快捷栏", "队伍" };
             _bgs = new Dictionary<string, Texture2D>();
             _pvHi = 50f;
             _bagDragY = -1f;
@@ -166,25 +166,25 @@ namespace L2.Boot
                     if (r.Contains(ev.mousePosition)) { hudHit = true; break; }
             if (!hudHit && ev.type == EventType.MouseDown)
             {
-                // _z is ordered back to front, so the scan runs from the end to test the topmost
+                // _zOrder is ordered back to front, so the scan runs from the end to test the topmost
                 // shown window first.
-                for (int i = _z.Count - 1; i >= 0; i--)
+                for (int i = _zOrder.Count - 1; i >= 0; i--)
                 {
-                    var (dr, shown, rect) = Wnd(_z[i]);
+                    var (dr, shown, rect) = Wnd(_zOrder[i]);
                     if (!shown()) continue;
                     Rect fr = rect();
-                    if (fr.Contains(ev.mousePosition)) { Front(_z[i]); topHit = true; break; }
+                    if (fr.Contains(ev.mousePosition)) { Front(_zOrder[i]); topHit = true; break; }
                 }
             }
             if (ev.type == EventType.MouseDown && !topHit && !hudHit)          // 没点中窗口、主栏、组队条 → 看点中的是不是底板
-                for (int i = _baseZ.Count - 1; i >= 0; i--)
-                    if (BaseHit(_baseZ[i], ev.mousePosition))
+                for (int i = _baseZOrder.Count - 1; i >= 0; i--)
+                    if (BaseHit(_baseZOrder[i], ev.mousePosition))
                     {
-                        string nm = _baseZ[i];
-                        // Moving the panel to the end of _baseZ makes it draw last and be tested
+                        string nm = _baseZOrder[i];
+                        // Moving the panel to the end of _baseZOrder makes it draw last and be tested
                         // first from now on.
-                        _baseZ.RemoveAt(i);
-                        _baseZ.Add(nm);
+                        _baseZOrder.RemoveAt(i);
+                        _baseZOrder.Add(nm);
                         topHit = true;
                         break;
                     }
@@ -208,9 +208,9 @@ namespace L2.Boot
             hits.Add(_ => false);                                    // ——
             setup.Add(() => { _olyWnd.DrawHud(_s?.Olympiad); _uiRects.Add(_olyWnd.CtrlRect); });   // 比赛倒计时
             hits.Add(_ => _olyWnd.CtrlRect.Contains(_));
-            // The current _baseZ order sets both draw order and hit order for the docked panels,
+            // The current _baseZOrder order sets both draw order and hit order for the docked panels,
             // so a panel raised above is drawn over the others.
-            foreach (string nm in _baseZ)
+            foreach (string nm in _baseZOrder)
                 switch (nm)
                 {
                     case "选单":
@@ -257,7 +257,7 @@ namespace L2.Boot
                 }
             // draw, shown and rect are fresh for each window, so every closure calls into its own
             // window.
-            foreach (string nm in _z)
+            foreach (string nm in _zOrder)
             {
                 var (draw, shown, rect) = Wnd(nm);
                 setup.Add(() =>

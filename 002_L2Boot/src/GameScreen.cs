@@ -200,7 +200,7 @@ namespace L2.Boot
         int _hkCol;
         int _hkNpcN, _hkRaceN, _hkArmorN, _hkWeaponN;
         string _hkJob;
-        readonly List<string> _z = new List<string>(), _baseZ = new List<string>();
+        readonly List<string> _zOrder = new List<string>(), _baseZOrder = new List<string>();
         int _repSkill, _repTarget, _repTries; bool _repForce;
         float _repCastEnd;
         float _repSentAt;

@@ -438,6 +438,6 @@ namespace L2.Boot
         /// <summary>
         /// Messages starting with "没有" get only the closing bracket, without the "下一批做" suffix.
         /// </summary>
-        void NavTodo(string what) { AddChat("（地图：" + what + (what.StartsWith("没有") ? "）" : " 下一批做）")); }
+        void MapNotice(string what) { AddChat("（地图：" + what + (what.StartsWith("没有") ? "）" : " 下一批做）")); }
     }
 }

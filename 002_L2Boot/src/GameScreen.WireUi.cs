@@ -174,7 +174,7 @@ namespace L2.Boot
             _mapWnd.GameMinute=MapGameMinute;
             _mapWnd.SevenSigns=My7SS;
             _mapWnd.GuideRows=GuideRows;
-            _mapWnd.OnOther=NavTodo;
+            _mapWnd.OnOther=MapNotice;
         }
 
         /// <summary>

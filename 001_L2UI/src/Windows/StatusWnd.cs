@@ -84,9 +84,9 @@ namespace L2.UI.Windows {
             Pair(x, y, w, "攻击速度", my.AtkSpd, "施法速度", my.CastSpd);
             y += 20;
             y = Section(x - 4, y, w + 8, "基本能力");
-            ThreeS(x, y, w, "力量", HB(my.Str, 1), "敏捷", HB(my.Dex, 4), "体质", HB(my.Con, 2));
+            ThreeS(x, y, w, "力量", WithHenna(my.Str, 1), "敏捷", WithHenna(my.Dex, 4), "体质", WithHenna(my.Con, 2));
             y += Row;
-            ThreeS(x, y, w, "智力", HB(my.Int, 0), "智慧", HB(my.Wit, 5), "精神", HB(my.Men, 3));
+            ThreeS(x, y, w, "智力", WithHenna(my.Int, 0), "智慧", WithHenna(my.Wit, 5), "精神", WithHenna(my.Men, 3));
             y += 20;
             y = Section(x - 4, y, w + 8, "社会关系");
             Pair(x, y, w, "性向", my.Karma, "个人声望值", my.Fame);
@@ -124,9 +124,9 @@ namespace L2.UI.Windows {
             L2Gui.Value(new Rect(x + w - 60, y, 58, Row), bv);
         }
         /// <summary>基本能力附带纹身加成（括号内带符号）。</summary>
-        private string HB(int v, int k) {
+        private string WithHenna(int v, int k) {
             int d = Henna != null && k < Henna.Length ? Henna[k] : 0;
-            // HB(40, 1) with Henna[1] = 3 gives "40(+3)", with -2 gives "40(-2)", and with 0 gives
+            // WithHenna(40, 1) with Henna[1] = 3 gives "40(+3)", with -2 gives "40(-2)", and with 0 gives
             // plain "40".
             return d != 0 ? $"{v}({(d > 0 ? "+" : "")}{d})" : v.ToString();
         }

@@ -11,7 +11,7 @@ namespace L2.Actor.Presence
         /// Seconds from clip start to the visible cast moment. Lookup ignores case, so
         /// "castshort_felf" finds the "CastShort_FElf" entry.
         /// </summary>
-        static readonly Dictionary<string, float> _t = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase)
+        static readonly Dictionary<string, float> _peaks = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase)
         {
                                                         {"CastShort_FDarkElf",      0.24f},
             {"CastMid_FDarkElf",        0.85f},
@@ -60,6 +60,6 @@ namespace L2.Actor.Presence
         /// Returns -1 for a null clip or a clip not listed here, so callers must treat a negative
         /// value as "no timing".
         /// </summary>
-        public static float Of(string clip) => clip != null && _t.TryGetValue(clip, out var v) ? v : -1f;
+        public static float Of(string clip) => clip != null && _peaks.TryGetValue(clip, out var v) ? v : -1f;
     }
 }

@@ -32,7 +32,7 @@ namespace L2.Boot
         {
             if (d == null) return;
             // 拖的是物品:落在世界里 = 丢弃。
-            if (d.Kind == 51)
+            if (d.Kind == L2Gui.DragItem.FromBag)
             {
                 // 松手时落在任何 UI 窗口里 = 取消,不丢。
                 var mp = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
@@ -53,7 +53,7 @@ namespace L2.Boot
                 return;
             }
             // 拖的是热键条格子:拖出去 = 删除。
-            if (d.Kind != 50 || _bar.Locked) return;
+            if (d.Kind != L2Gui.DragItem.FromBar || _bar.Locked) return;
             // The server request goes out and the local slot is also removed at once, so the bar
             // stops drawing it right away.
             ShortcutRequests.Delete(_s, d.FromSlot); _s.Shortcuts.Slots.Remove(d.FromSlot);

@@ -471,8 +471,8 @@ namespace L2.Boot
             if (d == null) return;
             // Placing a skill or an item also clears any pending shortcut.
             if (d.Kind == 2) { ShortcutRequests.Register(_s, ShortcutType.Skill, slot, d.Id, d.Level); _bar.Pending = null; }          // 拖技能
-            else if (d.Kind == 51) { ShortcutRequests.Register(_s, ShortcutType.Item, slot, d.Id, 0); _bar.Pending = null; }   // 拖物品：按 objectId 绑
-            else if (d.Kind == 50 && d.FromSlot != slot)                                                                             // 拖快捷键
+            else if (d.Kind == L2Gui.DragItem.FromBag) { ShortcutRequests.Register(_s, ShortcutType.Item, slot, d.Id, 0); _bar.Pending = null; }   // 拖物品：按 objectId 绑
+            else if (d.Kind == L2Gui.DragItem.FromBar && d.FromSlot != slot)                                                                             // 拖快捷键
             {
                 // 交换两条快捷键：先记下目标格里原来的，再搬过来，再搬回去
                 _s.Shortcuts.Slots.TryGetValue(slot, out Shortcut was);

@@ -207,7 +207,7 @@ namespace L2.Boot
         /// <summary>
         /// Crystallizing requires skill 248. Without a session this returns false.
         /// </summary>
-        bool CanCrystallize() { return _s != null && _s.Skills.Find(248) != null; }   // SkillId 248 Crystallize
+        bool CanCrystallize() { return _s != null && _s.Skills.Find(ItemOpsRequests.CrystallizeSkill) != null; }
 
         /// <summary>破坏/丢弃/结晶化(cmd 0/1/2)。</summary>
         void DoItemOp(int k, int obj, long c)

@@ -227,13 +227,13 @@ namespace L2.Boot
 
         private bool RecipeSkill(int id)
         {
-            // Only skill ids 172 and 1320 are handled here. The book-open flag is true only for
-            // 172, and returning false leaves every other id to the caller.
+            // Only the two craft skills are handled here. The book-open flag is true only for
+            // DwarvenCraft, and returning false leaves every other id to the caller.
             switch (id)
             {
-                case 172:
-                case 1320:
-                    RecipeRequests.OpenBook(_s, id == 172);
+                case RecipeRequests.DwarvenCraft:
+                case RecipeRequests.CommonCraft:
+                    RecipeRequests.OpenBook(_s, id == RecipeRequests.DwarvenCraft);
                     return true;
             }
             return false;

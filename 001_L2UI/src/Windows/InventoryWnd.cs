@@ -126,7 +126,7 @@ namespace L2.UI.Windows
                 if (quest == (_tab == 1)) items.Add(it);
             }
             // Item id 57 is put first; the rest follow Location order.
-            items.Sort((a, b) => a.ItemId == 57 ? -1 : b.ItemId == 57 ? 1 : a.Location.CompareTo(b.Location));
+            items.Sort((a, b) => a.ItemId == InventoryState.AdenaId ? -1 : b.ItemId == InventoryState.AdenaId ? 1 : a.Location.CompareTo(b.Location));
 
             // The count includes equipped and quest items. 80 is shown when stats are missing.
             L2Gui.Value(new Rect(lx + 150, ly, 72, 22), $"({inv.Items.Count}/{my?.InventoryLimit ?? 80})", L2Gui.TextGray);

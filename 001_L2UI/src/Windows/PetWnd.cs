@@ -239,7 +239,7 @@ namespace L2.UI.Windows
                     foreach (InventoryItem it in mine.Items.Values)
                     {
                         // Equipped items are left out, as are item id 57 and Type2 3.
-                        if (!it.Equipped && it.ItemId != 57 && it.Type2 != 3)
+                        if (!it.Equipped && it.ItemId != InventoryState.AdenaId && it.Type2 != 3)
                         {
                             lst.Add(it);
                         }

@@ -81,7 +81,7 @@ namespace L2.State.Vehicles
             // ---- Boat ----------------------------------------------------
             net.Register(0x60, r =>   // VehicleInfo
             {
-                var v = x.V((int)r.ReadD());
+                var v = x.V(r.ReadD());
                 v.X = r.ReadD(); v.Y = r.ReadD(); v.Z = r.ReadD(); v.Heading = r.ReadD();
                 // Passengers are re-placed after each hull position update, so their world copies
                 // move with the hull.
@@ -89,7 +89,7 @@ namespace L2.State.Vehicles
             });
             net.Register(0x6c, r =>   // VehicleDeparture: speed changed, head for dest
             {
-                var v = x.V((int)r.ReadD());
+                var v = x.V(r.ReadD());
                 v.MoveSpeed = r.ReadD(); v.RotationSpeed = r.ReadD();
                 v.DestX = r.ReadD(); v.DestY = r.ReadD(); v.DestZ = r.ReadD();
                 // Departure changes speed and target only. The position is unchanged, so
@@ -98,20 +98,20 @@ namespace L2.State.Vehicles
             });
             net.Register(0x6d, r =>   // VehicleCheckLocation: corrections while moving
             {
-                var v = x.V((int)r.ReadD());
+                var v = x.V(r.ReadD());
                 v.X = r.ReadD(); v.Y = r.ReadD(); v.Z = r.ReadD(); v.Heading = r.ReadD();
                 x.Raise(); Follow(s, x, v.ObjectId);
             });
             net.Register(0xC0, r =>   // VehicleStart
             {
-                var v = x.V((int)r.ReadD());
+                var v = x.V(r.ReadD());
                 v.State = r.ReadD();
                 // Any nonzero state counts as moving.
                 v.Moving = v.State != 0; x.Raise();
             });
             net.Register(0x6e, r =>   // GetOnVehicle
             {
-                var p = x.P((int)r.ReadD());
+                var p = x.P(r.ReadD());
                 p.VehicleId = r.ReadD();
                 p.X = r.ReadD(); p.Y = r.ReadD(); p.Z = r.ReadD();
                 // The world copy is not moved here. It is placed at the next hull position update
@@ -121,7 +121,7 @@ namespace L2.State.Vehicles
             net.Register(0x6f, r =>   // GetOffVehicle -> char ends at global loc
             {
                 // The vehicle id is read and dropped.
-                int id = (int)r.ReadD(); r.ReadD();
+                int id = r.ReadD(); r.ReadD();
                 int gx = r.ReadD(), gy = r.ReadD(), gz = r.ReadD();
                 // The passenger entry is removed before GetOff, so later Follow calls no longer
                 // carry this character.
@@ -130,7 +130,7 @@ namespace L2.State.Vehicles
             });
             net.Register(0x7e, r =>   // MoveToLocationInVehicle: target in hull coords
             {
-                var p = x.P((int)r.ReadD());
+                var p = x.P(r.ReadD());
                 // Wire order is destination first, then the current position in hull coordinates.
                 p.VehicleId = r.ReadD();
                 p.DestX = r.ReadD(); p.DestY = r.ReadD(); p.DestZ = r.ReadD();
@@ -143,7 +143,7 @@ namespace L2.State.Vehicles
             // ---- Airship -------------------------------------------------
             net.RegisterEx(0x60, r =>   // ExAirShipInfo
             {
-                var v = x.V((int)r.ReadD(), true);
+                var v = x.V(r.ReadD(), true);
                 v.X = r.ReadD(); v.Y = r.ReadD(); v.Z = r.ReadD(); v.Heading = r.ReadD();
                 v.Captain = r.ReadD();
                 v.MoveSpeed = r.ReadD(); v.RotationSpeed = r.ReadD();
@@ -154,14 +154,14 @@ namespace L2.State.Vehicles
             });
             net.RegisterEx(0x63, r =>   // ExGetOnAirShip
             {
-                var p = x.P((int)r.ReadD());
+                var p = x.P(r.ReadD());
                 p.VehicleId = r.ReadD();
                 p.X = r.ReadD(); p.Y = r.ReadD(); p.Z = r.ReadD();
                 x.Raise();
             });
             net.RegisterEx(0x64, r =>   // ExGetOffAirShip
             {
-                int id = (int)r.ReadD(); r.ReadD();
+                int id = r.ReadD(); r.ReadD();
                 int gx = r.ReadD(), gy = r.ReadD(), gz = r.ReadD();
                 x.Passengers.Remove(id);
                 x.Raise(); GetOff(s, id, gx, gy, gz);
@@ -170,14 +170,14 @@ namespace L2.State.Vehicles
             {
                 // Destination comes before the current position, the same order as the in-vehicle
                 // move.
-                var v = x.V((int)r.ReadD(), true);
+                var v = x.V(r.ReadD(), true);
                 v.DestX = r.ReadD(); v.DestY = r.ReadD(); v.DestZ = r.ReadD();
                 v.X = r.ReadD(); v.Y = r.ReadD(); v.Z = r.ReadD();
                 v.Moving = true; x.Raise();
             });
             net.RegisterEx(0x66, r =>   // ExStopMoveAirShip
             {
-                var v = x.V((int)r.ReadD(), true);
+                var v = x.V(r.ReadD(), true);
                 v.X = r.ReadD(); v.Y = r.ReadD(); v.Z = r.ReadD();
                 // Heading is read only when 4 bytes remain; otherwise the previous heading stays.
                 if (r.Remaining >= 4) v.Heading = r.ReadD();
@@ -185,7 +185,7 @@ namespace L2.State.Vehicles
             });
             net.RegisterEx(0x6d, r =>   // ExMoveToLocationInAirShip
             {
-                var p = x.P((int)r.ReadD());
+                var p = x.P(r.ReadD());
                 p.VehicleId = r.ReadD();
                 p.DestX = r.ReadD(); p.DestY = r.ReadD(); p.DestZ = r.ReadD();
                 // This packet carries no current position, so X, Y, Z keep their last values.
@@ -214,7 +214,7 @@ namespace L2.State.Vehicles
 
         static void StopIn(PacketReader r, VehicleState x, GameSession s)
         {
-            var p = x.P((int)r.ReadD());
+            var p = x.P(r.ReadD());
             p.VehicleId = r.ReadD();
             p.X = r.ReadD(); p.Y = r.ReadD(); p.Z = r.ReadD(); p.Heading = r.ReadD();
             p.Moving = false;

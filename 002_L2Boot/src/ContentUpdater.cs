@@ -761,7 +761,7 @@ namespace L2.Boot
                 if (sd.TryGetValue("port", out var po)) ServerPort = Convert.ToInt32(po);
             }
             var list = new List<Pack>();
-            foreach (var o in (List<object>)MiniJson.A(root, "packs"))
+            foreach (var o in MiniJson.A(root, "packs"))
             {
                 var d = o as Dictionary<string, object>;
                 if (d == null) continue;

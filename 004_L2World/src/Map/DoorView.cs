@@ -330,20 +330,20 @@ namespace L2.World.Map
                     var e = new Entry { Actor = actor, Class = cls, File = file, DoorId = MiniJson.I(o, "doorId", 0) };
                     var props = MiniJson.O(o, "props");
                     // 关着 = BasePos（没有就用 l2）+ KeyPos[0]；开着 = 把 KeyPos[0] 换成 openPos。朝向同理。
-                    var l2 = V3((List<object>)MiniJson.A(o, "l2"));
+                    var l2 = V3(MiniJson.A(o, "l2"));
                     var abs = Vec(props, "BasePos") ?? l2 ?? Vector3.zero;
                     var rel = Vec(props, "KeyPos[0]") ?? Vector3.zero;
                     // With no openPos, open equals closed and the door never moves.
-                    var relOpen = V3((List<object>)MiniJson.A(o, "openPos")) ?? rel;
+                    var relOpen = V3(MiniJson.A(o, "openPos")) ?? rel;
                     e.ClosedPos = abs + rel;
                     e.OpenPos = abs + relOpen;
-                    var rot = V3((List<object>)MiniJson.A(o, "rotator"));
+                    var rot = V3(MiniJson.A(o, "rotator"));
                     var absRot = Vec(props, "BaseRot") ?? rot ?? Vector3.zero;
                     var relRot = Vec(props, "KeyRot[0]") ?? Vector3.zero;
-                    var relRotOpen = V3((List<object>)MiniJson.A(o, "openRot")) ?? relRot;
+                    var relRotOpen = V3(MiniJson.A(o, "openRot")) ?? relRot;
                     e.ClosedRot = RotatorToUnity(absRot + relRot);
                     e.OpenRot = RotatorToUnity(absRot + relRotOpen);
-                    var sc = V3((List<object>)MiniJson.A(o, "scale"));
+                    var sc = V3(MiniJson.A(o, "scale"));
                     if (sc != null) e.Scale = sc.Value;
                     // Only a positive number is accepted; otherwise the default of 1 s stays.
                     if (props != null && props.TryGetValue("MoveTime", out var mt) && mt is double mtd && mtd > 0)

@@ -78,7 +78,7 @@ namespace L2.Actor.Presence
             foreach (WorldObject o in _s.World.All.Values)
             {
                 if (o is NpcObject) npcs.Add(o);
-                else if (o != (WorldObject)me) players.Add(o);
+                else if (o != me) players.Add(o);
             }
             SortNearPlayer(npcs, me); SortNearPlayer(players, me);
             _initialActorSequence = true;
@@ -128,7 +128,7 @@ namespace L2.Actor.Presence
             _initialActorSequence = false;
             // Players that appeared during the burst were deferred; add each once so no ghost rig is created.
             foreach (WorldObject deferred in _deferredPlayers.Values)
-                if (deferred != (WorldObject)me && !players.Exists(x => x.ObjectId == deferred.ObjectId))
+                if (deferred != me && !players.Exists(x => x.ObjectId == deferred.ObjectId))
                     players.Add(deferred);
             _deferredPlayers.Clear();
             SortNearPlayer(players, me);
@@ -167,7 +167,7 @@ namespace L2.Actor.Presence
                 view.Setup(o, o.Kind == ObjectKind.Player && _playerGlb != null ? _playerGlb : null);
             _views[o.ObjectId] = view;
             // IsMe is compared against World.Me at spawn time.
-            view.IsMe = o == (WorldObject)_s.World.Me;
+            view.IsMe = o == _s.World.Me;
             view.ApplyWeapons();
             OnSpawned?.Invoke(view);
         }

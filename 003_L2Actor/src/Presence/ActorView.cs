@@ -836,7 +836,7 @@ namespace L2.Actor.Presence
                     && (SkillAnims.UseOriginal ? Obj.InCombat : Time.time < _combatUntil) ? _cAtkWait : _cWait;
                 // Chair sitting needs the object sitting, a chair-wait clip, and OnChair
                 // confirming its id.
-                bool sit = Obj.Sitting && _cChairWait != null && OnChair != null && OnChair((int)Obj.ObjectId);
+                bool sit = Obj.Sitting && _cChairWait != null && OnChair != null && OnChair(Obj.ObjectId);
                 if (sit != _onChair)
                 {
                     _onChair = sit;

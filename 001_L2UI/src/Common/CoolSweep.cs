@@ -11,7 +11,7 @@ namespace L2.UI.Common {
                         filterMode = FilterMode.Bilinear
                     };
                     var px = new Color32[48 * 48];
-                    float fr = (float)i / 64f;
+                    float fr = i / 64f;
                     for (int y = 0; y < 48; y++)
                         for (int x = 0; x < 48; x++) {
                             float dx = x + 0.5f - 24f, dy = y + 0.5f - 24f;

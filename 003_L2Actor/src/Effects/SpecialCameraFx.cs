@@ -59,7 +59,7 @@ namespace L2.Actor.Effects
                 float yawR = YawFromFacing ? Mathf.Atan2(yaw.x, yaw.z) * Mathf.Rad2Deg : 0f;
                 // pitch is added to yaw, and dist becomes the negated X angle.
                 var rot = Quaternion.Euler(-dist, yawR + pitch, 0f);
-                float d = Mathf.Max(30f, (float) ev.CamDist);
+                float d = Mathf.Max(30f, ev.CamDist);
                 var pos = center + rot * Vector3.forward * d;
                 var look = Quaternion.LookRotation(center - pos, Vector3.up);
                 float k = ev.CamTime > 0 ? Mathf.Clamp01((float) since / ev.CamTime) : 1f; // 镜头换姿先慢后快再慢

@@ -226,7 +226,7 @@ namespace L2.Actor.Effects
         {
             GameObject proto = Proto(name);
             if (proto == null) { return null; }
-            var g = UnityEngine.Object.Instantiate(proto, pos, rot) as GameObject;
+            var g = UnityEngine.Object.Instantiate(proto, pos, rot);
             g.name = "特效 " + name;
             // Non-positive scales and scales within 0.001 of 1 leave the prototype's scale
             // untouched.

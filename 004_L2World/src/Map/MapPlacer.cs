@@ -201,7 +201,7 @@ namespace L2.World.Map
         static List<(object it, double d)> ReadOrdered(string path, string block, float focusX, float focusY)
         {
             // A missing or non-object layout yields an empty list.
-            var objs = (List<object>)MiniJson.A(MiniJson.Parse(File.ReadAllText(path)) as Dictionary<string, object>, "objects")
+            var objs = MiniJson.A(MiniJson.Parse(File.ReadAllText(path)) as Dictionary<string, object>, "objects")
                        ?? new List<object>();
             if (float.IsNaN(focusX) || float.IsNaN(focusY))
             {
@@ -216,7 +216,7 @@ namespace L2.World.Map
             foreach (object it in objs)
             {
                 var d = it as Dictionary<string, object>;
-                var l2 = d != null ? (List<object>)MiniJson.A(d, "l2") : null;
+                var l2 = d != null ? MiniJson.A(d, "l2") : null;
                 // Entries without "l2" get double.MaxValue, whose square is infinity, so they sort
                 // last.
                 double dx = (l2 != null && l2.Count > 0 ? F(l2[0]) - focusX : double.MaxValue);

@@ -262,7 +262,7 @@ namespace L2.World.Map
                 yield return null;
             }
             var layers = MiniJson.A(meta, "layers");
-            float sx = F(((List<object>)MiniJson.A(meta, "scale"))[0]);
+            float sx = F(MiniJson.A(meta, "scale")[0]);
             // A missing or non-positive scale falls back to 128, keeping the tiling division
             // finite.
             if (sx <= 0) sx = 128f;

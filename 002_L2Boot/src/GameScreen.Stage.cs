@@ -181,9 +181,9 @@ namespace L2.Boot
             if (_preview == null) { return; }
 
             float bw = 110f * _uiScale, bh = 80f * _uiScale;
-            float cx = areaW * 0.5f, by = Screen.height - bh - CoverBudgetMs * _uiScale;
-            if (GUI.RepeatButton(new Rect(cx - bw - CoverMax * _uiScale, by, bw, bh), "左转", _btn)) { _pvYaw += 120f * Time.deltaTime; }
-            if (GUI.RepeatButton(new Rect(cx + CoverMax * _uiScale, by, bw, bh), "右转", _btn)) { _pvYaw -= 120f * Time.deltaTime; }
+            float cx = areaW * 0.5f, by = Screen.height - bh - 40f * _uiScale;
+            if (GUI.RepeatButton(new Rect(cx - bw - 10f * _uiScale, by, bw, bh), "左转", _btn)) { _pvYaw += 120f * Time.deltaTime; }
+            if (GUI.RepeatButton(new Rect(cx + 10f * _uiScale, by, bw, bh), "右转", _btn)) { _pvYaw -= 120f * Time.deltaTime; }
             Event ev = Event.current;
             // Dragging turns the model only above the buttons and inside the preview area. Use()
             // keeps other GUI controls from also getting the drag.

@@ -370,7 +370,7 @@ namespace L2.Boot
             // 位置跟随尺寸缩放（右侧大致对齐），高度 = 屏高 × 0.6
             float w = 640f * _uiScale, ph = Screen.height * 0.6f;
             Rect win = Win("背包", Screen.width - w - 20f * _uiScale, 120f * _uiScale, w, ph, 0.85f);
-            GUI.Label(new Rect(win.x + CoverMax * _uiScale, win.y + 5f * _uiScale, w, 50f * _uiScale),
+            GUI.Label(new Rect(win.x + 10f * _uiScale, win.y + 5f * _uiScale, w, 50f * _uiScale),
                 $"背包（{_s.Inventory.Items.Count} 件）　金币 {_s.Inventory.Adena}", _mid);
             // 装备中的放在最前，其余按 ID 排
             var items = new List<InventoryItem>(_s.Inventory.Items.Values);
@@ -378,7 +378,7 @@ namespace L2.Boot
             // unequipped 57 and an equipped 90 sort as 90, 57.
             items.Sort((a, b) => a.Equipped != b.Equipped ? (a.Equipped ? -1 : 1) : a.ItemId.CompareTo(b.ItemId));
             float rh = 55f * _uiScale;                                           // 行高随缩放
-            Rect outer = new Rect(win.x + CoverMax * _uiScale, win.y + 60f * _uiScale, w - 20f * _uiScale, win.height - 70f * _uiScale);      // 列表显示区
+            Rect outer = new Rect(win.x + 10f * _uiScale, win.y + 60f * _uiScale, w - 20f * _uiScale, win.height - 70f * _uiScale);      // 列表显示区
             // The content is at least as tall as the view, so a short list never scrolls. With _uiScale
             // = 1, 20 items need 1100 units.
             Rect content = new Rect(0, 0, outer.width - 30f * _uiScale, Mathf.Max(outer.height, items.Count * rh));         // 内容区（比显示区高才出现滚动）
@@ -433,9 +433,9 @@ namespace L2.Boot
             Rect r = new Rect((rw - 340f) / 2, (rh - 180f) / 2, 340, 180);
             L2Gui.Fill(new Rect(r.x + 3, r.y + 15, r.width - 6, r.height - 18), new Color(0.07f, 0.07f, 0.08f, 0.98f));
             L2Gui.Window(r, "离线", out bool cx);
-            Rect ic = new Rect(r.x + CoverMax, r.y + 36, 320, 98);
+            Rect ic = new Rect(r.x + 10, r.y + 36, 320, 98);
             L2Gui.Nine(ic, "GroupBox_DF", 6);
-            L2Gui.Tex(new Rect(ic.x + 8, ic.y + CoverMax, 32, 32), "Icon.Icon_DF_Exclamation");
+            L2Gui.Tex(new Rect(ic.x + 8, ic.y + 10, 32, 32), "Icon.Icon_DF_Exclamation");
             GUIStyle t = new GUIStyle(GUI.skin.label) { fontSize = Mathf.RoundToInt(12 * L2Gui.S), wordWrap = true, alignment = TextAnchor.UpperLeft };
             t.normal.textColor = L2Gui.TextGold;
             GUI.Label(L2Gui.Scr(new Rect(ic.x + 48, ic.y + 8, ic.width - 56, 18)), "你已离线", t);

@@ -1,5 +1,5 @@
 // Stand-in for the game's login and game server: the server messages, each written field by field
-// in the order the client's handler in 005_L2State reads it. Fields the handlers skip are zero.
+// in the order the client's handler in L2.State reads it. Fields the handlers skip are zero.
 using L2.Net.Wire;
 
 namespace L2.GameServer;
@@ -24,7 +24,7 @@ public static class Messages
     /// <summary>0x05: admitted to a server with this key.</summary>
     public static byte[] PlayOk(int key) => new PacketWriter().C(0x05).D(key).ToArray();
 
-    // ---- lobby (005_L2State/src/Lobby) ----
+    // ---- lobby (L2.State/src/Lobby) ----
 
     /// <summary>0x0A: the game handshake is refused (LobbyExtra.cs).</summary>
     public static byte[] GameLoginFail(int reason) => new PacketWriter().C(0x0A).D(reason).ToArray();
@@ -88,7 +88,7 @@ public static class Messages
 
     public static byte[] LogoutOk() => new PacketWriter().C(0x84).ToArray();
 
-    // ---- world objects (005_L2State/src/Objects) ----
+    // ---- world objects (L2.State/src/Objects) ----
 
     /// <summary>0x32 UserInfo (UserInfo.Handle): the player's own character.</summary>
     public static byte[] UserInfo(CharacterData c, TemplateData t, int inventoryLimit)

@@ -7,7 +7,7 @@ namespace L2.Boot.Clan.Tests
 {
     /// <summary>
     /// Group Q of jobs.md: the shortcut bar. Its cells and buttons come from the layout file that
-    /// ships with the client (001_L2UI/uiconfig.ini; the tests' client data has none).
+    /// ships with the client (L2.UI/uiconfig.ini; the tests' client data has none).
     /// </summary>
     [Collection("game")]
     public sealed class ShortcutTests : ActionWindowTest

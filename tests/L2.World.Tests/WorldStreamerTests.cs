@@ -112,6 +112,22 @@ namespace L2.World.Tests
         }
 
         [Fact]
+        public void A_texture_shared_while_the_model_was_prepared_but_freed_before_Finish_is_decoded_from_the_model()
+        {
+            string model = "box_" + Guid.NewGuid().ToString("N");
+            _data.Write("StaticMeshes/test/" + model + ".glb", GlbWriter.Triangle(model, TestPng.Make(2, 2, 10, 20, 30, 255)));
+            SharedTex.Acquire(model + "_tex", () => new Texture2D(1, 1));
+            var p = ModelPrep.Prepare(_data.Dir, "StaticMeshes/test/" + model + ".glb", TexCache.Tag);
+            SharedTex.Release(model + "_tex");   // no cache file was written for it
+
+            var proto = ModelPrep.Finish(p);
+
+            var tex = proto.GetComponentsInChildren<MeshRenderer>(true)[0].sharedMaterial.mainTexture;
+            Assert.Equal(2, tex.width);
+            ModelPrep.Release(proto);
+        }
+
+        [Fact]
         public void A_layout_entry_without_rotation_or_scale_is_placed_and_the_rest_still_follow()
         {
             string model = "rock_" + Guid.NewGuid().ToString("N");

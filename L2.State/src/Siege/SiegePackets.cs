@@ -70,7 +70,7 @@ public sealed class SiegeState
     public int DomNow;
     public bool MyClanReg;
     public bool MyMercReg;
-    public readonly List<(int territory, int clanId)> Territories = new();
+    public readonly List<(int territory, int wards)> Territories = new();
 
     public bool DominionWar;          // 领地战进行中
     public int MyTerritory;           // 自己所在的领地（进了才有）

@@ -177,8 +177,7 @@ namespace L2.World.Render
             public string Name;      // 图名 → 真实 Texture 名
             public string CachePath; // 缓存文件
             /// <summary>
-            /// Png stays null when the cache was read, or when the image was already live in the
-            /// shared pool.
+            /// Png stays null when the cache was read.
             /// </summary>
             public byte[] Png;       // 缓存没有 / 读不了时用
             public TexCache.Entry Cached; // 后台读到的缓存条
@@ -241,12 +240,10 @@ namespace L2.World.Render
                                 Name = MiniJson.S(imgList[src], "name"),
                                 CachePath = TexCache.PathFor(clientData, file, src, tag),
                             };
-                            // 共享池里已有这张图 → 不读缓存、不取 PNG（Finish 时直接共享）
+                            // 共享池里已有这张图 → 不读缓存（Finish 时直接共享）；PNG 照取，以防那时池里已放掉、又没缓存
                             if (!SharedTex.Live(t.Name))
-                            {
                                 t.Cached = TexCache.TryRead(t.CachePath, p.SrcLen, p.SrcTicks);
-                                if (t.Cached == null) t.Png = glb.ReadBufferView(MiniJson.I(imgList[src], "bufferView"));
-                            }
+                            if (t.Cached == null) t.Png = glb.ReadBufferView(MiniJson.I(imgList[src], "bufferView"));
                             ti = p.Texs.Count;
                             p.Texs.Add(t);
                             texOf[src] = ti;
@@ -376,7 +373,7 @@ namespace L2.World.Render
         {
             Texture2D tex = null;
             // 后台准备时图还在共享池里、就没读；现在池里没了 → 补读一次缓存
-            if (t.Cached == null && t.Png == null && !string.IsNullOrEmpty(t.CachePath))
+            if (t.Cached == null && !string.IsNullOrEmpty(t.CachePath))
                 t.Cached = TexCache.TryRead(t.CachePath, p.SrcLen, p.SrcTicks);
             var ch = t.Cached;
             if (ch != null && SystemInfo.SupportsTextureFormat((TextureFormat)ch.Format))
